@@ -1,0 +1,15 @@
+using System.Collections.Immutable;
+
+namespace BrineVel.Recognition;
+
+/// <summary>
+/// NonItem regions reject every proposal placed in them.
+/// </summary>
+public enum InventoryRegionKind { Inventory, Weapon, Attachment, Ammunition, NonItem }
+public enum ItemKind { Item, Weapon, Attachment, Ammunition }
+public enum ItemPricingUnit { Item, Round }
+/// <summary>
+/// Only Occupied lets a surface group produce a winner.
+/// </summary>
+public enum ItemOccupancy { Occupied, Empty, Placeholder, Occluded, Uncertain }
+public enum IdentityEvidenceSource { Classifier, ExactText, AliasText, AmmunitionText, PartialText }

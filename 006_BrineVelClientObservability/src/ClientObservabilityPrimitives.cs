@@ -1,0 +1,85 @@
+namespace BrineVel.ClientObservability;
+
+public sealed record ObservationRuntime(
+    string AccountKey,
+    ObservationVersions Versions,
+    ObservationRecognitionState RecognitionState,
+    bool TargetValid,
+    long CapturedFrames,
+    bool Suspended = false)
+{
+    /// <summary>
+    /// Only the Running state counts as running; Stopped, Faulted and every resource pack failure
+    /// state all read as false.
+    /// </summary>
+    public bool RecognitionRunning => RecognitionState == ObservationRecognitionState.Running;
+
+    public string? DeviceKey { get; init; }
+
+    public string? AuthenticationSessionKey { get; init; }
+}
+
+public sealed record ObservationConsent(
+    bool Enabled,
+    DateTimeOffset? GrantedAtUtc);
+
+public sealed record ObservationStatisticsPolicy(
+    ObservationStatisticsSource Source,
+    DateTimeOffset EffectiveFromUtc,
+    DateTimeOffset? ConsentGrantedAtUtc = null)
+{
+    /// <summary>
+    /// Statistics stay on for both CurrentPublic and Unpublished sources; only an explicit user
+    /// opt-out turns them off.
+    /// </summary>
+    public bool Enabled => Source is not ObservationStatisticsSource.UserOptOut;
+}
+
+public sealed record ObservationHeartbeat(
+    Guid HeartbeatId,
+    DateTimeOffset ClientSentAtUtc,
+    ObservationVersions Versions,
+    ObservationRecognitionState RecognitionState,
+    ObservationConsent Consent)
+{
+    /// <summary>
+    /// Null when the heartbeat carries no statistics policy, so readers must not treat null as
+    /// opted out.
+    /// </summary>
+    public ObservationStatisticsPolicy? StatisticsPolicy { get; init; }
+
+    public string? DeviceKey { get; init; }
+
+    public string? AuthenticationSessionKey { get; init; }
+}
+
+public sealed record ObservationInterval(
+    Guid IntervalId,
+    DateTimeOffset StartedAtUtc,
+    DateTimeOffset EndedAtUtc);
+
+public sealed record ObservationVersions(
+    string ResourcePackVersion,
+    long? ResourcePackGenerationNumber,
+    Guid? LedgerId,
+    long? LedgerRevision,
+    string? DifficultyProfileVersion,
+    string RecognitionConfigurationVersion,
+    long? DeliveryLedgerRevision = null);
+
+public enum ObservationStatisticsSource
+{
+    CurrentPublic,
+    Unpublished,
+    UserOptOut
+}
+
+public enum ObservationRecognitionState
+{
+    Stopped,
+    Running,
+    ResourcePackMissing,
+    ResourcePackIncompatible,
+    ResourcePackFailed,
+    Faulted
+}

@@ -1,0 +1,72 @@
+using System.Collections.Immutable;
+using BrineVel.Core;
+using BrineVel.Inference.Postprocessing;
+
+namespace BrineVel.Inference.Pipeline;
+
+/// <summary>
+/// Holds the last recognition inputs so that unchanged geometry and
+/// crops can be reused.
+/// </summary>
+internal sealed class RecognitionInputCache
+{
+    private readonly Dictionary<DetectionBounds, BgraImage> lastCrops = new();
+
+    private (TargetId Target, int Width, int Height, int Stride, uint Format,
+        string State, long Identity)? lastFrame;
+
+    private byte[]? lastBytes;
+    private SceneOwnershipResult? lastOwnership;
+    private IReadOnlyList<YoloDetection>? lastGeometry;
+
+    internal bool ReusedGeometry { get; private set; }
+    internal int ReusedCrops { get; private set; }
+
+    private static bool PixelsMatch(
+        CapturedFrame frame,
+        DetectionBounds bounds,
+        BgraImage crop)
+    {
+        int left = Math.Clamp((int)Math.Floor(bounds.Left), 0, frame.Width - 1);
+        int top = Math.Clamp((int)Math.Floor(bounds.Top), 0, frame.Height - 1);
+        // Right and bottom are clamped to at least one past left and top, so an empty or inverted
+        // box still yields a 1-pixel-wide, 1-pixel-tall region rather than a zero or negative
+        // size.
+        int right = Math.Clamp((int)Math.Ceiling(bounds.Right), left + 1, frame.Width);
+        int bottom = Math.Clamp((int)Math.Ceiling(bounds.Bottom), top + 1, frame.Height);
+
+        // A crop whose size differs from the clamped region can never match, so the row comparison
+        // is skipped.
+        if (crop.Width != right - left || crop.Height != bottom - top)
+            return false;
+
+        for (int y = 0; y < crop.Height; y++)
+        {
+            // Assumes four bytes per pixel, as in BGRA; each row is compared over crop.Stride
+            // bytes starting at the box's left edge.
+            int rowOffset = (top + y) * frame.Stride + left * 4;
+            if (!frame.Pixels.Span
+                    .Slice(rowOffset, crop.Stride)
+                    .SequenceEqual(crop.Pixels.AsSpan(y * crop.Stride, crop.Stride)))
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Resets the reuse counters along with the cached inputs.
+    /// </summary>
+    internal void Clear()
+    {
+        lastFrame = null;
+        lastBytes = null;
+        lastOwnership = null;
+        lastGeometry = null;
+        lastCrops.Clear();
+        ReusedCrops = 0;
+        ReusedGeometry = false;
+    }
+}
