@@ -1,14 +1,5 @@
 namespace BrineVel.Recognition;
 
-public enum IdentityEvidenceSource
-{
-    CurrentVisibleText,
-    TransferredText,
-    StructuredMetadata,
-    EnhancedIcon,
-    PartialText
-}
-
 public sealed record IdentityEvidence(string Name, float Confidence, IdentityEvidenceSource Source);
 
 public sealed record ItemDecision(IdentityEvidence? Identity, string Reason);

@@ -14,17 +14,6 @@ public enum ItemKind
     SoftContainer
 }
 
-public enum ItemPricingUnit
-{
-    Unknown,
-    Individual,
-    /// <summary>
-    /// The catalogued object is a complete bundle. A stackable bundle visibly carried
-    /// by a player is still worth its catalogued value per carried unit.
-    /// </summary>
-    Pack
-}
-
 public sealed record ItemDefinition(
     string Name,
     string StableItemId,

@@ -6,7 +6,6 @@ namespace BrineVel.Recognition;
 /// NonItem regions reject every proposal placed in them.
 /// </summary>
 public enum InventoryRegionKind { Inventory, Weapon, Attachment, Ammunition, NonItem }
-public enum ItemKind { Item, Weapon, Attachment, Ammunition }
 public enum ItemPricingUnit { Item, Round }
 /// <summary>
 /// Only Occupied lets a surface group produce a winner.
