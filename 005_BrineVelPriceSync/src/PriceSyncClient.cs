@@ -36,6 +36,9 @@ public sealed class HttpsPriceTransport : IDisposable
 
     public PriceAccessMode AccessMode { get; }
 
+    /// <summary>True in Authenticated mode, where requests carry a bearer token from the store.</summary>
+    public bool HasIdentity => _credentials is not null;
+
     public HttpsPriceTransport(ICredentialStore credentials)
         : this(PriceAccessMode.Authenticated, credentials, CreateHandler(PriceAccessMode.Authenticated))
     {
@@ -257,9 +260,12 @@ public sealed class HttpsPriceTransport : IDisposable
         }
         // 503 gets its own code; every other status becomes "http_" plus its number, such as
         // "http_404".
-        throw new PriceSyncException(response.Status == HttpStatusCode.ServiceUnavailable
+        throw new HttpPriceException(response.Status, response.Status == HttpStatusCode.ServiceUnavailable
             ? "http_503_lkg_retained" : "http_" + (int)response.Status);
     }
+
+    /// <summary>Drops the stored tokens, so the next authenticated request needs a login.</summary>
+    public void InvalidateToken() => _credentials?.Clear();
 
     public void Dispose() => _client.Dispose();
 }
@@ -392,7 +398,11 @@ public sealed class PackageVerifier
         // Standard names must be unique across the whole table, not only stable ids.
         Require(items.Values.Select(i => i.StandardName).Distinct(StringComparer.Ordinal).Count() == items.Count, "name_duplicate");
         // The snapshot keeps the ETag of this response so later requests can be answered with 304.
-        return new Snapshot(manifest, ETag(response), items.ToImmutableDictionary(StringComparer.Ordinal));
+        return new Snapshot(manifest, ETag(response), items.ToImmutableDictionary(StringComparer.Ordinal))
+        {
+            State = Enum.Parse<Freshness>(delivery.State, ignoreCase: true),
+            VerifiedAt = now
+        };
     }
 
     private static void ValidateObservation(PriceItem item, System.Collections.Immutable.ImmutableDictionary<string, PriceItem> current)

@@ -38,8 +38,8 @@ public static class LabelPricePresentation
             var item =
                 stableItemId is not null && definitions.TryGetStableId(stableItemId, out var definition)
                 ? definition : null;
-            if (item?.Kind == BrineVel.Recognition.ItemKind.Ammo &&
-                item.PricingUnit == BrineVel.Recognition.ItemPricingUnit.PerRound)
+            if (item?.Kind == BrineVel.Recognition.ItemKind.Ammunition &&
+                item.PricingUnit == BrineVel.Recognition.ItemPricingUnit.Round)
             {
                 // Group price covers 1 to 60 rounds; for example, a stack of 30 yields the
                 // evidence price for 30 rounds.
