@@ -124,7 +124,7 @@ public static class InMemoryModelPackageLoader
             // Each verified file holds its own copy from ToArray, so wiping here leaves the
             // caller's decrypted buffers untouched. Distinct by reference ensures a shared array
             // is zeroed only once.
-            foreach (var bytes in verifiedFiles.Values.Select(file => file.MemoryBytes).OfType<byte[]>().Distinct(ReferenceEqualityComparer.Instance))
+            foreach (var bytes in verifiedFiles.Values.Select(file => file.MemoryBytes).OfType<byte[]>().Distinct<byte[]>(ReferenceEqualityComparer.Instance))
             {
                 CryptographicOperations.ZeroMemory(bytes);
             }

@@ -373,7 +373,7 @@ internal static class VerifiedFileReader
             OrtThreadingPolicy.Apply(options, InferenceProvider.Cpu);
             session = new InferenceSession(bytes, options);
             if (file.TensorContract is { } contract) {
-                OrtModelSession.VerifyTensorContract(session, contract, file.RelativePath);
+                OrtModelSession.ValidateTensorContract(session, contract, file.RelativePath);
             }
             return session;
         } catch {

@@ -66,7 +66,7 @@ public sealed class VerifiedGeneralClassifierVersion
             package.PackageId,
             package.RootPath,
             package.PayloadManifestSha256,
-            GeneralClassifierPackageLoader.ReadSingleApprovalSha256(approvalManifestPath),
+            GeneralClassifierPackageLoader.ComputeSha256File(approvalManifestPath),
             labelMap.FullPath,
             labelMap.Sha256,
             model);

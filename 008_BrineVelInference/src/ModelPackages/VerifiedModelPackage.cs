@@ -168,6 +168,21 @@ public sealed class VerifiedModelArtifact
     internal byte[]? MemoryBytes => _memoryBytes;
 
     /// <summary>
+    /// Returns a copy with the same metadata and the same in-memory bytes, so disposing the package
+    /// still clears them.
+    /// </summary>
+    internal VerifiedModelArtifact Clone() =>
+        _memoryBytes is null
+            ? new VerifiedModelArtifact(
+                ArtifactId, Task, FilePath, SizeBytes, Sha256, SourceModelSha256,
+                ClassCount, Classes, InputContract, OutputContract, TestedInputSizes,
+                TensorContract, PreprocessContract, PreprocessSteps, DynamicContract)
+            : new VerifiedModelArtifact(
+                ArtifactId, Task, _memoryBytes, Sha256, SourceModelSha256,
+                ClassCount, Classes, InputContract, OutputContract, TestedInputSizes,
+                TensorContract, PreprocessContract, PreprocessSteps, DynamicContract);
+
+    /// <summary>
     /// Returns a copy with the same metadata but no reference to the in-memory bytes. Its FilePath
     /// stays empty when it came from the memory constructor. An artifact that never held bytes is
     /// returned unchanged.

@@ -334,7 +334,7 @@ internal sealed class ProtectedModelReloadBuffer : IDisposable
         {
             // Decrypted bytes are checked again against size and hash before reuse; on mismatch
             // they are wiped before the error propagates.
-            VerifiedFileReader.ValidateBytes(raw, model.SizeBytes, model.Sha256, model.ArtifactId);
+            VerifiedFileReader.VerifyHash(raw, model.SizeBytes, model.Sha256, model.ArtifactId);
             return raw;
         }
         catch
