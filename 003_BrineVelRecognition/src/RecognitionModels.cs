@@ -3,9 +3,10 @@ using System.Collections.Immutable;
 namespace BrineVel.Recognition;
 
 /// <summary>
-/// NonItem regions reject every proposal placed in them.
+/// NonItem regions reject every proposal placed in them; Unknown (a region whose use is not known)
+/// constrains no item kind.
 /// </summary>
-public enum InventoryRegionKind { Inventory, Weapon, Attachment, Ammunition, NonItem }
+public enum InventoryRegionKind { Inventory, Weapon, Attachment, Ammunition, NonItem, Unknown }
 public enum ItemPricingUnit { Item, Round }
 /// <summary>
 /// Only Occupied lets a surface group produce a winner.

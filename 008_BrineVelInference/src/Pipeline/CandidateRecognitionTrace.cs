@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using BrineVel.Inference.Models;
 using BrineVel.Inference.Ocr;
 using BrineVel.Inference.Postprocessing;
 

@@ -18,6 +18,7 @@ internal sealed class CurrentItemObservationTracker
     private sealed record Observation(ItemObservationKey Key, BgraImage Reference);
 
     private Dictionary<Surface, Observation> observations = [];
+    private Dictionary<ItemObservationKey, int> displayQuantities = [];
 
     public CurrentItemObservationTracker(bool textEvidenceOnly = false)
     {
@@ -127,12 +128,32 @@ internal sealed class CurrentItemObservationTracker
         // lose their key.
         observations = nextObservations;
         Relocations = relocatedItems;
+        // Shown quantities follow their item to its new key and are dropped with keys that left.
+        displayQuantities = keys
+            .Select(key => (Key: key, Previous: relocatedItems.GetValueOrDefault(key, key)))
+            .Where(item => displayQuantities.ContainsKey(item.Previous))
+            .ToDictionary(item => item.Key, item => displayQuantities[item.Previous]);
         return keys;
+    }
+
+    /// <summary>
+    /// A confirmed reading is remembered for the key; while a retry has no reading yet, the last
+    /// confirmed value of the same observation stays shown.
+    /// </summary>
+    public int? ResolveDisplayQuantity(ItemObservationKey key, int? quantity)
+    {
+        if (quantity is { } value)
+        {
+            displayQuantities[key] = value;
+            return value;
+        }
+        return displayQuantities.TryGetValue(key, out var shown) ? shown : null;
     }
 
     public void Clear()
     {
         observations.Clear();
+        displayQuantities.Clear();
         Relocations = new Dictionary<ItemObservationKey, ItemObservationKey>();
     }
 

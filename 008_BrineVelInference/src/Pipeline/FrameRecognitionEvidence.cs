@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using BrineVel.Core;
-using BrineVel.Inference.Models;
 using BrineVel.Inference.Ocr;
 using BrineVel.Inference.Postprocessing;
 using BrineVel.Recognition;

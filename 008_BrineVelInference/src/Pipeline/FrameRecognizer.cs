@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using BrineVel.Core;
 using BrineVel.Inference.Postprocessing;
 using BrineVel.Recognition;
-using BrineVel.Recognition.Ocr;
-using BrineVel.Recognition.Windows;
 using OpenCvSharp;
 
 namespace BrineVel.Inference.Pipeline;

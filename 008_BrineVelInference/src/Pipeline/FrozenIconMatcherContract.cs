@@ -202,8 +202,8 @@ public sealed record InventoryPageGateStatus(InventoryPageGateState State, strin
     public Exception? LastException { get; init; }
     public long Failures { get; init; }
     /// <summary>
-    /// Pending counts as active, so callers treat the page as open before the required consecutive
+    /// Confirming counts as active, so callers treat the page as open before the required consecutive
     /// matches confirm it.
     /// </summary>
-    public bool IsPageActive => State is InventoryPageGateState.Pending or InventoryPageGateState.Active;
+    public bool IsPageActive => State is InventoryPageGateState.Confirming or InventoryPageGateState.Recognizing;
 }

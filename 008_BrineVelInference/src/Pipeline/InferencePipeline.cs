@@ -1,12 +1,8 @@
 using System.Collections.Immutable;
 using BrineVel.Core;
-using BrineVel.Inference.Configuration;
 using BrineVel.Inference.Ocr;
-using BrineVel.Inference.OpenCv;
 using BrineVel.Inference.Postprocessing;
 using BrineVel.Inference.Preprocessing;
-using BrineVel.Models;
-using BrineVel.Performance;
 using BrineVel.Recognition;
 
 namespace BrineVel.Inference.Pipeline;

@@ -58,7 +58,7 @@ public sealed class InventoryPageGatedRecognizer : IFrameRecognizer, IDisposable
         _resetRecognitionContext = resetRecognitionContext;
         _ownsInner = ownsInner;
         _equipmentValueEnabled = equipmentValueRecognitionEnabled;
-        if (enableSafeBoxSummary) _safeBox = new SafeBoxSummaryWorker(timeProvider: _time);
+        if (enableSafeBoxSummary) _safeBox = new SafeBoxSummaryWorker(time: _time);
         _safeBoxEnabled = enableSafeBoxSummary;
     }
 
@@ -263,11 +263,11 @@ public sealed class InventoryPageGatedRecognizer : IFrameRecognizer, IDisposable
                 ClearRecognitionState();
                 _recognitionContextDirty = true;
                 // Runs the context reset immediately, but a throwing reset callback is swallowed
-                // so that the Failed status still gets recorded. If it throws, the dirty flag
+                // so that the Faulted status still gets recorded. If it throws, the dirty flag
                 // stays set and the reset is retried on the next call.
                 try { ResetRecognitionCoreIfRunnableNow(); }
                 catch { }
-                TransitionTo(InventoryPageGateState.Failed,
+                TransitionTo(InventoryPageGateState.Faulted,
                     generation: Status.Generation + 1,
                     error: exception.GetType().Name, exception: exception);
                 return Empty(frame);

@@ -25,9 +25,9 @@ public sealed class InventoryPageHeaderDetector : IInventoryPageHeaderDetector, 
         this.timeProvider = timeProvider ?? TimeProvider.System;
         try
         {
-            foreach (var template in InventoryPageHeaderTemplates.Supported)
+            foreach (var template in InventoryPageHeaderTemplates.All)
             {
-                using var source = template.Load();
+                using var source = template.Render();
                 // Each title is prepared at heights 6 through 24 pixels, which is 19 sizes,
                 // keeping its aspect ratio.
                 foreach (var height in Enumerable.Range(6, 19))
@@ -61,7 +61,7 @@ public sealed class InventoryPageHeaderDetector : IInventoryPageHeaderDetector, 
         using var bgraMat = Mat.FromPixelData(frame.Height, frame.Width, MatType.CV_8UC4, bgra, frame.Stride);
         using var source = new Mat();
         Cv2.CvtColor(bgraMat, source, ColorConversionCodes.BGRA2GRAY);
-        Cv2.MinMaxLoc(source, out var minimum, out var maximum);
+        Cv2.MinMaxLoc(source, out double minimum, out double maximum);
         // A nearly flat frame (a range under 16) cannot hold a header. It becomes the new diff
         // baseline and the prediction state is kept.
         if (maximum - minimum < 16d) { source.CopyTo(scanStateMatrix ??= new Mat()); return Remember(null, frame, FullTemplateScaleHeight); }

@@ -39,7 +39,7 @@ public sealed class ItemRecognitionArbitrator
         ItemRecognitionCandidate? normalizedOcr = null,
         string? ammoCaliberKey = null,
         bool allowNormalizedSubsequence = false,
-        InventoryRegionKind region = InventoryRegionKind.Backpack,
+        InventoryRegionKind region = InventoryRegionKind.Inventory,
         bool isMultiCell = false)
         => this.Decide(
             ocrLines,
@@ -62,7 +62,7 @@ public sealed class ItemRecognitionArbitrator
         ItemRecognitionCandidate? normalizedOcr = null,
         string? ammoCaliberKey = null,
         bool allowNormalizedSubsequence = false,
-        InventoryRegionKind region = InventoryRegionKind.Backpack,
+        InventoryRegionKind region = InventoryRegionKind.Inventory,
         bool isMultiCell = false)
     {
         ArgumentNullException.ThrowIfNull(ocrLines);
@@ -91,16 +91,16 @@ public sealed class ItemRecognitionArbitrator
             visual is null ? null : new IdentityEvidence(
                 visual.Name,
                 visual.Confidence,
-                IdentityEvidenceSource.Visual),
+                IdentityEvidenceSource.Classifier),
             text is null ? null : new IdentityEvidence(
                 text.Name,
                 text.Confidence,
                 text.Source switch
                 {
-                    RecognitionCandidateSource.OcrAmmo => IdentityEvidenceSource.AmmoOcr,
-                    RecognitionCandidateSource.OcrSubsequence => IdentityEvidenceSource.OcrSubsequence,
-                    RecognitionCandidateSource.OcrAlias => IdentityEvidenceSource.OcrAlias,
-                    _ => IdentityEvidenceSource.OcrExact,
+                    RecognitionCandidateSource.OcrAmmo => IdentityEvidenceSource.AmmunitionText,
+                    RecognitionCandidateSource.OcrSubsequence => IdentityEvidenceSource.PartialText,
+                    RecognitionCandidateSource.OcrAlias => IdentityEvidenceSource.AliasText,
+                    _ => IdentityEvidenceSource.ExactText,
                 }),
             ItemDefinitionCatalog.Default,
             region,
@@ -109,7 +109,7 @@ public sealed class ItemRecognitionArbitrator
             this.options.TreatAmmunitionIdentityAsOrdinaryItem);
         // The returned candidate keeps the confidence and source of whichever evidence the policy
         // chose, but takes the policy's name, which may differ from the raw candidate name.
-        var candidate = policyDecision.Identity?.Source == IdentityEvidenceSource.Visual
+        var candidate = policyDecision.Identity?.Source == IdentityEvidenceSource.Classifier
             ? visual
             : text;
         return new ItemRecognitionDecision(

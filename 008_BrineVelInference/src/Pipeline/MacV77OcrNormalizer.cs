@@ -71,8 +71,8 @@ public sealed class MacV77OcrNormalizer : IItemOcrNormalizer
         }
 
         return new(exact.Name, reliable.Min(e => e.Confidence), exact.Kind == ItemKind.Ammunition
-            ? RecognitionCandidateSource.OcrPlusImage
-            : RecognitionCandidateSource.Ocr);
+            ? RecognitionCandidateSource.OcrAmmo
+            : RecognitionCandidateSource.OcrExact);
     }
 
     public bool NeedsLocalizedOcr(

@@ -4,11 +4,6 @@ using BrineVel.Inference.Runtime;
 
 namespace BrineVel.Inference.Pipeline;
 
-public interface IItemDetector
-{
-    IReadOnlyList<YoloDetection> Detect(ReadOnlyMemory<byte> bgra, int width, int height, int stride);
-}
-
 public sealed class OrtItemDetector : IItemDetector, IDisposable
 {
     private readonly BrineVel.Inference.ModelPackages.VerifiedModelArtifact model;
@@ -29,7 +24,7 @@ public sealed class OrtItemDetector : IItemDetector, IDisposable
         ArgumentNullException.ThrowIfNull(package);
         ArgumentException.ThrowIfNullOrWhiteSpace(artifactId);
         var publicModel = package.GetModel(artifactId);
-        model = publicModel.OnnxTrustBoundary();
+        model = publicModel.AsProtectedRuntimeFile();
         if (model.Task != BrineVel.Inference.ModelPackages.ModelTask.Detect)
         {
             throw new ArgumentException("检测适配器只接受 detect 模型。", nameof(artifactId));
@@ -81,11 +76,17 @@ public sealed class OrtItemClassifier : IItemClassifier, IDisposable
     private readonly object executionGate = new();
     private bool disposed;
 
+    public OrtItemClassifier(BrineVel.Inference.ModelPackages.VerifiedModelPackage package,
+        string artifactId, InferenceProvider provider)
+        : this((package ?? throw new ArgumentNullException(nameof(package))).GetModel(artifactId), provider)
+    {
+    }
+
     public OrtItemClassifier(BrineVel.Inference.ModelPackages.VerifiedModelArtifact model,
         InferenceProvider provider)
     {
         ArgumentNullException.ThrowIfNull(model);
-        this.model = model.OnnxTrustBoundary();
+        this.model = model.AsProtectedRuntimeFile();
         if (this.model.Task != BrineVel.Inference.ModelPackages.ModelTask.Classify)
         {
             throw new ArgumentException("分类适配器只接受 classify 模型。", nameof(model));
@@ -93,6 +94,64 @@ public sealed class OrtItemClassifier : IItemClassifier, IDisposable
 
         RuntimePreprocessContractValidator.ValidateModel(this.model);
         session = OrtModelSession.Create(model, provider);
+    }
+
+    /// <summary>
+    /// Classifies the images in chunks of the scheduling batch size and returns, per image, the
+    /// best classes first. Each image is resized to the 128 x 128 input, RGB scaled to 0..1.
+    /// </summary>
+    public IReadOnlyList<IReadOnlyList<ClassificationResult>> Classify(IReadOnlyList<BgraImage> images)
+    {
+        ArgumentNullException.ThrowIfNull(images);
+        var results = new IReadOnlyList<ClassificationResult>[images.Count];
+        lock (executionGate)
+        {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            int batchSize = SchedulingBatchSize;
+            for (int start = 0; start < images.Count; start += batchSize)
+            {
+                int count = Math.Min(batchSize, images.Count - start);
+                // A single image reuses its own buffer and a chunk the batch buffer; each is
+                // replaced only when the chunk size changes.
+                ref ImageTensor? buffer = ref (count == 1 ? ref reusableSingle : ref reusableBatch);
+                if (buffer is null || buffer.Batch != count)
+                    buffer = new ImageTensor(new float[count * 3 * InputSize * InputSize], count, 3, InputSize, InputSize);
+                for (int index = 0; index < count; index++)
+                    WritePlanes(images[start + index], buffer.Data, index);
+                TensorOutput output = session.Run(buffer);
+                int classes = model.Classes.Length;
+                if (output.Values.Length != count * classes)
+                    throw new InvalidOperationException("分类输出数量与类别表不一致。");
+                for (int index = 0; index < count; index++)
+                    results[start + index] = Enumerable.Range(0, classes)
+                        .Select(value => new ClassificationResult(model.Classes[value].Name, output.Values[index * classes + value]))
+                        .OrderByDescending(static value => value.Confidence)
+                        .Take(TopResults)
+                        .ToArray();
+            }
+        }
+        return results;
+    }
+
+    private const int InputSize = 128;
+    private const int TopResults = 5;
+
+    private static void WritePlanes(BgraImage image, float[] data, int index)
+    {
+        using var source = OpenCvSharp.Mat.FromPixelData(image.Height, image.Width, OpenCvSharp.MatType.CV_8UC4, image.Pixels, image.Stride);
+        using var resized = new OpenCvSharp.Mat();
+        OpenCvSharp.Cv2.Resize(source, resized, new OpenCvSharp.Size(InputSize, InputSize), 0, 0, OpenCvSharp.InterpolationFlags.Area);
+        var indexer = resized.GetUnsafeGenericIndexer<OpenCvSharp.Vec4b>();
+        int plane = InputSize * InputSize, offset = index * 3 * plane;
+        for (int y = 0; y < InputSize; y++)
+            for (int x = 0; x < InputSize; x++)
+            {
+                var pixel = indexer[y, x];
+                int at = offset + y * InputSize + x;
+                data[at] = pixel.Item2 / 255f;
+                data[at + plane] = pixel.Item1 / 255f;
+                data[at + 2 * plane] = pixel.Item0 / 255f;
+            }
     }
 
     /// <summary>

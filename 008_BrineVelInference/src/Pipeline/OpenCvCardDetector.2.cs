@@ -17,12 +17,12 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         double pitch = cell * 1.06;
         // The boundary search covers at least 4 pixels on each side of the expected edge, or 17%
         // of a cell when that is larger.
-        int searchRadius = Math.Max(4, Rounded(cell * 0.17));
+        int searchRadius = Math.Max(4, RoundHalfToEven(cell * 0.17));
         foreach (Candidate candidate in dense)
         {
             foreach ((int Dx, int Dy) offset in new[] { (-1, 0), (1, 0), (0, -1), (0, 1) })
             {
-                OpenCvSharp.Rect expected = new(Rounded(candidate.Rect.X + (offset.Dx * pitch)), Rounded(candidate.Rect.Y + (offset.Dy * pitch)), Rounded(cell), Rounded(cell));
+                OpenCvSharp.Rect expected = new(RoundHalfToEven(candidate.Rect.X + (offset.Dx * pitch)), RoundHalfToEven(candidate.Rect.Y + (offset.Dy * pitch)), RoundHalfToEven(cell), RoundHalfToEven(cell));
                 // Never re-open a neighboring detection.
                 if (occupiedRegions is not null && occupiedRegions.Any(placed => IntersectionArea(expected, placed) > 0))
                 {
@@ -61,7 +61,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                                 OpenCvSharp.Rect proposed = new(x, y, right - x + 1, bottom - y + 1);
                                 // Each combination of up to two candidate lines per side, at most
                                 // 16 rectangles, must still look like a single card.
-                                if (proposed.Width <= 0 || proposed.Height <= 0 || CardUnitFit(proposed, cell) < Om)
+                                if (proposed.Width <= 0 || proposed.Height <= 0 || CardUnitFit(proposed, cell) < MinFit)
                                 {
                                     continue;
                                 }
@@ -135,7 +135,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         // Only candidates rounding to exactly two cell units (1x2 or 2x1) are split, taken in
         // row-major reading order and capped at 16 to bound the work.
         OpenCvSharp.Rect[] mergedRegions = mergedCandidates
-            .Where(candidate => Math.Max(1, Rounded(candidate.Rect.Width / cell)) * Math.Max(1, Rounded(candidate.Rect.Height / cell)) == 2)
+            .Where(candidate => Math.Max(1, RoundHalfToEven(candidate.Rect.Width / cell)) * Math.Max(1, RoundHalfToEven(candidate.Rect.Height / cell)) == 2)
             .OrderBy(candidate => (candidate.Rect.Y * (double)image.Width) + candidate.Rect.X)
             .Take(16)
             .Select(candidate => candidate.Rect)
@@ -161,7 +161,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             {
                 halves[index] = repairs
                     .Where(candidate => SplitHalfIndex(candidate.Rect, region, cell) == index)
-                    .OrderByDescending(candidate => candidate.RawEvidence)
+                    .OrderByDescending(candidate => candidate.Score)
                     .FirstOrDefault();
             }
             Candidate? first = halves[0];
@@ -191,7 +191,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             // second half's first, e.g. Bottom 101 and Y 103 give (100 + 103) / 2 = 101.5, rounded
             // to 102; the boundary check then runs along the shared span inset by 3 pixels at each
             // end.
-            int line = stacked ? Rounded((firstRect.Bottom - 1 + secondRect.Y) / 2d) : Rounded((firstRect.Right - 1 + secondRect.X) / 2d);
+            int line = stacked ? RoundHalfToEven((firstRect.Bottom - 1 + secondRect.Y) / 2d) : RoundHalfToEven((firstRect.Right - 1 + secondRect.X) / 2d);
             if (!HasSeparatingBoundary(image, stacked ? horizontal : vertical, stacked ? vertical : horizontal, line, overlapStart + 3, overlapEnd - 3, stacked, cell))
             {
                 continue;
@@ -211,7 +211,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
     {
         // Only single-unit cards can be halves; anything rounding to more than one cell per side
         // is rejected.
-        if (Math.Max(1, Rounded(candidate.Width / cell)) != 1 || Math.Max(1, Rounded(candidate.Height / cell)) != 1)
+        if (Math.Max(1, RoundHalfToEven(candidate.Width / cell)) != 1 || Math.Max(1, RoundHalfToEven(candidate.Height / cell)) != 1)
         {
             return -1;
         }
@@ -348,13 +348,13 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
 
     private static bool HasInteriorBoundaryLine(OpenCvSharp.Rect rect, Mat vertical, Mat horizontal, double cell)
     {
-        double verticalThreshold = Om * Math.Min(BoundaryStrength(vertical, rect.X, rect.Y + 3, rect.Bottom - 3, rowBoundary: false), BoundaryStrength(vertical, rect.Right - 1, rect.Y + 3, rect.Bottom - 3, rowBoundary: false));
-        double horizontalThreshold = Om * Math.Min(BoundaryStrength(horizontal, rect.Y, rect.X + 3, rect.Right - 3, rowBoundary: true), BoundaryStrength(horizontal, rect.Bottom - 1, rect.X + 3, rect.Right - 3, rowBoundary: true));
+        double verticalThreshold = MinFit * Math.Min(BoundaryStrength(vertical, rect.X, rect.Y + 3, rect.Bottom - 3, rowBoundary: false), BoundaryStrength(vertical, rect.Right - 1, rect.Y + 3, rect.Bottom - 3, rowBoundary: false));
+        double horizontalThreshold = MinFit * Math.Min(BoundaryStrength(horizontal, rect.Y, rect.X + 3, rect.Right - 3, rowBoundary: true), BoundaryStrength(horizontal, rect.Bottom - 1, rect.X + 3, rect.Right - 3, rowBoundary: true));
         // Interior lines are only sought in rectangles spanning more than 1.65 cells, scanning
         // from 0.35 cell inside each edge.
         if (rect.Width > cell * 1.65)
         {
-            for (int column = Rounded(rect.X + (cell * 0.35)); column <= Rounded(rect.Right - (cell * 0.35)); column++)
+            for (int column = RoundHalfToEven(rect.X + (cell * 0.35)); column <= RoundHalfToEven(rect.Right - (cell * 0.35)); column++)
             {
                 if (BoundaryLineCoverage(vertical, horizontal, column, rect.Y + 3, rect.Bottom - 3, rowBoundary: false, verticalThreshold) >= 0.94)
                 {
@@ -364,7 +364,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         }
         if (rect.Height > cell * 1.65)
         {
-            for (int row = Rounded(rect.Y + (cell * 0.35)); row <= Rounded(rect.Bottom - (cell * 0.35)); row++)
+            for (int row = RoundHalfToEven(rect.Y + (cell * 0.35)); row <= RoundHalfToEven(rect.Bottom - (cell * 0.35)); row++)
             {
                 if (BoundaryLineCoverage(horizontal, vertical, row, rect.X + 3, rect.Right - 3, rowBoundary: true, horizontalThreshold) >= 0.94)
                 {
@@ -489,14 +489,14 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         {
             return candidates;
         }
-        int UnitArea(OpenCvSharp.Rect rect) => Math.Max(1, Rounded(rect.Width / cell)) * Math.Max(1, Rounded(rect.Height / cell));
+        int UnitArea(OpenCvSharp.Rect rect) => Math.Max(1, RoundHalfToEven(rect.Width / cell)) * Math.Max(1, RoundHalfToEven(rect.Height / cell));
         // The many tie-breaks make parent order, and thus which parent claims a child, independent
         // of input order.
         Candidate[] parents = candidates
             .Where(candidate => UnitArea(candidate.Rect) > 1)
             .OrderByDescending(candidate => UnitArea(candidate.Rect))
             .ThenByDescending(candidate => (long)candidate.Rect.Width * candidate.Rect.Height)
-            .ThenByDescending(candidate => candidate.RawEvidence)
+            .ThenByDescending(candidate => candidate.Score)
             .ThenBy(candidate => candidate.Rect.Y)
             .ThenBy(candidate => candidate.Rect.X)
             .ThenBy(candidate => candidate.Rect.Width)
@@ -511,21 +511,21 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             {
                 continue;
             }
-            int columns = Math.Max(1, Rounded(parent.Rect.Width / cell));
-            int rows = Math.Max(1, Rounded(parent.Rect.Height / cell));
+            int columns = Math.Max(1, RoundHalfToEven(parent.Rect.Width / cell));
+            int rows = Math.Max(1, RoundHalfToEven(parent.Rect.Height / cell));
             double columnPitch = (double)parent.Rect.Width / columns;
             double rowPitch = (double)parent.Rect.Height / rows;
             foreach (Candidate child in candidates)
             {
-                if (ReferenceEquals(child, parent) || assigned.ContainsKey(child) || CardUnitFit(child.Rect, cell) < Om)
+                if (ReferenceEquals(child, parent) || assigned.ContainsKey(child) || CardUnitFit(child.Rect, cell) < MinFit)
                 {
                     continue;
                 }
                 OpenCvSharp.Rect rect = child.Rect;
-                int left = Rounded((rect.X - parent.Rect.X) / columnPitch);
-                int top = Rounded((rect.Y - parent.Rect.Y) / rowPitch);
-                int right = Rounded((rect.Right - parent.Rect.X) / columnPitch);
-                int bottom = Rounded((rect.Bottom - parent.Rect.Y) / rowPitch);
+                int left = RoundHalfToEven((rect.X - parent.Rect.X) / columnPitch);
+                int top = RoundHalfToEven((rect.Y - parent.Rect.Y) / rowPitch);
+                int right = RoundHalfToEven((rect.Right - parent.Rect.X) / columnPitch);
+                int bottom = RoundHalfToEven((rect.Bottom - parent.Rect.Y) / rowPitch);
                 if (left < 0 || top < 0 || right > columns || bottom > rows || right <= left || bottom <= top)
                 {
                     continue;
@@ -536,8 +536,8 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                 int units = (right - left) * (bottom - top);
                 if (units < columns * rows
                     && units == UnitArea(rect)
-                    && right - left == Math.Max(1, Rounded(rect.Width / cell))
-                    && bottom - top == Math.Max(1, Rounded(rect.Height / cell))
+                    && right - left == Math.Max(1, RoundHalfToEven(rect.Width / cell))
+                    && bottom - top == Math.Max(1, RoundHalfToEven(rect.Height / cell))
                     && HasNestedStackBoundaries(parent.Rect, rect, columns, rows, cell))
                 {
                     assigned[child] = parent;

@@ -24,7 +24,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             MorphShapes.Rect,
             new Size(1, Math.Max(12, RoundHalfToEven(26 * scale))));
         using var edgeBridgeKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(3, 3));
-        var closeSize = scale >= Om ? 3 : 2;
+        var closeSize = scale >= MinFit ? 3 : 2;
         using var closeKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(closeSize, closeSize));
 
         // The 3x3 median removes single-pixel noise before the colour ranges and Canny run.
@@ -221,7 +221,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             entireHeight * 0.028);
         var maxRowHeight = entireHeight * 0.15;
         var layout = candidates
-            .Select(candidate => (Height: candidate.Rect.Height, Coverage: ColorPerimeterCoverage(candidate)))
+            .Select(candidate => (Height: candidate.Rect.Height, Coverage: candidate.Support))
             .Where(item => minRowHeight <= item.Height && item.Height <= maxRowHeight)
             .ToArray();
         // Fewer than three boxes give no reliable layout height.
@@ -335,12 +335,12 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         // && binds tighter than ||. The boxes match either side by side with shared rows, or
         // stacked with shared columns.
         return horizontalGap <= height * 0.24
-            && verticalOverlap >= height * Om
+            && verticalOverlap >= height * MinFit
             && Math.Min(
                 Math.Abs(candidate.Y - other.Y),
                 Math.Abs(candidate.Bottom - other.Bottom)) <= tolerance
             || verticalGap <= height * 0.24
-            && horizontalOverlap >= height * Om
+            && horizontalOverlap >= height * MinFit
             && Math.Min(
                 Math.Abs(candidate.X - other.X),
                 Math.Abs(candidate.Right - other.Right)) <= tolerance;
@@ -349,11 +349,9 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
     private static List<Candidate> Deduplicate(IEnumerable<Candidate> candidates, double threshold, bool inclusive)
     {
         var accepted = new List<Candidate>();
-        // SaliencyIou ranks first, so confidence only breaks ties. The first box kept in each
-        // overlap group wins.
+        // Higher scores rank first. The first box kept in each overlap group wins.
         foreach (var candidate in candidates
-            .OrderByDescending(candidate => candidate.Features.SaliencyIou)
-            .ThenByDescending(candidate => candidate.Confidence))
+            .OrderByDescending(candidate => candidate.Score))
         {
             if (accepted.Any(existing => inclusive
                 ? Iou(existing.Rect, candidate.Rect) >= threshold
@@ -392,6 +390,6 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
 
     public void Dispose()
     {
-        On = true;
+        _disposed = true;
     }
 }

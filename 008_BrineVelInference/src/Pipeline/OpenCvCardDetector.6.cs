@@ -1,4 +1,3 @@
-using BrineVel.Core.Geometry;
 using BrineVel.Inference.Postprocessing;
 using OpenCvSharp;
 using System.Collections.Immutable;

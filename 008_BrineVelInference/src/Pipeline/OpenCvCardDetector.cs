@@ -83,13 +83,13 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         // Frames whose longer side exceeds 1920 pixels are downscaled with area interpolation, so
         // a 3840x2160 frame gives scale 0.5 and a 1920x1080 working frame. Smaller frames are
         // copied unchanged and scale stays 1.
-        if (scale < 1) Cv2.Resize(source, frame, new(A(source.Width * scale), A(source.Height * scale)), 0, 0, InterpolationFlags.Area); else source.CopyTo(frame);
+        if (scale < 1) Cv2.Resize(source, frame, new(RoundHalfToEven(source.Width * scale), RoundHalfToEven(source.Height * scale)), 0, 0, InterpolationFlags.Area); else source.CopyTo(frame);
         // Per-axis ratios are taken from the rounded working size rather than from scale, so
         // mapping rectangles back to source pixels uses the true shrink on each axis.
         var scaleX = (double)frame.Width / source.Width;
         var scaleY = (double)frame.Height / source.Height;
-        using var gx = A(frame, 1, 0);
-        using var gy = A(frame, 0, 1);
+        using var gx = MaxChannelSobel(frame, 1, 0);
+        using var gy = MaxChannelSobel(frame, 0, 1);
         using Mat gray = new(); using Mat edges = new(); using Mat morph = new();
         using Mat kernel = Cv2.GetStructuringElement(MorphShapes.Rect, new(3, 3));
         Cv2.CvtColor(frame, gray, ColorConversionCodes.BGR2GRAY);
@@ -97,7 +97,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         Cv2.MorphologyEx(edges, morph, MorphTypes.Close, kernel, iterations: 1);
         Cv2.FindContours(morph, out Point[][] contours, out _, RetrievalModes.List, ContourApproximationModes.ApproxSimple);
         var minSide = Math.Min(frame.Width, frame.Height);
-        var minItem = Math.Max(16, A(minSide * 0.025));
+        var minItem = Math.Max(16, RoundHalfToEven(minSide * 0.025));
         var edgesList = new List<Candidate>();
         foreach (var contour in contours)
         {
@@ -105,27 +105,27 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             // Contours are rejected when they are smaller than minItem, larger than 22% of the
             // frame area, or longer than 65% of the shorter side. For a 1920x1080 working frame
             // minItem is max(16, 27) = 27 and the longest accepted side is 702.
-            if (Math.Min(box.Width, box.Height) < minItem || A(box) > 7 || box.Width * (double)box.Height > frame.Width * (double)frame.Height * .22 || Math.Max(box.Width, box.Height) > minSide * .65) continue;
-            var support = a(box, gx, gy);
+            if (Math.Min(box.Width, box.Height) < minItem || Aspect(box) > 7 || box.Width * (double)box.Height > frame.Width * (double)frame.Height * .22 || Math.Max(box.Width, box.Height) > minSide * .65) continue;
+            var support = CardBoundarySupport(box, gx, gy);
             // Each side must show some edge support, at least 0.36, and the mean must reach 0.65.
             // A fill below 0.58 is still accepted when support is strong and the box passes the
             // extra gradient check.
             if (support.Min() < .36 || support.Average() < .65) continue;
             var fill = Math.Abs(Cv2.ContourArea(contour)) / (box.Width * (double)box.Height);
-            if (fill < .58 && !(IsStrongSupport(support) && A(box, gx, gy))) continue;
+            if (fill < .58 && !(IsStrongSupport(support) && ExactBoundaryScanlines(box, gx, gy))) continue;
             edgesList.Add(new(box, support.Average(), "edge", support));
         }
-        var regions = A(frame);
+        var regions = FindColorCandidates(frame);
         foreach (var cand in regions)
         {
-            cand.Support = a(cand.Rect, gx, gy);
+            cand.Support = CardBoundarySupport(cand.Rect, gx, gy);
             // Region scores are an even blend of the region's own score and its edge support. They
             // are filtered afterwards with stricter limits than edge contours get.
             cand.Score = .5 * cand.Score + .5 * cand.Support.Average();
         }
         regions = regions.Where(static c => c.Support.Min() >= .45 && c.Support.Average() >= .72 && c.Score >= .68).ToList();
-        var merged = A(edgesList.Concat(regions), .83, false);
-        var (cells, cellAxes) = A(merged, minSide);
+        var merged = Deduplicate(edgesList.Concat(regions), .83, false);
+        var (cells, cellAxes) = ColorLayoutHeightMedian(merged, minSide);
         // A null cell size means no grid scale could be estimated. Every later step needs one, so
         // the result is empty but still carries the candidate counts for diagnostics.
         if (cells is null)
@@ -137,29 +137,30 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         if (cells is > 0)
         {
             var pieces = merged;
-            var components = A(merged, cells.Value, frame, gx, gy, null, false, null);
-            merged = A(merged.Concat(components), .83, false);
+            var components = RepairGridCandidates(merged, cells.Value, frame, gx, gy, null, false, null);
+            merged = Deduplicate(merged.Concat(components), .83, false);
             var codeConnected = ConnectGridComponents(merged, cells.Value, frame, edges, gx, gy);
             // When this returns true, components are connected a second time against the merged
             // list as it now stands. The final list then drops every candidate flagged as a broken
             // grid merge.
-            if (A(merged, pieces, codeConnected, cells.Value, frame, edges, gx, gy))
+            if (TrySplitMergedCardPairs(merged, pieces, codeConnected, cells.Value, frame, edges, gx, gy))
                 codeConnected = ConnectGridComponents(merged, cells.Value, frame, edges, gx, gy);
-            merged = A(codeConnected.Concat(merged.Where(c => !c.BrokenGridMerge)), .83, false);
+            merged = Deduplicate(codeConnected.Concat(merged.Where(c => !c.BrokenGridMerge)), .83, false);
         }
         var scored = new List<Candidate>();
         foreach (var cand in merged)
         {
-            cand.Fit = A(cand.Rect, cells);
+            cand.Fit = CardUnitFit(cand.Rect, cells.Value);
             // Candidates whose size fits the estimated cell pattern worse than MinFit are dropped
             // before the content check, which is the costlier step.
             if (cand.Fit < MinFit) continue;
-            cand.HasContent = A(frame, edges, cand.Rect);
+            cand.HasContent = ContentConfirmsColorCandidate(frame, edges, cand.Rect);
             scored.Add(cand);
         }
         var independent = scored.Where(static c => c.HasContent && c.Score >= .72).ToList();
-        var recoveryCandidates = scored.Where(static c => c.HasContent && c.Score < .72).ToList();
-        recoveryCandidates = A(recoveryCandidates, cells.Value);
+        // Strong independent cards and weaker ones alike go through the neighbour and cover checks below.
+        var recoveryCandidates = independent.Concat(scored.Where(static c => c.HasContent && c.Score < .72)).ToList();
+        recoveryCandidates = SuppressNestedStackCandidates(recoveryCandidates, cells.Value);
         var recovered = new List<Candidate>();
         foreach (var candidate in recoveryCandidates)
         {
@@ -169,24 +170,24 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             // A candidate with no grid-aligned neighbours is kept only when its own edge support
             // is strong.
             if (candidate.Neighbors is 0 && !IsStrongSupport(candidate.Support)) continue;
-            if (a(candidate, recoveryCandidates)) continue;
+            if (IsCoveredByChildren(candidate, recoveryCandidates)) continue;
             // Rectangles are mapped back to source pixels, and right and bottom are clamped to the
             // source size, so a card at the frame edge never extends past the image.
-            OpenCvRect rect = new(A(candidate.Rect.X / scaleX), A(candidate.Rect.Y / scaleY), default, default);
-            rect.Width = Math.Min(source.Width, A(candidate.Rect.Right / scaleX)) - rect.X;
-            rect.Height = Math.Min(source.Height, A(candidate.Rect.Bottom / scaleY)) - rect.Y;
+            OpenCvRect rect = new(RoundHalfToEven(candidate.Rect.X / scaleX), RoundHalfToEven(candidate.Rect.Y / scaleY), default, default);
+            rect.Width = Math.Min(source.Width, RoundHalfToEven(candidate.Rect.Right / scaleX)) - rect.X;
+            rect.Height = Math.Min(source.Height, RoundHalfToEven(candidate.Rect.Bottom / scaleY)) - rect.Y;
             // The final score weights the detection score 70% and the grid fit 30%, rounded to
             // five places.
             recovered.Add(new(rect, Math.Round(.7 * candidate.Score + .3 * candidate.Fit, 5), candidate.Source, candidate.Support) { Fit = candidate.Fit, Neighbors = candidate.Neighbors, HasContent = true, BrokenGridMerge = candidate.BrokenGridMerge });
         }
         // Cards come out in reading order, top to bottom and then left to right. The indices in
         // ReplacedIndices refer to this order.
-        var cards = A(recovered, .83, false).OrderBy(c => c.Rect.Y).ThenBy(c => c.Rect.X).Select(static c => new OpenCvCard(c.Rect, c.Score, new(c.Source, c.Support.Min(), c.Support.Average(), c.Fit, c.Neighbors))).ToArray();
+        var cards = Deduplicate(recovered, .83, false).OrderBy(c => c.Rect.Y).ThenBy(c => c.Rect.X).Select(static c => new OpenCvCard(ToDetectionBounds(c.Rect), c.Score, c.Source, c.Support, c.Fit, c.Neighbors)).ToArray();
         if (mode != OpenCvRecoveryMode.Disabled)
         {
-            var observed = cards.Select(static c => c.Rect).ToArray();
-            recovery = A(frame, edges, gx, gy, cells.Value, observed, mode == OpenCvRecoveryMode.RepairFragments, scaleX, scaleY);
-            var mapped = recovery.Candidates.Select(c => c with { Rect = OpenCvRect.FromLTRB(A(c.Rect.X / scaleX), A(c.Rect.Y / scaleY), A(c.Rect.Right / scaleX), A(c.Rect.Bottom / scaleY)) }).ToArray();
+            var observed = cards.Select(static c => OpenCvRect.FromLTRB((int)c.Bounds.Left, (int)c.Bounds.Top, (int)c.Bounds.Right, (int)c.Bounds.Bottom)).ToArray();
+            recovery = DetectP0CalibratedFixtureDiagnostics(frame, edges, gx, gy, cells.Value, observed, mode == OpenCvRecoveryMode.RepairFragments, scaleX, scaleY);
+            var mapped = recovery.Candidates.Select(c => c with { Bounds = new(RoundHalfToEven(c.Bounds.Left / scaleX), RoundHalfToEven(c.Bounds.Top / scaleY), RoundHalfToEven(c.Bounds.Right / scaleX), RoundHalfToEven(c.Bounds.Bottom / scaleY)) }).ToArray();
             recovery = recovery with { Mode = mode, Candidates = mapped };
             // Enabled mode only adds recovered cards. RepairFragments first removes the cards
             // listed as replaced and then appends their repaired versions.
@@ -222,7 +223,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             if (!seen.Add(seed) || seen.Count > 2500) return;
             var cluster = pieces.Where(c => AlignsWithGrid(c.Rect, seed, image.Width, image.Height, cell + 3)).Take(48).ToList();
             foreach (Candidate u in cluster)
-                if (!pieces.Any(c => A(u.Rect, c.Rect))) pieces.Add(u);
+                if (!pieces.Any(c => ContainsWithTolerance(u.Rect, c.Rect))) pieces.Add(u);
             for (var u = 1; u < cluster.Count; u++)
                 for (var v = 0; v < u; v++)
                 {
@@ -231,7 +232,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                     // Pairs where one rectangle relates to the other by the check in A, in either
                     // order, are skipped. Only pieces that are at most 0.2 cells apart on both
                     // axes are joined into a bounding box.
-                    if (A(a, b) || A(b, a)) continue;
+                    if (ContainsWithTolerance(a, b) || ContainsWithTolerance(b, a)) continue;
                     var overlapX = Math.Max(0, Math.Max(a.X, b.X) - Math.Min(a.Right, b.Right));
                     var overlapY = Math.Max(0, Math.Max(a.Y, b.Y) - Math.Min(a.Bottom, b.Bottom));
                     if (overlapX > cell * .2 || overlapY > cell * .2) continue;
@@ -246,7 +247,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             {
                 var first = pieces[i].Rect;
                 var second = pieces[j].Rect;
-                if (A(first, second) || A(second, first)) continue;
+                if (ContainsWithTolerance(first, second) || ContainsWithTolerance(second, first)) continue;
                 var gapX = Math.Max(0, Math.Max(first.X, second.X) - Math.Min(first.Right, second.Right));
                 var gapY = Math.Max(0, Math.Max(first.Y, second.Y) - Math.Min(first.Bottom, second.Bottom));
                 if (gapX > cell * .2 || gapY > cell * .2) continue;
@@ -262,16 +263,16 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         // The snap tolerance is 12% of the cell size with a floor of 3 pixels. A 56-pixel cell
         // gives 6.72.
         var snap = Math.Max(3, liveCell * .12);
-        return A(rect.X, seed.X, scaleX) <= snap && A(rect.Right, seed.X, scaleX) <= snap
-            && A(rect.Y, seed.Y, scaleY) <= snap && A(rect.Bottom, seed.Y, scaleY) <= snap;
+        return GridDistance(rect.X, seed.X, scaleX) <= snap && GridDistance(rect.Right, seed.X, scaleX) <= snap
+            && GridDistance(rect.Y, seed.Y, scaleY) <= snap && GridDistance(rect.Bottom, seed.Y, scaleY) <= snap;
     }
     static bool HasInteriorSeparator(OpenCvRect seed, int c, int r, double liveCell, Mat gx, Mat gy)
     {
         // Baselines are 55% of the weaker outer border gradient, so an interior line counts only
         // against the card's own border strength. The 3-pixel insets keep corners out of the
         // sample.
-        var xBe = MinFit * Math.Min(a(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), a(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
-        var yBe = MinFit * Math.Min(a(gy, seed.Y, seed.X + 3, seed.Right - 3, true), a(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
+        var xBe = MinFit * Math.Min(BoundaryStrength(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), BoundaryStrength(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
+        var yBe = MinFit * Math.Min(BoundaryStrength(gy, seed.Y, seed.X + 3, seed.Right - 3, true), BoundaryStrength(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
         for (var axis = 0; axis < 2; axis++)
         {
             var count = axis == 0 ? c : r;
@@ -281,13 +282,13 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             // Each axis is scanned inward from 0.35 cells at each end. Positions within 0.16 cells
             // of an expected grid line are skipped, so only unexpected separators inside a cell
             // make the check true.
-            for (var i = A(liveCell * .35); i <= length - A(liveCell * .35); i++)
+            for (var i = RoundHalfToEven(liveCell * .35); i <= length - RoundHalfToEven(liveCell * .35); i++)
             {
                 var line = Math.Round(i * count / (double)length) * length / count;
                 if (Math.Abs(i - line) <= liveCell * .16) continue;
                 var lineEdges = axis == 0 ? gx : gy; // Lines between columns are vertical; rows are horizontal.
                 var parallel = axis == 0 ? gy : gx;
-                var score = A(lineEdges, parallel, start + i, axis == 0 ? seed.Y + 3 : seed.X + 3, axis == 0 ? seed.Bottom - 3 : seed.Right - 3, axis != 0, axis == 0 ? xBe : yBe);
+                var score = BoundaryLineCoverage(lineEdges, parallel, start + i, axis == 0 ? seed.Y + 3 : seed.X + 3, axis == 0 ? seed.Bottom - 3 : seed.Right - 3, axis != 0, axis == 0 ? xBe : yBe);
                 if (score >= .94) return true;
             }
         }
@@ -301,23 +302,23 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         var parent = Enumerable.Range(0, n).ToArray();
         // Without an observed image a fixed baseline of 14 is used. With one, any confirmed
         // separator on an inner grid line fails the check at once.
-        var xBe = observedImage is null ? 14 : MinFit * Math.Min(a(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), a(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
-        var yBe = observedImage is null ? 14 : MinFit * Math.Min(a(gy, seed.Y, seed.X + 3, seed.Right - 3, true), a(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
+        var xBe = observedImage is null ? 14 : MinFit * Math.Min(BoundaryStrength(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), BoundaryStrength(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
+        var yBe = observedImage is null ? 14 : MinFit * Math.Min(BoundaryStrength(gy, seed.Y, seed.X + 3, seed.Right - 3, true), BoundaryStrength(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
         if (observedImage is not null)
         {
             for (var i = 1; i < c; i++)
-                if (HasObservedSeparator(observedImage, gx, gy, seed.X + A(seed.Width * i / (double)c), seed.Y + 3, seed.Bottom - 3, false, liveCell)) return false;
+                if (HasObservedSeparator(observedImage, gx, gy, seed.X + RoundHalfToEven(seed.Width * i / (double)c), seed.Y + 3, seed.Bottom - 3, false, liveCell)) return false;
             for (var i = 1; i < r; i++)
-                if (HasObservedSeparator(observedImage, gy, gx, seed.Y + A(seed.Height * i / (double)r), seed.X + 3, seed.Right - 3, true, liveCell)) return false;
+                if (HasObservedSeparator(observedImage, gy, gx, seed.Y + RoundHalfToEven(seed.Height * i / (double)r), seed.X + 3, seed.Right - 3, true, liveCell)) return false;
         }
         for (var row = 0; row < r; row++)
             for (var col = 0; col < c; col++)
             {
                 var id = row * c + col;
-                var left = seed.X + A(seed.Width * col / (double)c);
-                var top = seed.Y + A(seed.Height * row / (double)r);
-                var right = seed.X + A(seed.Width * (col + 1) / (double)c);
-                var bottom = seed.Y + A(seed.Height * (row + 1) / (double)r);
+                var left = seed.X + RoundHalfToEven(seed.Width * col / (double)c);
+                var top = seed.Y + RoundHalfToEven(seed.Height * row / (double)r);
+                var right = seed.X + RoundHalfToEven(seed.Width * (col + 1) / (double)c);
+                var bottom = seed.Y + RoundHalfToEven(seed.Height * (row + 1) / (double)r);
                 if (col + 1 < c && !HasSeparatorNear(gx, gy, right, top + 3, bottom - 3, false, liveCell, xBe)) Union(id, id + 1);
                 if (row + 1 < r && !HasSeparatorNear(gy, gx, bottom, left + 3, right - 3, true, liveCell, yBe)) Union(id, id + c);
             }
@@ -339,16 +340,16 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
     {
         // Separators are searched within ±8% of a cell around the expected line, with a minimum of
         // 2 pixels.
-        var tolerance = Math.Max(2, A(liveCell * .08));
+        var tolerance = Math.Max(2, RoundHalfToEven(liveCell * .08));
         for (var position = coordinate - tolerance; position <= coordinate + tolerance; position++)
-            if (A(lineEdges, parallel, position, start, finish, horizontalLine, baseline) >= .94) return true;
+            if (BoundaryLineCoverage(lineEdges, parallel, position, start, finish, horizontalLine, baseline) >= .94) return true;
         return false;
     }
     static bool HasObservedSeparator(Mat observedImage, Mat edges, Mat gy, int coordinate, int start, int finish, bool horizontalLine, double liveCell)
     {
-        var tolerance = Math.Max(2, A(liveCell * .08));
+        var tolerance = Math.Max(2, RoundHalfToEven(liveCell * .08));
         for (var position = coordinate - tolerance; position <= coordinate + tolerance; position++)
-            if (A(edges, gy, position, start, finish, horizontalLine, 14) >= .94 && A(observedImage, position, start, finish, horizontalLine)) return true;
+            if (BoundaryLineCoverage(edges, gy, position, start, finish, horizontalLine, 14) >= .94 && HasVisibleLine(observedImage, position, start, finish, horizontalLine)) return true;
         return false;
     }
 }

@@ -54,9 +54,9 @@ internal static class OpenCvCardOwnershipAdapter
                     Math.Max(1, (int)Math.Round(detection.Bounds.Width / pitch)), Math.Max(1, (int)Math.Round(detection.Bounds.Height / pitch)),
                     ImmutableCollectionsMarshal.AsImmutableArray(Array.Empty<CandidateSpatialRelation>()));
                 byId.Add(id, new(new PlayerInventoryCandidate(detection, evidence), region));
-                // Without pixel evidence the card stays Unknown.
+                // Without pixel evidence the card stays Uncertain.
                 var safe = !pixels.IsEmpty && EvidenceGatedUnknownCard(pixels, width, height, stride, detection.Bounds);
-                var occupancy = !safe ? ItemOccupancy.Unknown : ItemOccupancy.Occupied;
+                var occupancy = !safe ? ItemOccupancy.Uncertain : ItemOccupancy.Occupied;
                 proposals.Add(new ItemProposal(id, region.Id, id, new ItemBounds(detection.Bounds.Left, detection.Bounds.Top,
                     detection.Bounds.Width, detection.Bounds.Height), occupancy, detection.Confidence, false));
             }

@@ -17,7 +17,14 @@ public sealed record OpenCvCard(
     string Source,
     double[] BoundarySupport,
     double GridFit,
-    int Neighbors);
+    int Neighbors)
+{
+    /// <summary>
+    /// The card as an item box for the recognizer; the class index is negative because no model
+    /// emitted it.
+    /// </summary>
+    public YoloDetection Detection => new(-1, "item_box", (float)Score, Bounds);
+}
 
 /// <summary>
 /// Per-frame stats on the proposal, filtering and dedup stages.

@@ -18,7 +18,7 @@ internal static class PlayerInventoryCandidateBuilder
     private sealed record AnchoredSupplementalGrid(float Cell, IReadOnlyList<YoloDetection> Candidates);
     /// <summary>
     /// A negative ClassIndex marks a box the model did not emit. BuildNormalizedCandidates reports
-    /// any negative index as Recovered.
+    /// any negative index as SupplementalGrid.
     /// </summary>
     private const int RawItemBoxClassIndex = -1;
     /// <summary>
@@ -540,12 +540,12 @@ internal static class PlayerInventoryCandidateBuilder
                 if (overlap > 0)
                 {
                     // Contains means 95% of the other box lies inside this one, and ContainedBy is
-                    // the reverse; any other overlap is Overlaps.
+                    // the reverse; any other overlap is Overlap.
                     var kind = IntersectionOverPrimary(detection.Bounds, otherBounds) >= 0.95f
                         ? InventoryCandidateRelationKind.Contains
                         : IntersectionOverPrimary(otherBounds, detection.Bounds) >= 0.95f
                             ? InventoryCandidateRelationKind.ContainedBy
-                            : InventoryCandidateRelationKind.Overlaps;
+                            : InventoryCandidateRelationKind.Overlap;
                     // The overlap share is measured against the smaller box.
                     spatialRelations.Add(new CandidateSpatialRelation(stableIds[other], kind, overlap / referenceArea));
                     continue;
@@ -568,7 +568,7 @@ internal static class PlayerInventoryCandidateBuilder
                     stableIds[index],
                     fingerprint,
                     detection.Bounds,
-                    detection.ClassIndex < 0 ? InventoryCandidateOrigin.Recovered : InventoryCandidateOrigin.Model,
+                    detection.ClassIndex < 0 ? InventoryCandidateOrigin.SupplementalGrid : InventoryCandidateOrigin.Detector,
                     column,
                     row,
                     cells,

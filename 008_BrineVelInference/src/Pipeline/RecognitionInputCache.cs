@@ -22,6 +22,64 @@ internal sealed class RecognitionInputCache
     internal bool ReusedGeometry { get; private set; }
     internal int ReusedCrops { get; private set; }
 
+    /// <summary>
+    /// Detects the frame's items and assigns them to regions, then cuts one crop per owned item.
+    /// With reuse, an exactly repeated frame (same geometry and bytes) keeps the last detections
+    /// and ownership; crops whose pixels did not change are reused in any case.
+    /// </summary>
+    internal (IReadOnlyList<YoloDetection> Detections, SceneOwnershipResult Ownership, BgraImage[] Crops) Prepare(
+        CapturedFrame frame,
+        IItemDetector detector,
+        bool reuse)
+    {
+        var key = (frame.TargetId, frame.Width, frame.Height, frame.Stride, (uint)frame.PixelFormat,
+            frame.MonitorId, frame.CaptureGeometryRevision);
+        ReusedGeometry = reuse && lastFrame == key && lastGeometry is not null && lastOwnership is not null
+            && lastBytes is not null && frame.Pixels.Span.SequenceEqual(lastBytes);
+        if (!ReusedGeometry)
+        {
+            var detections = detector.Detect(frame.Pixels, frame.Width, frame.Height, frame.Stride);
+            // Card detections from OpenCV are grouped into their own lattices; model detections
+            // go through the player-inventory candidate builder and the scene regions.
+            lastOwnership = detector is OpenCvCardDetector cards && cards.LastResult is { } cardResult
+                ? OpenCvCardOwnershipAdapter.Resolve(detections, cardResult, frame.Pixels.Span, frame.Width, frame.Height, frame.Stride)
+                : SceneOwnershipAdapter.Resolve(frame.Pixels, frame.Width, frame.Height, frame.Stride, detections,
+                    PlayerInventoryCandidateBuilder.Build(frame.Pixels, frame.Width, frame.Height, frame.Stride, detections));
+            lastGeometry = detections;
+            lastFrame = reuse ? key : null;
+            lastBytes = reuse ? frame.Pixels.ToArray() : null;
+        }
+
+        var items = lastOwnership!.Items;
+        var crops = new BgraImage[items.Length];
+        var nextCrops = new Dictionary<DetectionBounds, BgraImage>();
+        byte[]? pixels = null;
+        ReusedCrops = 0;
+        for (int i = 0; i < items.Length; i++)
+        {
+            var bounds = items[i].Candidate.Detection.Bounds;
+            if (nextCrops.TryGetValue(bounds, out var known))
+            {
+                crops[i] = known;
+                continue;
+            }
+            if (lastCrops.TryGetValue(bounds, out var previous) && PixelsMatch(frame, bounds, previous))
+            {
+                crops[i] = previous;
+                ReusedCrops++;
+            }
+            else
+            {
+                pixels ??= frame.Pixels.ToArray();
+                crops[i] = BgraCropper.Copy(pixels, frame.Width, frame.Height, frame.Stride, bounds, padding: 0);
+            }
+            nextCrops[bounds] = crops[i];
+        }
+        lastCrops.Clear();
+        foreach (var (bounds, crop) in nextCrops) lastCrops[bounds] = crop;
+        return (lastGeometry!, lastOwnership, crops);
+    }
+
     private static bool PixelsMatch(
         CapturedFrame frame,
         DetectionBounds bounds,

@@ -203,5 +203,6 @@ internal sealed partial class SafeBoxSummaryWorker : IDisposable
         /// never touch the edges.
         /// </summary>
         private int Column(int x) => owned.Left + (2 * x + 1) * owned.Width / 64;
+        private int Row(int y) => owned.Top + (2 * y + 1) * owned.Height / 16;
     }
 }

@@ -47,7 +47,7 @@ internal static class SceneOwnershipAdapter
                 .SelectMany(group => group.OrderBy(item => item.Bounds.Top).ThenBy(item => item.Bounds.Left)
                     .ThenBy(item => item.Bounds.Width).ThenBy(item => item.Bounds.Height)
                     .Select((item, index) => new InventoryRegion($"{item.Name}:{index}", item.Name == "weapon_slot"
-                        ? InventoryRegionKind.EquipmentSlot : InventoryRegionKind.Section, ToBounds(item.Bounds, width, height), 0)))
+                        ? InventoryRegionKind.Weapon : InventoryRegionKind.Inventory, ToBounds(item.Bounds, width, height), 0)))
                 .Where(region => region.Bounds.IsValid)
                 .ToList();
             // The detail panel must be 25% to 80% of the image width and at least half its height.
@@ -64,7 +64,7 @@ internal static class SceneOwnershipAdapter
             var panelBounds = panel.Width == 0 ? (ItemBounds?)null : ToBounds(panel);
             // Layer 1 keeps the panel out of candidate assignment, which only considers layer-0
             // regions.
-            if (panelBounds is { } panelValue) regions.Add(new("detail-panel", InventoryRegionKind.Detail, panelValue, 1));
+            if (panelBounds is { } panelValue) regions.Add(new("detail-panel", InventoryRegionKind.NonItem, panelValue, 1));
 
             // Candidate ids come from the growing dictionary count, so they are sequential and
             // never collide. The surface id encodes the owner and the placed bounds.
@@ -147,14 +147,14 @@ internal static class SceneOwnershipAdapter
                 // rather than classified.
                 var supplementalSeam = candidateValue.Generation.Origin == InventoryCandidateOrigin.SupplementalGrid
                     && candidateValue.Generation.IsMultiCell && !HasTitle(gray, bounds);
-                // Thin slices at the region edge are marked Unknown instead of being sampled.
+                // Thin slices at the region edge are marked Uncertain instead of being sampled.
                 var occupancy = IsThinCardSlice(bounds, region, cell, inlineDetail) || supplementalSeam
-                    ? ItemOccupancy.Unknown : Classify(bgra, bounds, false);
+                    ? ItemOccupancy.Uncertain : Classify(bgra, bounds, false);
                 var proposalId = AddProposal(candidateValue, region, bounds, occupancy);
                 if (inlineDetail) confirmedCards.Add(proposalId);
             }
             // A proposal that overlaps two titled, occupied peers lying on either side of it, with
-            // those peers not overlapping each other, is demoted to Unknown. It is demoted only if
+            // those peers not overlapping each other, is demoted to Uncertain. It is demoted only if
             // its area is at most 1.35 times the larger peer.
             foreach (var peer in proposals.ToArray().GroupBy(item => item.RegionId))
             {
@@ -168,7 +168,7 @@ internal static class SceneOwnershipAdapter
                         && bridge.Bounds.Area <= Math.Max(pair.left.Bounds.Area, pair.right.Bounds.Area) * 1.35))
                     {
                         var index = proposals.FindIndex(item => item.CandidateId == bridge.CandidateId);
-                        proposals[index] = bridge with { Occupancy = ItemOccupancy.Unknown };
+                        proposals[index] = bridge with { Occupancy = ItemOccupancy.Uncertain };
                     }
                 }
             }
@@ -187,9 +187,9 @@ internal static class SceneOwnershipAdapter
                     // Skips proposals whose edges do not all snap, or whose snapped bounds are
                     // unchanged.
                     if (cell is not { } parentValue || parentValue == left.Bounds) continue;
-                    // Without a title the snapped box is left Unknown.
+                    // Without a title the snapped box is left Uncertain.
                     var parentOccupied = HasTitle(gray, parentValue);
-                    var parentOccupancy = parentOccupied ? Classify(bgra, parentValue, false) : ItemOccupancy.Unknown;
+                    var parentOccupancy = parentOccupied ? Classify(bgra, parentValue, false) : ItemOccupancy.Uncertain;
                     var parentSurface = $"{left.RegionId}:{parentValue.Left}:{parentValue.Top}:{parentValue.Width}:{parentValue.Height}";
                     // IndexOf matches by record equality against the snapshot, so it finds the
                     // entry only while it is unchanged since ToArray.
@@ -395,7 +395,7 @@ internal static class SceneOwnershipAdapter
         // The border is trimmed by at least 4 px or 12% of the shorter side, so outlines do not
         // count as texture.
         var interior = Inset(bounds, Math.Max(4, Math.Min(bounds.Width, bounds.Height) * 0.12));
-        if (interior.Width < 8 || interior.Height < 8) return ItemOccupancy.Unknown;
+        if (interior.Width < 8 || interior.Height < 8) return ItemOccupancy.Uncertain;
         using var roi = new Mat(bgra, new Rect((int)interior.Left, (int)interior.Top, (int)interior.Width, (int)interior.Height));
         using var sampled = new Mat();
         Cv2.CvtColor(roi, sampled, ColorConversionCodes.BGRA2GRAY);
@@ -411,7 +411,7 @@ internal static class SceneOwnershipAdapter
                 for (int y = (int)(bounds.Top + bounds.Height * 0.40); y < bounds.Bottom - bounds.Height * 0.12; y++)
                     values.Add(bgra.At<Vec4b>(y, x));
             if (values.Count(value => Math.Max(value.Item0, Math.Max(value.Item1, value.Item2)) >= 75) < values.Count * 0.65)
-                return ItemOccupancy.Unknown;
+                return ItemOccupancy.Uncertain;
         }
         return ItemOccupancy.Occupied;
     }

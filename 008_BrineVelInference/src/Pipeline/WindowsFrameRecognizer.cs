@@ -29,12 +29,12 @@ public sealed class WindowsFrameRecognizer : IFrameRecognizer, IDisposable
     private const string OcrRegionDeferredReason = "localized_detection_deferred";
 
     private readonly CurrentObservationCache<LocalItemEvidence> localOcrCache = new(192);
-    private readonly CurrentItemObservationTracker classificationObservations = new(perspectiveTolerant: false);
+    private readonly CurrentItemObservationTracker classificationObservations = new(textEvidenceOnly: false);
     private readonly RecognitionInputCache frameInputs = new();
     private readonly ClassificationWorkBudget classificationBudget = new();
-    private readonly CurrentItemObservationTracker localObservations = new(perspectiveTolerant: true);
+    private readonly CurrentItemObservationTracker localObservations = new(textEvidenceOnly: true);
     private readonly CurrentObservationCache<ClassificationEvidence> classificationCache = new(192);
-    private readonly CurrentQuantityObservationTracker quantityObservations = new();
+    private readonly CurrentItemObservationTracker quantityObservations = new();
     private readonly CurrentObservationCache<QuantityEvidence> quantityCache = new(192);
     private readonly ConcurrentQueue<(ItemObservationKey Key, QuantityEvidence Evidence)> completedQuantities = new();
     private ImmutableHashSet<ItemObservationKey> registeredOcrKeys = ImmutableHashSet<ItemObservationKey>.Empty;
@@ -530,7 +530,7 @@ public sealed class WindowsFrameRecognizer : IFrameRecognizer, IDisposable
                 // item or matches its caliber.
                 bool ambiguous = IsAmbiguousOneByTwoMigration(best, candidate.Generation, item.Region.Kind, options.TreatAmmunitionIdentityAsOrdinaryItem);
                 bool confirmedByOcr = (ocrCandidate is not null && best?.Name == ocrCandidate.Name)
-                    || (isAmmo && caliberKey is not null && best is not null && MacV77OcrNormalizer.MatchesCaliber(best.Name, caliberKey));
+                    || (isAmmo && caliberKey is not null && best is not null && MacV77OcrNormalizer.IsAmmunition(best.Name, caliberKey));
                 if (ambiguous && !confirmedByOcr)
                 {
                     best = null;
@@ -617,14 +617,14 @@ public sealed class WindowsFrameRecognizer : IFrameRecognizer, IDisposable
                         IsUncertain: best.Confidence < arbitrator.ConfidentDisplayThreshold,
                         StableItemId: best_definition?.StableItemId,
                         PhysicalItemId: candidate.Generation.PhysicalItemId,
-                        IsPriced: best_definition?.PricingUnit == ItemPricingUnit.Unit,
-                        AreaCells: AreaOf(best_definition),
-                        StackQuantity: UsesTitleCoupledQuantities && best_definition?.PricingUnit == ItemPricingUnit.Unit && hasLocalOcr ? local!.Quantity : null));
+                        UsesUnitPrice: best_definition?.PricingUnit == ItemPricingUnit.Round,
+                        OccupiedCells: AreaOf(best_definition),
+                        StackQuantity: UsesTitleCoupledQuantities && best_definition?.PricingUnit == ItemPricingUnit.Round && hasLocalOcr ? local!.Quantity : null));
                     // With independent quantities, only unit-priced items get quantity OCR. The
                     // label index recorded here lets the quantity step patch StackQuantity into
                     // the label already added.
                     if (UsesIndependentQuantities
-                        && best_definition?.PricingUnit == ItemPricingUnit.Unit)
+                        && best_definition?.PricingUnit == ItemPricingUnit.Round)
                     {
                         localAreaCandidates.Add((
                             i,
@@ -1118,7 +1118,7 @@ public sealed class WindowsFrameRecognizer : IFrameRecognizer, IDisposable
             && decision is not null
             && ItemDefinitionCatalog.Default.IsAmmunition(decision.Name)
         || candidate.Origin == InventoryCandidateOrigin.SupplementalGrid
-            && region == InventoryRegionKind.OwnedInventory
+            && region == InventoryRegionKind.Inventory
             && !candidate.IsMultiCell;
 
     private static CandidateClassifierEvidence ToEvidence(IReadOnlyList<ClassificationResult> values)
@@ -1175,7 +1175,7 @@ public sealed class WindowsFrameRecognizer : IFrameRecognizer, IDisposable
         // classifier's batch size. It is recorded after each classify step below.
         int batchLimit = options.AdaptiveClassificationBudget
             && generalClassifier is OrtItemClassifier scheduled
-            ? classificationBudget.EffectiveLimit(options.MaximumNewClassificationsPerFrame, scheduled.SchedulingBatchSize)
+            ? classificationBudget.TakeCount(options.MaximumNewClassificationsPerFrame, scheduled.SchedulingBatchSize)
             : options.MaximumNewClassificationsPerFrame;
         int[] selected = uncached
             .OrderBy(index => (index - rotation + localKeys.Length) % localKeys.Length)
@@ -1257,10 +1257,10 @@ public sealed class WindowsFrameRecognizer : IFrameRecognizer, IDisposable
                     IsUncertain: best.Confidence < arbitrator.ConfidentDisplayThreshold,
                     StableItemId: bestDefinition?.StableItemId,
                     PhysicalItemId: candidate.Generation.PhysicalItemId,
-                    IsPriced: bestDefinition?.PricingUnit == ItemPricingUnit.Unit,
-                    AreaCells: AreaOf(bestDefinition),
+                    UsesUnitPrice: bestDefinition?.PricingUnit == ItemPricingUnit.Round,
+                    OccupiedCells: AreaOf(bestDefinition),
                     StackQuantity: null));
-                if (UsesIndependentQuantities && bestDefinition?.PricingUnit == ItemPricingUnit.Unit)
+                if (UsesIndependentQuantities && bestDefinition?.PricingUnit == ItemPricingUnit.Round)
                     localAreaCandidates.Add((
                         index,
                         labels.Count - 1,
