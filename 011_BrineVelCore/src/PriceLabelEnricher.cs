@@ -23,7 +23,7 @@ public static class PriceLabelEnricher
                 // A known id whose standard name disagrees with the label text is marked Invalid
                 // instead of priced, so a misread label never shows another item's price.
                 var evidence = snapshot is not null && !string.IsNullOrWhiteSpace(stableId)
-                    && !snapshot.MatchesIdentity(stableId, label.Name)
+                    && snapshot.Entries.ContainsKey(stableId) && !snapshot.MatchesIdentity(stableId, label.Name)
                     ? new PriceEvidence(PriceState.Invalid, diagnosticCode: "price_identity_mismatch")
                     : catalog.Lookup(stableId, now);
                 // The resolved id is written back even when the lookup fails.
