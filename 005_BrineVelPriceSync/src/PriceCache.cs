@@ -1,7 +1,7 @@
 using System.Text.Json;
 
 namespace BrineVel.PriceSync;
-public sealed record CachedPackage(byte[] Response, byte[] Gzip, bool Delta);
+public sealed record CachedPackage(byte[] Response, byte[] Gzip, bool Delta, bool Authenticated = false);
 public sealed record CacheBundle(CachedPackage[] Packages);
 public sealed record LoadedCache(CacheBundle Bundle, Snapshot Snapshot, bool RecoveredPrevious);
 
@@ -35,7 +35,7 @@ public sealed class PriceCache {
             PackageVerifier.Require(entry is not null, "cache_entry_null");
             var delivery = _verifier.VerifyManifest(entry.Response, now);
             PackageVerifier.Require(current is null || delivery.Manifest.Revision > current.Manifest.Revision, "revision_rollback");
-            return _verifier.VerifyPackage(delivery, entry.Response, entry.Gzip, entry.Delta, current, now);
+            return _verifier.VerifyPackage(delivery, entry.Response, entry.Gzip, entry.Delta, current, now) with { IsAuthenticated = entry.Authenticated };
         })!;
     }
     public Snapshot Commit(CacheBundle bundle, DateTimeOffset now, bool recoveredPrevious) {

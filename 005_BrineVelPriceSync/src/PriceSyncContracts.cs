@@ -7,7 +7,8 @@ namespace BrineVel.PriceSync;
 
 /// <summary>
 /// A verified price table. State is the delivery's state, VerifiedAt the time the package chain
-/// was last verified, and IsAuthenticated whether it was fetched with a bearer identity.
+/// was last verified, and IsAuthenticated whether it was fetched with a bearer identity (kept in
+/// the cache beside each package).
 /// </summary>
 public sealed record Snapshot(Manifest Manifest, string ETag, ImmutableDictionary<string, PriceItem> Items)
 {

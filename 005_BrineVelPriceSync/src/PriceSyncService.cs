@@ -55,7 +55,7 @@ public sealed class PriceSyncService {
             var entries = new List<CachedPackage>();
             // A delta extends the existing chain. A full package starts a new chain of one.
             if (allowDelta && loaded is not null) entries.AddRange(loaded.Bundle.Packages);
-            entries.Add(new CachedPackage(response.Body, gzip, allowDelta));
+            entries.Add(new CachedPackage(response.Body, gzip, allowDelta, _transport.HasIdentity));
             var bundle = new CacheBundle(entries.ToArray());
             Volatile.Write(ref _status, new SyncStatus(_cache.Commit(bundle, DateTimeOffset.UtcNow, loaded?.RecoveredPrevious == true), DateTimeOffset.UtcNow, "已连接并通过校验", null));
         }
