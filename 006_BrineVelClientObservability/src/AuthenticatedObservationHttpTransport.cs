@@ -90,7 +90,7 @@ public sealed class AuthenticatedObservationHttpTransport : IObservationTranspor
             // untouched.
             if (generation == _heartbeatGeneration)
             {
-                if (result.Status == ObservationSendStatus.Success && result.StatisticsPolicyAcknowledged)
+                if (result.Status == ObservationSendStatus.Accepted && result.StatisticsPolicyAcknowledged)
                 {
                     _acknowledgement = pendingAcknowledgement;
                 }
@@ -169,7 +169,7 @@ public sealed class AuthenticatedObservationHttpTransport : IObservationTranspor
                     // zero delay, gives no hint.
                     TimeSpan? delay = response.Headers.RetryAfter?.Delta ??
                         (response.Headers.RetryAfter?.Date is { } retryAfter ? retryAfter - _time.GetUtcNow() : null);
-                    return new ObservationSendResult(ObservationSendStatus.Retryable, status, delay is > TimeSpan.Zero ? delay : null);
+                    return new ObservationSendResult(ObservationSendStatus.Retryable, status, delay > TimeSpan.Zero ? delay : null);
                 }
                 if (status >= 500) return new ObservationSendResult(ObservationSendStatus.Retryable, status, null);
                 if (status != 200)
@@ -211,8 +211,8 @@ public sealed class AuthenticatedObservationHttpTransport : IObservationTranspor
                     !onlineUntil.TryGetDateTimeOffset(out _) ||
                     doc.RootElement.GetProperty("next_heartbeat_seconds").GetInt32() != 60))
                     return new ObservationSendResult(ObservationSendStatus.Retryable, status, null);
-                return new ObservationSendResult(ObservationSendStatus.Success, status, null,
-                    AlreadyProcessed: false, ReceivedAtUtc: value,
+                return new ObservationSendResult(ObservationSendStatus.Accepted, status, null,
+                    ReceivedAtUtc: value,
                     StatisticsPolicyAcknowledged: expectedSchema == 2 && idField == "heartbeat_id");
             }, cancellation).ConfigureAwait(false);
         }
@@ -242,7 +242,7 @@ public sealed class AuthenticatedObservationHttpTransport : IObservationTranspor
         }
     }
 
-    private sealed record Acknowledgement(string Account, string Device, string AuthenticationSession, ObservationStatisticsPolicy Policy);
+    private sealed record Acknowledgement(string Account, string? Device, string? AuthenticationSession, ObservationStatisticsPolicy Policy);
 }
 public sealed class ObservationUnauthorizedException : HttpRequestException
 {

@@ -9,8 +9,7 @@ public sealed record ObservationRuntime(
     bool Suspended = false)
 {
     /// <summary>
-    /// Only the Running state counts as running; Stopped, Faulted and every resource pack failure
-    /// state all read as false.
+    /// Only the Running state counts as running; NotRunning and Paused read as false.
     /// </summary>
     public bool RecognitionRunning => RecognitionState == ObservationRecognitionState.Running;
 
@@ -29,7 +28,7 @@ public sealed record ObservationStatisticsPolicy(
     DateTimeOffset? ConsentGrantedAtUtc = null)
 {
     /// <summary>
-    /// Statistics stay on for both CurrentPublic and Unpublished sources; only an explicit user
+    /// Statistics stay on for both ProductDefault and UserOptIn sources; only an explicit user
     /// opt-out turns them off.
     /// </summary>
     public bool Enabled => Source is not ObservationStatisticsSource.UserOptOut;
@@ -57,29 +56,3 @@ public sealed record ObservationInterval(
     Guid IntervalId,
     DateTimeOffset StartedAtUtc,
     DateTimeOffset EndedAtUtc);
-
-public sealed record ObservationVersions(
-    string ResourcePackVersion,
-    long? ResourcePackGenerationNumber,
-    Guid? LedgerId,
-    long? LedgerRevision,
-    string? DifficultyProfileVersion,
-    string RecognitionConfigurationVersion,
-    long? DeliveryLedgerRevision = null);
-
-public enum ObservationStatisticsSource
-{
-    CurrentPublic,
-    Unpublished,
-    UserOptOut
-}
-
-public enum ObservationRecognitionState
-{
-    Stopped,
-    Running,
-    ResourcePackMissing,
-    ResourcePackIncompatible,
-    ResourcePackFailed,
-    Faulted
-}

@@ -23,7 +23,7 @@ public sealed class ObservationReporter : IAsyncDisposable
     private CancellationTokenSource _usageLifetime = new();
     private readonly Queue<Pending> _queue = [];
     private ObservationRuntime? _state;
-    private ObservationConsent _heartbeatConsent = new(false);
+    private ObservationConsent _heartbeatConsent = new(false, null);
     private bool _consent;
     private bool _disposed;
     private long _generation;
@@ -76,8 +76,8 @@ public sealed class ObservationReporter : IAsyncDisposable
 
     public void Update(ObservationRuntime state, ObservationStatisticsPolicy? policy)
     {
-        var normalized = ObservationWire.NormalizeStatisticsPolicy(policy);
-        UpdateCore(state, normalized.Enabled, normalized, true, null, null);
+        var normalized = policy is null ? null : ObservationWire.NormalizeStatisticsPolicy(policy);
+        UpdateCore(state, normalized?.Enabled == true, normalized, true, null, null);
     }
 
     private void UpdateCore(ObservationRuntime state, bool enabled, ObservationStatisticsPolicy? policy, bool policyProtocol, DateTimeOffset? grantedAtUtc, ObservationConsent? serverConsent)
@@ -106,7 +106,7 @@ public sealed class ObservationReporter : IAsyncDisposable
             // explicit server refusal.
             bool currentConsent = enabled && !policyProtocol && requestedGrant is { } g && g <= utcNow &&
                 serverConsent?.Enabled != false;
-            ObservationConsent nextHeartbeatConsent = currentConsent ? new(true, requestedGrant) : new(false);
+            ObservationConsent nextHeartbeatConsent = currentConsent ? new(true, requestedGrant) : new(false, null);
             // Any change in protocol, policy or heartbeat consent clears the pause, resets queued
             // usage and forces a fresh heartbeat.
             bool consentChanged = _policyProtocol != policyProtocol || _statisticsPolicy != policy || _heartbeatConsent != nextHeartbeatConsent;
@@ -172,11 +172,11 @@ public sealed class ObservationReporter : IAsyncDisposable
         while (_queue.Count > 0 && (_queue.Count >= _options.MaximumQueuedBatches || _queueBytes + bytes > _options.MaximumQueueBytes))
         {
             _queueBytes -= _queue.Dequeue().Bytes;
-            Report(new(ObservationDiagnosticKind.QueueDropped, QueuedBatches: 1));
+            Report(new(ObservationDiagnosticKind.QueueDropped, Count: 1));
         }
         // A batch larger than the whole byte budget is dropped on its own after the queue may
         // already have been emptied for it.
-        if (bytes > _options.MaximumQueueBytes) { Report(new(ObservationDiagnosticKind.QueueDropped, QueuedBatches: 1)); return; }
+        if (bytes > _options.MaximumQueueBytes) { Report(new(ObservationDiagnosticKind.QueueDropped, Count: 1)); return; }
         _queue.Enqueue(new(accountKey, _generation, _time.GetTimestamp(), bytes, batch)); _queueBytes += bytes;
     }
 
@@ -203,23 +203,22 @@ public sealed class ObservationReporter : IAsyncDisposable
             {
                 var revision = _consentRevision;
                 var consent = _heartbeatConsent;
-                var heartbeat = new ObservationHeartbeat(state.Versions, state.RecognitionState, ObservationWire.NormalizeStatistics(state.Statistics?.Heartbeat ?? state.Activity), _statisticsPolicy, consent, state.DeviceKey, state.AuthenticationSessionKey);
+                var heartbeat = new ObservationHeartbeat(Guid.NewGuid(), _time.GetUtcNow(), state.Versions, state.RecognitionState, consent) { StatisticsPolicy = _statisticsPolicy, DeviceKey = state.DeviceKey, AuthenticationSessionKey = state.AuthenticationSessionKey };
                 var result = await SendAsync(ct => _transport.SendHeartbeatAsync(state.AccountKey, heartbeat, ct), cancellation, _accountLifetime.Token).ConfigureAwait(false);
                 // The send awaited outside the gate, so an Update, Revoke or account change may
                 // have run meanwhile; a stale result must not touch the new consent state or
                 // schedule.
                 if (revision != _consentRevision || _state != state || now < _nextHeartbeat) return;
-                if (ObservationPolicy.ResultAffects(result)) ObservationPolicy.Apply(result.Policy!, state.Versions, _statisticsPolicy);
                 // A paused state with enabled consent also restarts the normal heartbeat schedule
                 // even without acknowledgement.
-                if (result.ConsentAcknowledged || (_statisticsPaused && consent.Enabled)) { _heartbeatFailures = 0; _nextHeartbeat = After(JitteredInterval()); _consentAcknowledged = result.ConsentAcknowledged; _statisticsPaused &= !result.ConsentAcknowledged; }
+                if (result.StatisticsPolicyAcknowledged || (_statisticsPaused && consent.Enabled)) { _heartbeatFailures = 0; _nextHeartbeat = After(JitteredInterval()); _consentAcknowledged = result.StatisticsPolicyAcknowledged; _statisticsPaused &= !result.StatisticsPolicyAcknowledged; }
                 else
                 {
                     // An invalid heartbeat payload discards all queued usage and sampling.
                     if (result.Status == ObservationSendStatus.InvalidPayload) { ResetUsage(); _hasSample = false; }
-                    else if (result.Status == ObservationSendStatus.Succeeded) { _heartbeatFailures = 0; _nextHeartbeat = After(JitteredInterval()); }
+                    else if (result.Status == ObservationSendStatus.Accepted) { _heartbeatFailures = 0; _nextHeartbeat = After(JitteredInterval()); }
                     else { _heartbeatFailures++; _nextHeartbeat = After(HeartbeatBackoff(_heartbeatFailures, result)); }
-                    Report(new(result.Status == ObservationSendStatus.Retryable ? ObservationDiagnosticKind.HeartbeatRetryable : ObservationDiagnosticKind.HeartbeatRejected, result.Status, result.HttpStatus, 0, state.ClientInstanceId, state.SessionStartedAtUtc, result.Updated, result.SafeModeActive, result.RetryAfter is { } wait ? _time.GetUtcNow() + wait : null, state.Versions, state.RecognitionState, null, result.StatisticsDisabled, result.UnknownRequired));
+                    Report(new(ObservationDiagnosticKind.HeartbeatResult, result.Status, result.HttpStatus, 0, heartbeat.HeartbeatId, heartbeat.ClientSentAtUtc, consent.Enabled, consent.GrantedAtUtc is not null, result.ReceivedAtUtc, state.Versions, state.RecognitionState, _statisticsPolicy?.Source, _statisticsPolicy?.Enabled, result.StatisticsPolicyAcknowledged));
                 }
             }
             if (!_consentAcknowledged) return;
@@ -227,22 +226,19 @@ public sealed class ObservationReporter : IAsyncDisposable
             // Only the head batch is sent, and only while it belongs to the current account and
             // generation; a batch over the usage body limit stays at the head and blocks later
             // ones.
-            while (_queue.TryPeek(out var candidate) && candidate.AccountKey == state.AccountKey && candidate.Generation == _generation && usageRevision == _consentRevision && !_statisticsPaused && ObservationWire.SerializeUsage(candidate.Batch).Length <= ObservationPolicy.UsageBodyLimit)
+            while (_queue.TryPeek(out var candidate) && candidate.AccountKey == state.AccountKey && candidate.Generation == _generation && usageRevision == _consentRevision && !_statisticsPaused && _time.GetTimestamp() >= _nextUsage && ObservationWire.SerializeUsage(candidate.Batch).Length <= ObservationWire.UsageBodyLimit)
             {
                 var (_, _, _, bytes, batch) = candidate;
                 var result = await SendAsync(ct => _transport.SendUsageAsync(state.AccountKey, batch, ct), cancellation, _accountLifetime.Token, _usageLifetime.Token).ConfigureAwait(false);
                 // Stop if consent, state or generation moved during the send, or the head batch
                 // was pruned or replaced, so a result is never applied to a different batch.
                 if (usageRevision != _consentRevision || _state != state || candidate.Generation != _generation || _queue.Count == 0 || !ReferenceEquals(_queue.Peek(), candidate)) break;
-                if (ObservationPolicy.ResultAffects(result)) ObservationPolicy.Apply(result.Policy!, state.Versions, _statisticsPolicy);
                 // Success continues the loop so the queue drains in one pump.
-                if (result.Status == ObservationSendStatus.Succeeded) { _queueBytes -= _queue.Dequeue().Bytes; _usageFailures = 0; _nextUsage = After(TimeSpan.Zero); continue; }
+                if (result.Status == ObservationSendStatus.Accepted) { _queueBytes -= _queue.Dequeue().Bytes; _usageFailures = 0; _nextUsage = After(TimeSpan.Zero); continue; }
                 // An invalid batch is dropped and the loop stops until the next wake.
                 if (result.Status == ObservationSendStatus.InvalidPayload) { _queueBytes -= _queue.Dequeue().Bytes; _usageFailures = 0; }
-                else if (result.Policy is not null && !result.UsageFollowsPolicy) _usageFailures = 0;
                 else { _usageFailures++; _nextUsage = After(Backoff(_usageFailures, result)); }
-                var kind = result.Status == ObservationSendStatus.InvalidPayload ? ObservationDiagnosticKind.InvalidPayload : result.Status == ObservationSendStatus.Retryable ? ObservationDiagnosticKind.UsageRetryable : ObservationDiagnosticKind.UsageRejected;
-                Report(new(kind, result.Status, result.HttpStatus, result.Status == ObservationSendStatus.InvalidPayload ? 1 : 0, state.ClientInstanceId, state.SessionStartedAtUtc, result.Updated, result.SafeModeActive, result.RetryAfter is { } wait ? _time.GetUtcNow() + wait : null, state.Versions, state.RecognitionState, null, result.StatisticsDisabled, result.UnknownRequired));
+                Report(new(ObservationDiagnosticKind.UsageResult, result.Status, result.HttpStatus, result.Status == ObservationSendStatus.InvalidPayload ? 1 : 0, ServerReceivedAtUtc: result.ReceivedAtUtc, Versions: batch.Versions, RecognitionState: state.RecognitionState, StatisticsSource: _statisticsPolicy?.Source, StatisticsEnabled: _statisticsPolicy?.Enabled) { BatchId = batch.BatchId, SessionId = batch.SessionId });
                 break;
             }
         }
@@ -261,6 +257,7 @@ public sealed class ObservationReporter : IAsyncDisposable
         }
         catch (OperationCanceledException) when (timeout.IsCancellationRequested && !caller.IsCancellationRequested && !account.IsCancellationRequested && !usage.IsCancellationRequested && !_lifetime.IsCancellationRequested) { return new(ObservationSendStatus.Retryable); }
         catch (OperationCanceledException) { throw; }
+        catch (ArgumentException) { return new(ObservationSendStatus.InvalidPayload); }
         catch { return new(ObservationSendStatus.Retryable); }
     }
 

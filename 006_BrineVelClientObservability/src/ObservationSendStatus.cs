@@ -12,4 +12,5 @@ public enum ObservationSendStatus
     Unauthorized,
     Rejected,
     Disabled,
+    InvalidPayload,
 }

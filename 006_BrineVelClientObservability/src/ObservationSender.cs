@@ -15,7 +15,7 @@ public sealed record ObservationUsageBatch(
     ObservationVersions Versions,
     IReadOnlyList<ObservationInterval> Intervals)
 {
-    public ObservationStatisticsPolicy StatisticsPolicy { get; init; }
+    public ObservationStatisticsPolicy? StatisticsPolicy { get; init; }
 
     public string? DeviceKey { get; init; }
 

@@ -10,6 +10,7 @@ public static class ObservationWire
     public const string StatisticsPolicyVersion = "usage-v2";
     public const string HeartbeatPath = "/api/v1/client/heartbeat";
     public const string UsagePath = "/api/v1/client/usage-batches";
+    public const int UsageBodyLimit = 65_536;
     private static readonly JsonSerializerOptions Options = new()
     {
         Converters = { new UtcMicrosecondsConverter() }
@@ -231,7 +232,7 @@ public static class ObservationWire
         };
         var bytes = JsonSerializer.SerializeToUtf8Bytes(value, Options);
         // Usage payloads are capped at 64 KiB of encoded JSON.
-        if (bytes.Length > 65_536) throw new ArgumentException("usage_too_large");
+        if (bytes.Length > UsageBodyLimit) throw new ArgumentException("usage_too_large");
         return bytes;
     }
 
