@@ -20,7 +20,7 @@ public sealed class DpapiLicenseStore
     {
         var path = FilePath(packageId);
         Directory.CreateDirectory(root);
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(capsule, StrictJson.Options);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(capsule, StrictJson.SerializerOptions);
         try
         {
             // The fixed entropy ties blobs to this store: data the same user protected with
@@ -47,7 +47,7 @@ public sealed class DpapiLicenseStore
                 // Duplicate keys are rejected first so a repeated property cannot silently
                 // override an earlier value.
                 StrictJson.ValidateNoDuplicateProperties(decrypted);
-                return JsonSerializer.Deserialize<SignedLicenseCapsule>(decrypted, StrictJson.Options);
+                return JsonSerializer.Deserialize<SignedLicenseCapsule>(decrypted, StrictJson.SerializerOptions);
             }
             finally { CryptographicOperations.ZeroMemory(decrypted); }
         }

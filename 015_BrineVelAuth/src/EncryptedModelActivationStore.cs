@@ -32,7 +32,7 @@ public sealed class EncryptedModelActivationStore {
             return new EncryptedActivationSnapshot(null, null, null, DateTimeOffset.MinValue);
         }
         try {
-            ActivationState state = JsonSerializer.Deserialize<ActivationState>(File.ReadAllBytes(path), StrictJson.Options)
+            ActivationState state = JsonSerializer.Deserialize<ActivationState>(File.ReadAllBytes(path), StrictJson.SerializerOptions)
                 ?? throw new InvalidDataException("密文模型激活状态为空。");
             // Each stored name must be a bare zip file name, so a damaged or edited state file
             // cannot point outside the snapshots folder.
@@ -244,7 +244,7 @@ public sealed class EncryptedModelActivationStore {
         string temp = path + ".new";
         // The state is written to a side file and then moved over the real one, so readers see
         // either the old or the new state, never a partly written file.
-        File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(state, StrictJson.Options));
+        File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(state, StrictJson.SerializerOptions));
         File.Move(temp, path, overwrite: true);
     }
 

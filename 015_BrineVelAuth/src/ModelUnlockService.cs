@@ -26,7 +26,7 @@ public sealed class ModelUnlockService
             || !package.ArtifactIds.Order(StringComparer.Ordinal).SequenceEqual(license.Payload.ArtifactIds.Order(StringComparer.Ordinal), StringComparer.Ordinal))
             throw new CryptographicException("模型许可与 Package v1 不匹配。");
         // Re-hash the package file before decrypting so a replacement after verification is caught.
-        var zipSha = EncryptedModelPackageVerifier.ComputeFileSha256(package.PackagePath);
+        var zipSha = EncryptedModelPackageVerifier.Sha256(package.PackagePath);
         if (!string.Equals(zipSha, package.PackageSha256, StringComparison.Ordinal))
             throw new CryptographicException("Package v1 ZIP 在验证后发生变化。");
 
@@ -43,7 +43,7 @@ public sealed class ModelUnlockService
                 // The entry is read with a cap of the manifest's ciphertext size, clamped to
                 // int.MaxValue; DecryptFile then rejects any length that differs from the
                 // manifest.
-                var ct = EncryptedModelPackageVerifier.ReadEntryBytes(e, checked((int)Math.Min(f.CiphertextSizeBytes, 2147483647L)), "模型密文");
+                var ct = EncryptedModelPackageVerifier.Bounded(e, checked((int)Math.Min(f.CiphertextSizeBytes, 2147483647L)), "模型密文");
                 // Add throws on a repeated ArtifactId, which aborts the unlock and zeroes what was
                 // decrypted so far.
                 models.Add(f.ArtifactId, DecryptFile(package.Manifest, f, ct, dek));
@@ -81,12 +81,12 @@ public sealed class ModelUnlockService
         // The plaintext buffer is sized from the manifest; AES-GCM needs it to equal the
         // ciphertext length, otherwise Decrypt throws and the buffer is zeroed below.
         var pt = new byte[checked((int)f.PlaintextSizeBytes)];
-        var nonce = EncryptedModelPackageVerifier.DecodeBase64Exact(f.NonceBase64, 12, "nonce");
-        var tag = EncryptedModelPackageVerifier.DecodeBase64Exact(f.TagBase64, 16, "tag");
+        var nonce = EncryptedModelPackageVerifier.Base64Exactly(f.NonceBase64, 12, "nonce");
+        var tag = EncryptedModelPackageVerifier.Base64Exactly(f.TagBase64, 16, "tag");
         var aad = BuildAad(m, f);
         try
         {
-            // The tag size comes from the decoded tag, which DecodeBase64Exact has fixed at 16
+            // The tag size comes from the decoded tag, which Base64Exactly has fixed at 16
             // bytes.
             using var aes = new AesGcm(dek, tag.Length);
             aes.Decrypt(nonce, ct, tag, pt, aad);
@@ -137,9 +137,9 @@ public sealed class ModelUnlockService
         // With fields "1","1","pkg", this gives "1\01\0pkg", with no trailing NUL; the prefix is
         // put in front below.
         var value = Encoding.ASCII.GetBytes(string.Join('\0', lines));
-        var prefixLen = EncryptedModelPackageVerifier.AadPrefix.Length;
+        var prefixLen = EncryptedModelPackageVerifier.ArtifactAadDomain.Length;
         var o = new byte[prefixLen + value.Length];
-        EncryptedModelPackageVerifier.AadPrefix.CopyTo(o, 0);
+        EncryptedModelPackageVerifier.ArtifactAadDomain.CopyTo(o, 0);
         Buffer.BlockCopy(value, 0, o, prefixLen, value.Length);
         CryptographicOperations.ZeroMemory(value);
         return o;

@@ -51,7 +51,7 @@ public sealed class DpapiPendingLogoutStore : IPendingLogoutStore
             StrictJson.ValidateNoDuplicateProperties(clear);
             var payload = JsonSerializer.Deserialize<PendingLogoutFile>(
                 clear,
-                StrictJson.SnakeCase);
+                StrictJson.SerializerOptions);
             if (payload is null
                 || payload.SchemaVersion != 1
                 || string.IsNullOrWhiteSpace(payload.RefreshToken))
@@ -87,7 +87,7 @@ public sealed class DpapiPendingLogoutStore : IPendingLogoutStore
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         var clear = JsonSerializer.SerializeToUtf8Bytes(
             new PendingLogoutFile(1, pending.RefreshToken),
-            StrictJson.SnakeCase);
+            StrictJson.SerializerOptions);
         try
         {
             var data = ProtectedData.Protect(

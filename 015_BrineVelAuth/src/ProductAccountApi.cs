@@ -339,7 +339,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
             return new ModelPackageDiscoveryResult(
                 null,
                 response.Headers.ETag?.ToString() ?? entityTag,
-                UsedCache: true);
+                NotModified: true);
         }
         // The body is read with the same limits and redirect and encoding checks as other account
         // calls, before the status is checked, so error bodies can be parsed too.
@@ -353,7 +353,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
         return new ModelPackageDiscoveryResult(
             descriptor,
             response.Headers.ETag?.ToString(),
-            UsedCache: false);
+            NotModified: false);
     }
 
     public async Task<ModelPackageDownloadReceipt> DownloadModelPackageAsync(
@@ -949,7 +949,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
             // Serialization uses the runtime type so derived and anonymous bodies are written
             // completely.
             request.Content = JsonContent.Create(
-                body, body.GetType(), mediaType: null, options: StrictJson.Options);
+                body, body.GetType(), mediaType: null, options: StrictJson.SerializerOptions);
         }
         return request;
     }
@@ -1008,7 +1008,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
             // Duplicate JSON properties are refused before deserializing so a repeated key cannot
             // silently override an earlier one.
             StrictJson.ValidateNoDuplicateProperties(body);
-            return JsonSerializer.Deserialize<T>(body, StrictJson.Options) ??
+            return JsonSerializer.Deserialize<T>(body, StrictJson.SerializerOptions) ??
                 throw new ProductAccountException("invalid_response", "账号服务返回为空。");
         }
         catch (JsonException ex)
@@ -1030,7 +1030,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
             // locally from the code, request kind and status.
             StrictJson.ValidateNoDuplicateProperties(body);
             ApiErrorEnvelope? envelope = JsonSerializer.Deserialize<ApiErrorEnvelope>(
-                body, StrictJson.Options);
+                body, StrictJson.SerializerOptions);
             if (envelope?.Error is not null && !string.IsNullOrWhiteSpace(envelope.Error.Code))
             {
             return new ProductAccountException(
@@ -1377,7 +1377,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
         return new ProductDevice(
             device.Id,
             name,
-            FriendlyPlatform: string.Empty,
+            InstallationId: string.Empty,
             device.Status,
             isCurrent,
             device.LastSeenAt);

@@ -114,7 +114,7 @@ public sealed partial class ProductAccountSession
 	{
 		_api = api ?? throw new ArgumentNullException("api");
 		_tokenStore = tokenStore ?? throw new ArgumentNullException("tokenStore");
-		_pendingLogoutStore = pendingLogoutStore ?? NullPendingLogoutStore.Gi;
+		_pendingLogoutStore = pendingLogoutStore ?? NullPendingLogoutStore.Instance;
 		ArgumentException.ThrowIfNullOrWhiteSpace(installationId, "installationId");
 		ArgumentException.ThrowIfNullOrWhiteSpace(clientVersion, "clientVersion");
 		if (!SemanticVersion.IsValid(clientVersion))
@@ -403,6 +403,38 @@ public sealed partial class ProductAccountSession
 		finally
 		{
 			_gate.Release();
+		}
+	}
+
+	/// <summary>
+	/// Runs a model call for an entitled account; the caller already holds the gate. A 401 from the
+	/// account service triggers one refresh and profile reload, as in ExecuteForUserAsync; the model
+	/// download's own CDN 401 is not a token expiry and passes through.
+	/// </summary>
+	private async Task<T> ExecuteEntitledAsync<T>(Func<string, Task<T>> operation, CancellationToken cancellationToken)
+	{
+		EnsureEntitled();
+		try
+		{
+			return await operation(_tokens.AccessToken).ConfigureAwait(continueOnCapturedContext: false);
+		}
+		catch (ProductAccountException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized && !IsModelDownloadError(ex))
+		{
+			try
+			{
+				AccountTokens accountTokens = await _api.RefreshAsync(new RefreshRequest(_tokens.RefreshToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				ValidateTokens(accountTokens);
+				_tokenStore.Save(accountTokens);
+				_tokens = accountTokens;
+				await LoadProfileAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+			catch
+			{
+				RequireOfflineAuthentication("login_required");
+				throw;
+			}
+			EnsureEntitled();
+			return await operation(_tokens.AccessToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
 	}
 
@@ -765,17 +797,17 @@ public sealed partial class ProductAccountSession
 		{
 			throw new ProductAccountException("profile_invalid", validationMessage);
 		}
-		// A change to the game id or its visibility sends the "identity" mode. Otherwise "fields"
-		// is used. In both cases only the four listed fields are written, and the game id itself
-		// is not part of the payload.
+		// A change to the game id or its visibility is saved first through the game-id call; the
+		// four presentation fields are then written, and that reply is the saved profile.
 		bool identityChanged = draft.GameId != original.GameId || draft.ShowGameId != original.ShowGameId;
 		UserPresentationFields fields = new UserPresentationFields(draft.Nickname, draft.AvatarId, draft.IdentityTags, draft.CustomIdentityTags);
-		return await ExecuteForUserAsync(userId, async (string token) => CacheUserPresentation(await api.UpdateUserPresentationFieldsAsync(userId, token, identityChanged ? "identity" : "fields", new[]
+		return await ExecuteForUserAsync(userId, async (string token) =>
 		{
-			"nickname",
-			"completeAvatar",
-			"identityTags",
-			"customIdentityTags"
-		}, fields, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			if (identityChanged)
+			{
+				await api.SaveGameIdentityAsync(token, new UserGameIdentity(draft.GameId, draft.ShowGameId), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+			return CacheUserPresentation(await api.SavePresentationFieldsAsync(token, fields, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+		}, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 	}
 }

@@ -67,7 +67,7 @@ public sealed class RecognitionAuthorizer
         // if the entitlement also lapsed.
         if (session.State == ProductSessionState.DeviceRevoked)
             return new RecognitionGateDecision(false, "device_revoked", "当前设备已被撤销，识别已锁定。");
-        if (session.State is ProductSessionState.EntitlementExpired or ProductSessionState.EntitlementMissing)
+        if (session.State is ProductSessionState.EntitlementExpired or ProductSessionState.NoModelEntitlement)
             return new RecognitionGateDecision(false, "entitlement_required", "当前账号没有有效的模型授权。");
         // Any remaining state other than Authenticated is refused, so states added later fail
         // closed.
