@@ -35,8 +35,8 @@ public static class OverlayLayout
         // With no explicit scale, the DPI is taken relative to 96 on both axes. For example, 144
         // DPI gives 1.5.
         var scale = renderingScale ?? new OverlayRenderScale(
-            target.Dpi / 96,
-            target.Dpi / 96);
+            target.Dpi / 96d,
+            target.Dpi / 96d);
         if (OverlayCoordinateTransform.TryCreate(
             viewport.Left,
             viewport.Top,
@@ -236,7 +236,7 @@ public static class OverlayLayout
     /// there is no stable id or that id is unknown. Unit-priced labels, ammo, medicine and the four
     /// listed categories are never counted toward the minimum.
     /// </summary>
-    private static bool IsExcludedFromVisibleMinimum(Label label)
+    internal static bool IsExcludedFromVisibleMinimum(Label label)
     {
         var catalog = ItemDefinitionCatalog.Default;
         var definition = label.StableItemId is { } stableId
@@ -246,9 +246,9 @@ public static class OverlayLayout
                 ? byName
                 : null;
         var isExcluded = label.UsesUnitPrice
-            || definition?.Kind == ItemKind.Ammo
+            || definition?.Kind == ItemKind.Ammunition
             || definition?.Category is "头盔" or "护甲" or "背包" or "胸挂"
-            || ItemDefinitionClassification.IsMedicine(definition);
+            || definition is not null && ItemDefinitionClassification.IsMedicine(definition);
 
         return isExcluded;
     }
