@@ -128,7 +128,7 @@ public partial class FilterView : UserControl, IDisposable
     /// Built from the live slider values on every read, and normalised, so callers always get a
     /// fresh value.
     /// </summary>
-    public FilterParameters Parameters => new(
+    public FilterParameters Parameters => new FilterParameters(
         BrightnessSlider.Value,
         ContrastSlider.Value,
         SaturationSlider.Value,
@@ -402,7 +402,7 @@ public partial class FilterView : UserControl, IDisposable
         await StartAsync(FilterDisplayMode.Preview);
 
     private async void ApplyClicked(object sender, RoutedEventArgs e) =>
-        await StartAsync(FilterDisplayMode.Apply);
+        await StartAsync(FilterDisplayMode.Overlay);
 
     private async Task StartAsync(FilterDisplayMode mode)
     {
@@ -705,7 +705,7 @@ public partial class FilterView : UserControl, IDisposable
         {
             // Names are compared case-insensitively. If "Night" already exists, the new preset
             // becomes "Night (2)".
-            name = UniqueName(name, _document.UserPresets);
+            name = FilterPresets.UniqueName(name, _document.UserPresets);
             // A fresh GUID-based id keeps personal ids distinct from built-in ids and from each
             // other.
             var preset = new FilterPreset($"user-{Guid.NewGuid():N}", name, Parameters, false);
@@ -763,38 +763,14 @@ public partial class FilterView : UserControl, IDisposable
         }
         try
         {
-            var length = new FileInfo(dialog.FileName).Length;
-            // 1_048_576 bytes equals 1 MB. Larger files are rejected before they are read.
-            if (length > 1_048_576) throw new FilterProfileException("方案文件不能超过 1 MB。");
-            var text = File.ReadAllText(dialog.FileName);
-            var imported = FilterProfileStore.ParseJson(text);
-            var users = _document.UserPresets.ToList();
-            var added = 0;
-            foreach (var preset in imported.UserPresets)
-            {
-                // Already-owned personal presets must not be duplicated on repeated imports. Their
-                // parameters still become active below as the last selected/recommended state.
-                if (users.Any(existing => existing.Name == preset.Name &&
-                        existing.Parameters == preset.Parameters)) continue;
-                // An imported id that collides with an existing one gets a new id. Otherwise the
-                // file's id is kept.
-                var id = users.Any(existing => existing.Id == preset.Id) ?
-                    $"user-{Guid.NewGuid():N}" : preset.Id;
-                // Imported presets are always marked as personal, whatever the file says.
-                users.Add(preset with { Id = id, Name = UniqueName(preset.Name, users), IsBuiltIn = false });
-                added++;
-            }
-            // The cap is checked after merging and before saving, so an over-limit import leaves
-            // the file and the list untouched.
-            if (users.Count > 100)
-                throw new FilterProfileException("导入后个人方案将超过 100 套，请先删除部分方案。");
-            var document = new FilterProfileDocument(users.ToArray(), imported.LastParameters);
+            // Size check, parse, de-duplicating merge and the 100 cap: FilterProfileStore.Import.
+            var document = FilterProfileStore.Import(dialog.FileName, _document, out var added);
             _store.Save(document);
             _document = document;
             RebuildPresets();
             // The file's last parameters replace the current sliders and are pushed to the
             // runtime.
-            ApplyParameters(imported.LastParameters, "导入的当前参数");
+            ApplyParameters(document.LastParameters, "导入的当前参数");
             SelectPreset(_options.FirstOrDefault(option => option.Preset.Parameters == Parameters));
             Feedback($"已导入 {added} 套个人方案，并应用文件中的当前参数。重复方案已自动跳过。");
         }
@@ -836,20 +812,6 @@ public partial class FilterView : UserControl, IDisposable
         catch (Exception ex)
         {
             Feedback($"导出失败：{ex.Message}", true);
-        }
-    }
-
-    private static string UniqueName(string name, IEnumerable<FilterPreset> presets)
-    {
-        var existing = presets.Select(preset => preset.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        if (!existing.Contains(name)) return name;
-        for (var index = 2; ; index++)
-        {
-            var suffix = $" ({index})";
-            // The base name is cut so the result fits in 64 characters. With the suffix " (2)",
-            // which is 4 characters, at most 60 characters of the name are kept.
-            var candidate = name[..Math.Min(name.Length, 64 - suffix.Length)] + suffix;
-            if (!existing.Contains(candidate)) return candidate;
         }
     }
 
