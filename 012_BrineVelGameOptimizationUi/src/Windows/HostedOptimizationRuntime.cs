@@ -5,9 +5,8 @@ namespace BrineVel.GameOptimization.Windows;
 
 /// <summary>
 /// The services of the optimization helper. The helper program (helperPath) is not shipped and is
-/// not started; its
-/// calls go to GameOptimizerStandIn (stubs/), which only keeps a journal and changes nothing on the
-/// system. The journal lives under the user's local application data.
+/// not started: its calls go to GameOptimizerStandIn (stubs/), which only keeps a journal and
+/// changes nothing on the system. The journal lives under the user's local application data.
 /// </summary>
 public sealed class HostedOptimizationRuntime : IDisposable
 {
