@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Net;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace BrineVel.PriceSync;
 
@@ -37,16 +36,6 @@ public sealed record DeltaPackage(
 
 /// <summary>Tokens returned by /api/v1/auth/login and /refresh (015's BackendTokenPair has the same shape).</summary>
 public sealed record TokenPair(string TokenType, string AccessToken, string RefreshToken, long ExpiresIn);
-
-/// <summary>Same JSON body as BrineVel.Auth.LoginRequest.</summary>
-public sealed record LoginRequest(
-    [property: JsonPropertyName("login_name")] string LoginName,
-    [property: JsonPropertyName("password")] string Password,
-    [property: JsonPropertyName("installation_id")] string InstallationId,
-    [property: JsonPropertyName("device_name")] string? DeviceName = null);
-
-/// <summary>Same JSON body as BrineVel.Auth.RefreshRequest.</summary>
-public sealed record RefreshRequest([property: JsonPropertyName("refresh_token")] string RefreshToken);
 
 /// <summary>
 /// The message is the short failure code shown in SyncStatus.Error.
