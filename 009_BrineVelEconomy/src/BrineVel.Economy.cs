@@ -17,7 +17,7 @@ public sealed record AmmoPack(string Id, string Name, string Region, string Seas
         /// unset.
         /// </summary>
         [JsonIgnore]
-        public ManufactureReferenceQuote[] ManufactureReferences { get; init; } = Array.Empty<ManufactureReferenceQuote>();
+        public ManufactureReferenceQuote[] ManufactureReferences { get; set; } = Array.Empty<ManufactureReferenceQuote>();
     }
-public sealed record LoadoutItem(string Id, string Name, string Slot, int Quantity, decimal Price, decimal? PriceDelta, string Acquisition, string AcquisitionNote);
+public sealed record LoadoutItem(string Id, string Name, string Slot, int Quantity, decimal Price, decimal? PriceDelta, string Acquisition, string? AcquisitionNote);
 public sealed record LoadoutCandidate(string Id, string Name, decimal TotalReadiness, decimal TotalCost, LoadoutItem[] Items);

@@ -41,7 +41,7 @@ public sealed record ManufactureReferenceQuote(
 public sealed record ManufactureMaterialPrice(
     EconomyItem Item,
     int Quantity,
-    HistoricalQuote Quote,
+    HistoricalQuote? Quote,
     MilitarySupplyPrice? MilitarySupply = null,
     MilitaryExchangeCost? Exchange = null)
 {

@@ -4,7 +4,7 @@ namespace BrineVel.Economy;
 
 public sealed record EconomyItem(
     string Id,
-    string ExternalId,
+    string? ExternalId,
     string Name,
     string Category,
     int Grade,

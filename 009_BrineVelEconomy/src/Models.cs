@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using BrineVel.Core.Models;
 
 namespace BrineVel.Economy;
 
@@ -23,17 +22,6 @@ public record CraftingStep(
     int BatchCount,
     long DurationSecondsTotal,
     decimal Cost
-);
-
-public record LoadoutCandidate(
-    string ItemId,
-    string ItemName,
-    int Price,
-    [property: JsonIgnore]
-    decimal DurabilityFactor,
-    [property: JsonIgnore]
-    double AdditionalWeight,
-    bool HasAdditionalData = false
 );
 
 public sealed record LoadoutGroup(

@@ -54,12 +54,13 @@ public sealed class PriceHistoryClient : IItemPriceHistorySource
         if (pageSize is < 1 or > 1000) throw new ArgumentOutOfRangeException(nameof(pageSize));
         var origin = http.BaseAddress;
         // The base address must end in a slash so relative paths append to it rather than replace
-        // its last segment. Signed-in clients accept only the one production origin; development
-        // clients accept only private addresses.
+        // its last segment. Signed-in clients accept only the account server's production origin
+        // (the one the app hands the economy client); development clients accept only private
+        // addresses.
         if (origin is null || origin.UserInfo.Length != 0 || origin.Query.Length != 0
             || origin.Fragment.Length != 0 || !origin.AbsolutePath.EndsWith('/')
             || (development ? !PrivateDevelopmentOrigin(origin)
-                : origin != new Uri("https://api.service.example/")))
+                : origin != new Uri("https://api.coach-service.example/")))
             throw new ArgumentException("price_history_origin_not_approved");
         (_http, _authentication) = (http, authentication);
         (_base, _pageSize) = (origin, pageSize);
