@@ -30,7 +30,7 @@ public sealed class PriceHistoryTests
         {
             Content = new ByteArrayContent(Json(request.RequestUri!.Query.Contains("cursor=c1") ? second : first))
         });
-        var client = new PriceHistoryClient(new HttpClient(handler) { BaseAddress = new Uri("https://api.coach-service.example/") },
+        var client = new PriceHistoryClient(new HttpClient(handler) { BaseAddress = new Uri("https://api.coach-service.example") }, // as the app hands it
             new TokenAuthentication(), 2);
 
         var read = await client.ReadAsync("account-1", "ammo", Range, null, CancellationToken.None);
