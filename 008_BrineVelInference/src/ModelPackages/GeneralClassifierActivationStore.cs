@@ -296,7 +296,7 @@ public sealed class GeneralClassifierActivationStore
 
         return new VerifiedGeneralClassifierVersion(
             state.PackageId,
-            state.SnapshotName,
+            snapshotPath,
             state.PackageManifestSha256,
             state.ApprovalManifestSha256,
             labelPath,
