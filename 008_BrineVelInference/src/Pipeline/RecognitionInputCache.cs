@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using BrineVel.Core;
 using BrineVel.Inference.Postprocessing;
+using BrineVel.Inference.Preprocessing;
 
 namespace BrineVel.Inference.Pipeline;
 
@@ -70,7 +71,7 @@ internal sealed class RecognitionInputCache
             }
             else
             {
-                pixels ??= frame.Pixels.ToArray();
+                pixels ??= BgraMemory.GetArray(frame.Pixels, checked(frame.Stride * frame.Height));
                 crops[i] = BgraCropper.Copy(pixels, frame.Width, frame.Height, frame.Stride, bounds, padding: 0);
             }
             nextCrops[bounds] = crops[i];
