@@ -42,7 +42,8 @@ public sealed class RecognitionTests
         var time = new ManualTime();
         var header = new FixedHeader("本局收获");
         var inner = new CountingRecognizer();
-        using var gate = new InventoryPageGatedRecognizer(inner, header, timeProvider: time);
+        // The safe-box summary loads its embedded caption template when the gate is built.
+        using var gate = new InventoryPageGatedRecognizer(inner, header, timeProvider: time, enableSafeBoxSummary: true);
         var frame = PipelineImages.Frame(PipelineImages.Blank(64, 48, 0), 64, 48);
 
         gate.Recognize(frame);
