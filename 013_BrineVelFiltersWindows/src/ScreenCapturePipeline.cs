@@ -4,6 +4,7 @@ using System.IO;
 using Windows.Graphics.Capture;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using BrineVel.Platform.Windows;
 
 namespace BrineVel.Filters.Windows;
 /// <summary>保存在内存中的处理后图像快照。</summary>
@@ -11,7 +12,7 @@ internal sealed record OutputImage(int Width, int Height, byte[] Bgra);
 /// <summary>Applies the color filter path, including sharpening.</summary>
 internal sealed class GpuFilterRenderer : IDisposable
 {
-    private readonly CaptureDevice _device;
+    private readonly D3D11CaptureDevice _device;
     private readonly ID3D11DeviceContext _context;
     private IDXGISwapChain1? _swapChain;
     private nint _frameReady;
@@ -30,10 +31,10 @@ internal sealed class GpuFilterRenderer : IDisposable
     private int _inputHeight;
     public int Width { get; private set; }
     public int Height { get; private set; }
-    public GpuFilterRenderer(CaptureDevice device, nint hwnd, int width, int height)
+    public GpuFilterRenderer(D3D11CaptureDevice device, nint hwnd, int width, int height)
     {
         _device = device;
-        _context = device.Device.ImmediateContext;
+        _context = device.D3DDevice.ImmediateContext;
         try
         {
             using var hlslStream = typeof(GpuFilterRenderer).Assembly.GetManifestResourceStream(
@@ -43,9 +44,9 @@ internal sealed class GpuFilterRenderer : IDisposable
             string hlsl = hlslReader.ReadToEnd();
             var vertexShader = ShaderCompiler.Compile(hlsl, "VSMain", "vs_5_0");
             var pixelShader = ShaderCompiler.Compile(hlsl, "PSMain", "ps_5_0");
-            _vertexShader = device.Device.CreateVertexShader(vertexShader, null!);
-            _pixelShader = device.Device.CreatePixelShader(pixelShader, null!);
-            _sampler = device.Device.CreateSamplerState(new SamplerDescription
+            _vertexShader = device.D3DDevice.CreateVertexShader(vertexShader, null!);
+            _pixelShader = device.D3DDevice.CreatePixelShader(pixelShader, null!);
+            _sampler = device.D3DDevice.CreateSamplerState(new SamplerDescription
             {
                 Filter = Filter.MinMagMipLinear,
                 AddressU = TextureAddressMode.Clamp,
@@ -56,7 +57,7 @@ internal sealed class GpuFilterRenderer : IDisposable
             });
             // 32 bytes holds the eight floats of ShaderSettings; the field order must match the
             // shader's constant buffer layout.
-            _constants = device.Device.CreateBuffer(
+            _constants = device.D3DDevice.CreateBuffer(
                 32u,
                 BindFlags.ConstantBuffer);
             using var adapter = device.DxgiDevice.GetAdapter();
@@ -64,7 +65,7 @@ internal sealed class GpuFilterRenderer : IDisposable
             // Composition swap chains require flip-model presentation and BGRA; premultiplied
             // alpha lets DirectComposition blend the visual into the window. Zero sizes are raised
             // to 1.
-            _swapChain = factory.CreateSwapChainForComposition(device.Device, new SwapChainDescription1
+            _swapChain = factory.CreateSwapChainForComposition(device.D3DDevice, new SwapChainDescription1
             {
                 Width = (uint)Math.Max(1, width),
                 Height = (uint)Math.Max(1, height),
@@ -108,7 +109,7 @@ internal sealed class GpuFilterRenderer : IDisposable
         if (width == Width && height == Height) return;
         // The back buffer must have no outstanding references before ResizeBuffers, so it is
         // unbound from the output merger and both it and its view are released first.
-        _context.OMSetRenderTargets(null);
+        _context.UnsetRenderTargets();
         _renderTarget?.Dispose();
         _renderTarget = null;
         _backBuffer?.Dispose();
@@ -123,7 +124,7 @@ internal sealed class GpuFilterRenderer : IDisposable
     private void CreateOutput()
     {
         _backBuffer = _swapChain!.GetBuffer<ID3D11Texture2D>(0);
-        _renderTarget = _device.Device.CreateRenderTargetView(_backBuffer);
+        _renderTarget = _device.D3DDevice.CreateRenderTargetView(_backBuffer);
     }
     public void CopyFrame(ID3D11Texture2D source)
     {
@@ -141,8 +142,8 @@ internal sealed class GpuFilterRenderer : IDisposable
             desc.Usage = ResourceUsage.Default;
             desc.CPUAccessFlags = Vortice.Direct3D11.CpuAccessFlags.None;
             desc.MiscFlags = Vortice.Direct3D11.ResourceOptionFlags.None;
-            _input = _device.Device.CreateTexture2D(desc);
-            _inputView = _device.Device.CreateShaderResourceView(_input);
+            _input = _device.D3DDevice.CreateTexture2D(desc);
+            _inputView = _device.D3DDevice.CreateShaderResourceView(_input);
             _inputWidth = (int)desc.Width;
             _inputHeight = (int)desc.Height;
         }
@@ -190,7 +191,7 @@ internal sealed class GpuFilterRenderer : IDisposable
         // Unbinding the input after drawing lets CopyFrame recreate or overwrite it without the
         // texture still being bound as a shader resource.
         _context.PSSetShaderResource(0, null);
-        _context.OMSetRenderTargets(null);
+        _context.UnsetRenderTargets();
     }
 
 
@@ -200,7 +201,7 @@ internal sealed class GpuFilterRenderer : IDisposable
         // DoNotWait makes Present return WasStillDrawing instead of blocking; the caller can retry
         // later, and any other failure throws.
         var result = _swapChain!.Present(0, PresentFlags.DoNotWait);
-        if (result == ResultCode.WasStillDrawing)
+        if (result == Vortice.DXGI.ResultCode.WasStillDrawing)
             return false;
         result.CheckError();
         return true;
@@ -213,7 +214,7 @@ internal sealed class GpuFilterRenderer : IDisposable
         desc.BindFlags = BindFlags.None;
         desc.CPUAccessFlags = Vortice.Direct3D11.CpuAccessFlags.Read;
         desc.MiscFlags = Vortice.Direct3D11.ResourceOptionFlags.None;
-        using var staging = _device.Device.CreateTexture2D(desc);
+        using var staging = _device.D3DDevice.CreateTexture2D(desc);
         _context.CopyResource(staging, _backBuffer);
         var mapped = _context.Map(staging, 0, MapMode.Read);
         try

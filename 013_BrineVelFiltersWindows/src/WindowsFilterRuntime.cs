@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Microsoft.Win32.SafeHandles;
 using BrineVel.Filters;
+using BrineVel.Platform.Windows;
 using System.Windows.Threading;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
@@ -33,7 +34,7 @@ public sealed class WindowsFilterRuntime : IFilterRuntime
         }
     }
 
-    private CaptureDevice? _device;
+    private D3D11CaptureDevice? _device;
     private GraphicsCaptureItem? _item;
     private Direct3D11CaptureFramePool? _pool;
     private GraphicsCaptureSession? _session;
@@ -182,21 +183,21 @@ public sealed class WindowsFilterRuntime : IFilterRuntime
             _target = target;
             _mode = displayMode;
             _targetProcessId = processId;
-            _device = new CaptureDevice(target.Handle);
+            _device = D3D11CaptureDevice.Create();
             EnsureSdr(target.Handle);
             _lastMonitor = Native.MonitorFromWindow(target.Handle, 2);
             _lastHdrCheck = Stopwatch.GetTimestamp();
             _displayRefreshRate = DisplayEnvironment.ReadRefreshRate(target.Handle);
-            _item = CaptureInterop.CreateForWindow(target.Handle);
+            _item = GraphicsCaptureItemFactory.CreateForWindow(target.Handle).Item;
             _poolSize = _item.Size;
             if (_poolSize.Width <= 0 || _poolSize.Height <= 0) throw new InvalidOperationException("目标窗口没有可捕获的画面。");
-            _window = new FilterOutputWindow(displayMode == FilterDisplayMode.Borderless);
+            _window = new FilterOutputWindow(displayMode == FilterDisplayMode.Overlay);
             // Captured in a local so a close event from an earlier window cannot stop a newer
             // session.
             FilterOutputWindow currentOutput = _window;
             _window.CloseRequested += () => OnOutputClosed(currentOutput);
             _window.Hotkey += OnHotkey;
-            if (displayMode == FilterDisplayMode.Borderless) _window.Position(Native.TargetBounds(target.Handle));
+            if (displayMode == FilterDisplayMode.Overlay) _window.Position(Native.TargetBounds(target.Handle));
             (int width, int height) = _window.GetSize();
             _renderer = new GpuFilterRenderer(_device, _window.Handle, width, height);
 
@@ -243,7 +244,7 @@ public sealed class WindowsFilterRuntime : IFilterRuntime
                 _session.StartCapture();
             }
             _timer.Start();
-            Publish(displayMode == FilterDisplayMode.Borderless ? "捕获已启动，切回目标窗口即可显示滤镜。" : "正在等待目标窗口的第一帧画面。");
+            Publish(displayMode == FilterDisplayMode.Overlay ? "捕获已启动，切回目标窗口即可显示滤镜。" : "正在等待目标窗口的第一帧画面。");
         }
         catch
         {
@@ -459,7 +460,7 @@ public sealed class WindowsFilterRuntime : IFilterRuntime
 
     private void CopyPendingFrame(Direct3D11CaptureFrame frame)
     {
-        using ID3D11Texture2D texture = CaptureInterop.GetTexture(frame.Surface);
+        using ID3D11Texture2D texture = Direct3D11SurfaceInterop.GetTexture(frame.Surface);
         long arrived = Stopwatch.GetTimestamp();
         _renderer!.CopyFrame(texture);
         _width = frame.ContentSize.Width;
@@ -538,7 +539,7 @@ public sealed class WindowsFilterRuntime : IFilterRuntime
             lock (_gate) framePresent = _frameValid;
             bool shouldDisplay = targetVisible && framePresent &&
                                  (_mode == FilterDisplayMode.Preview || (_enabled && foreground == _target.Handle));
-            if (_mode == FilterDisplayMode.Borderless && targetVisible)
+            if (_mode == FilterDisplayMode.Overlay && targetVisible)
                 _window.Position(Native.TargetBounds(_target.Handle));
             (int outputWidth, int outputHeight) = _window.GetSize();
             lock (_gate)
@@ -613,7 +614,7 @@ public sealed class WindowsFilterRuntime : IFilterRuntime
         }
         _renderRequested.Set();
         // Hides the overlay immediately instead of waiting up to one tick interval of 33 ms.
-        if (!enabled && _mode == FilterDisplayMode.Borderless) _window?.SetVisible(false);
+        if (!enabled && _mode == FilterDisplayMode.Overlay) _window?.SetVisible(false);
         Publish(enabled ? "滤镜已开启。" : "正在对比原图。");
     }
 
@@ -724,7 +725,7 @@ public sealed class WindowsFilterRuntime : IFilterRuntime
         _renderThread = null;
 
         GpuFilterRenderer? renderer;
-        CaptureDevice? device;
+        D3D11CaptureDevice? device;
         FilterOutputWindow? window;
         lock (_gate)
         {
