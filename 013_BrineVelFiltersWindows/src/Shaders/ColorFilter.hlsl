@@ -1,7 +1,7 @@
 // Colour filter for the captured game picture: the six FilterParameters values applied to one
 // full-screen triangle. The constant buffer follows ShaderSettings in ScreenCapturePipeline.cs.
 Texture2D Source : register(t0);
-SamplerState Linear : register(s0);
+SamplerState Bilinear : register(s0);
 
 cbuffer Settings : register(b0)
 {
@@ -15,28 +15,28 @@ cbuffer Settings : register(b0)
     float TexelY;      // 1 / input height
 };
 
-struct Vertex
+struct VertexOutput
 {
     float4 Position : SV_Position;
     float2 Uv : TEXCOORD0;
 };
 
 // Vertices 0, 1, 2 give uv (0,0), (2,0), (0,2): one triangle that covers the whole viewport.
-Vertex VSMain(uint id : SV_VertexID)
+VertexOutput VSMain(uint id : SV_VertexID)
 {
-    Vertex output;
+    VertexOutput output;
     output.Uv = float2((id << 1) & 2, id & 2);
     output.Position = float4(output.Uv * float2(2, -2) + float2(-1, 1), 0, 1);
     return output;
 }
 
-float4 PSMain(Vertex input) : SV_Target
+float4 PSMain(VertexOutput input) : SV_Target
 {
-    float3 color = Source.Sample(Linear, input.Uv).rgb;
-    float3 around = (Source.Sample(Linear, input.Uv + float2(TexelX, 0)).rgb +
-                     Source.Sample(Linear, input.Uv - float2(TexelX, 0)).rgb +
-                     Source.Sample(Linear, input.Uv + float2(0, TexelY)).rgb +
-                     Source.Sample(Linear, input.Uv - float2(0, TexelY)).rgb) * 0.25;
+    float3 color = Source.Sample(Bilinear, input.Uv).rgb;
+    float3 around = (Source.Sample(Bilinear, input.Uv + float2(TexelX, 0)).rgb +
+                     Source.Sample(Bilinear, input.Uv - float2(TexelX, 0)).rgb +
+                     Source.Sample(Bilinear, input.Uv + float2(0, TexelY)).rgb +
+                     Source.Sample(Bilinear, input.Uv - float2(0, TexelY)).rgb) * 0.25;
     color = saturate(color + (color - around) * Sharpness * 1.5);
     const float3 weights = float3(0.299, 0.587, 0.114);
     // The lift fades out towards bright pixels, so highlights keep their level.
