@@ -84,9 +84,10 @@ public sealed class EncryptedModelActivationStore {
                 File.Move(temp, finalPath);
             }
             EncryptedActivationSnapshot prior = ReadState();
-            // The old active becomes previous, and last known good falls back to the old active
-            // only when none was recorded.
-            SaveState(new ActivationState(final, prior.Active, prior.LastKnownGood ?? prior.Active, DateTimeOffset.UtcNow));
+            // The old active becomes previous (re-activating the same package keeps the earlier
+            // previous), and last known good falls back to the old active only when none was
+            // recorded.
+            SaveState(new ActivationState(final, prior.Active == final ? prior.Previous : prior.Active, prior.LastKnownGood ?? prior.Active, DateTimeOffset.UtcNow));
             // Returns a verification of the final file, because the candidate still points at the
             // staging path, which has been moved or deleted by now.
             return verifier.VerifyZip(finalPath);

@@ -1186,7 +1186,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
             path.StartsWith("//", StringComparison.Ordinal) ||
             path.Contains('?') || path.Contains('#') ||
             path.Contains("..", StringComparison.Ordinal) ||
-            Uri.TryCreate(path, UriKind.Absolute, out _))
+            (Uri.TryCreate(path, UriKind.Absolute, out Uri? absolute) && !absolute.IsFile))
         {
             throw new ArgumentException(message);
         }

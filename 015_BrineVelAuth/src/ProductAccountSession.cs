@@ -434,7 +434,33 @@ public sealed partial class ProductAccountSession
 				throw;
 			}
 			EnsureEntitled();
-			return await operation(_tokens.AccessToken).ConfigureAwait(continueOnCapturedContext: false);
+			try
+			{
+				return await operation(_tokens.AccessToken).ConfigureAwait(continueOnCapturedContext: false);
+			}
+			catch (ProductAccountException ex2) when (ex2.StatusCode == HttpStatusCode.Unauthorized && !IsModelDownloadError(ex2))
+			{
+				RequireOfflineAuthentication("login_required");
+				throw;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Runs an observation upload with the access token of the expected account (the app's
+	/// IObservationAuthentication adapter); the account is checked under the gate.
+	/// </summary>
+	public async Task<T> ExecuteObservationAsync<T>(string expectedUserId, Func<string, CancellationToken, Task<T>> operation, CancellationToken cancellationToken)
+	{
+		await _gate.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		try
+		{
+			EnsureObservationAccount(expectedUserId);
+			return await operation(_tokens.AccessToken, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		}
+		finally
+		{
+			_gate.Release();
 		}
 	}
 
