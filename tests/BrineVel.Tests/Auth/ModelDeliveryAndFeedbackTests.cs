@@ -101,6 +101,24 @@ public sealed class ModelDeliveryAndFeedbackTests
     }
 
     [Fact]
+    public async Task Model_call_refreshes_an_expired_token_once_but_a_cdn_401_is_not_token_expiry()
+    {
+        var (session, api, cdn) = await EntitledSession();
+        api.On("GET /api/v1/models/current", (request, _) => request.Headers.Authorization!.Parameter == "access-2"
+            ? FakeAccountServer.Json(HttpStatusCode.OK, DescriptorJson(PackageBytes.Length, PackageSha))
+            : new HttpResponseMessage(HttpStatusCode.Unauthorized));
+        cdn.On("GET /p/pkg-1.zip", (_, _) => new HttpResponseMessage(HttpStatusCode.Unauthorized));
+
+        var discovered = await session.GetCurrentModelPackageAsync();
+        var error = await Assert.ThrowsAsync<ProductAccountException>(() => session.DownloadModelPackageAsync(discovered.Package, new MemoryStream()));
+
+        Assert.Equal("pkg-1", discovered.Package.PackageId);
+        Assert.Equal("model_download_cdn_unauthorized", error.Code);
+        Assert.Equal(1, api.Count("POST /api/v1/auth/refresh"));
+        Assert.Equal(ProductSessionState.Authenticated, session.Snapshot.State);
+    }
+
+    [Fact]
     public async Task Model_calls_are_refused_without_an_entitlement()
     {
         var (session, api, _) = SignedInServer(Me(entitlementStatus: "revoked"));
