@@ -12,6 +12,9 @@ public sealed class RapidOcrTests
 {
     private static readonly Lazy<Dictionary<string, ReadOnlyMemory<byte>>> Files = new(LoadFiles);
 
+    /// <summary>Files of a package holding one classifier and the three OCR models.</summary>
+    internal static IReadOnlyDictionary<string, ReadOnlyMemory<byte>> OcrPackageFiles => Files.Value;
+
     [Fact]
     public void EngineReadsRenderedTextAndPlacesItInTheFrame()
     {
