@@ -88,8 +88,8 @@ public sealed class RuntimePackageLoaderTests
                     input = new { name = "images", element_type = "float32", dimensions = new object[] { "batch", 3, "height", "width" } },
                     output = new { name = outputName, element_type = "float32", dimensions = new object[] { "batch", file.Id == "general-cls" ? 4 : "classes" } },
                 },
-                preprocess_contract = file.Id == "ui-detector" ? RuntimePreprocessContractValidator.DetectorContract : RuntimePreprocessContractValidator.ClassifierContract,
-                preprocess_steps = RuntimePreprocessContractValidator.Steps[file.Id == "ui-detector" ? RuntimePreprocessContractValidator.DetectorContract : RuntimePreprocessContractValidator.ClassifierContract],
+                preprocess_contract = Preprocess(file.Id),
+                preprocess_steps = RuntimePreprocessContractValidator.Steps[Preprocess(file.Id)],
                 dynamic_axes = new[] { new { axis = "batch", graph_mode = "dynamic", runtime_mode = "bounded", minimum = 1, maximum = 2, allowed_values = Array.Empty<int>(), multiple_of = (int?)null } },
             }),
             bindings = new
@@ -108,6 +108,15 @@ public sealed class RuntimePackageLoaderTests
         {
             model_artifact_id = id, class_map_artifact_id = id + "-labels", class_count = classes, input_contract = "float32 [batch,3,h,w]",
             output_contract = $"[batch,{classes}]", supported_tested_sizes = sizes, source_model_sha256 = source,
+        };
+
+        static string Preprocess(string id) => id switch
+        {
+            "ui-detector" => RuntimePreprocessContractValidator.DetectorContract,
+            "ocr-det" => "rapidocr-detection",
+            "ocr-rec" => "rapidocr-recognition",
+            "ocr-cls" => "rapidocr-orientation",
+            _ => RuntimePreprocessContractValidator.ClassifierContract,
         };
 
         byte[] Labels(string[] names) => InferenceTestData.Json(new
