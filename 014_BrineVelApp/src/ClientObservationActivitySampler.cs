@@ -31,7 +31,7 @@ internal sealed class ClientObservationActivitySampler
         if (!current.HasSession)
         {
             Reset();
-            return new(ObservationRecognitionState.Idle, false, 0);
+            return new(ObservationRecognitionState.NotRunning, false, 0);
         }
         // A sample continues the previous one only if frames advanced, successes did not drop and
         // no failure counter moved; any failure breaks the chain.
@@ -64,8 +64,8 @@ internal sealed class ClientObservationActivitySampler
         var captureChain = eligible && (completedRecognition || (current.RecognitionInProgress && recentSuccess));
         _previous = current;
         _previousTimestamp = timestamp;
-        return new(captureChain ? ObservationRecognitionState.ActiveRecognizingDrops
-                                : ObservationRecognitionState.ConnectedIdle,
+        return new(captureChain ? ObservationRecognitionState.Running
+                                : ObservationRecognitionState.Paused,
                    captureChain, current.CopiedFrames);
     }
 

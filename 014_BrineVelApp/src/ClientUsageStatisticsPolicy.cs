@@ -28,7 +28,7 @@ internal sealed record UsageStatisticsPreference(
         var now = (time ?? TimeProvider.System).GetUtcNow().ToUniversalTime();
         return new(
             enabled,
-            enabled ? ObservationStatisticsSource.UserEnabled : ObservationStatisticsSource.UserDisabled,
+            enabled ? ObservationStatisticsSource.UserOptIn : ObservationStatisticsSource.UserOptOut,
             now,
             enabled ? now : null);
     }
@@ -41,6 +41,6 @@ internal static class ClientUsageStatisticsPolicy
     internal static bool IsEnabled(ClientSettings settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        return settings.UsageStatisticsEnabled;
+        return settings.UsageStatisticsPreference.Enabled;
     }
 }

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using BrineVel.Platform.Windows;
 
 namespace BrineVel.App;
 
