@@ -845,8 +845,8 @@ public partial class EconomyShell : UserControl, IDisposable
         button.Click += (_, _) => action();
         return button;
     }
-    private bool IsHistoryReplay => _client.Mode == EconomySourceMode.HistoryReplay;
-    private bool IsCurrentPrices => _client.Mode == EconomySourceMode.CurrentPrices;
+    private bool IsHistoryReplay => _client.Mode == EconomySourceMode.OfflineHistoryReplay;
+    private bool IsCurrentPrices => _client.Mode == EconomySourceMode.SignedCurrentPrices;
     private readonly IEconomySource _client;
     private readonly Func<string?> _account;
     private readonly string _cacheRoot;

@@ -1,5 +1,6 @@
 using System.IO;
 using BrineVel.Economy;
+using BrineVel.Platform.Windows;
 using BrineVel.Recognition;
 
 namespace BrineVel.App;
@@ -22,7 +23,7 @@ internal sealed class EconomyHistoryReplay : IEconomySource
     internal const string HistorySha256 =
         "591bd1f756d8cb26ec272feb5b4622b5b342a5a65f6edbf52432971da09aadd8";
     internal static bool BuildEnabled => false;
-    public EconomySourceMode Mode => EconomySourceMode.ObservabilityHistory;
+    public EconomySourceMode Mode => EconomySourceMode.OfflineHistoryReplay;
     internal string ManifestPath { get; }
     internal string CatalogPath { get; }
     internal string HistoryPath { get; }

@@ -44,13 +44,13 @@ internal static class PublicManufactureCatalog
         var digest = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
         // The resource bytes must hash to this exact digest before parsing, so any edit to the
         // file needs the digest updated too.
-        if (digest != "3534555f184d06f8cc51367c0d70d767af1dac4bfca934c9b4e80a999d382871")
+        if (digest != "5c5ddae1543b8f95187c4ef54cb1554ff877789bd5319cb93b84fa4de6d0e765")
             throw new InvalidDataException("manufacture_resource_changed");
         var catalog = EconomyJson.Read<EconomyCatalog>(bytes);
         var ids = catalog.Items.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
-        // Requires exactly 212 recipes, unique item and recipe ids, and every output and material
+        // Requires exactly 5 recipes, unique item and recipe ids, and every output and material
         // id present in the items.
-        if (catalog.SchemaVersion != 1 || catalog.Recipes.Length != 212 || ids.Count != catalog.Items.Length ||
+        if (catalog.SchemaVersion != 1 || catalog.Recipes.Length != 5 || ids.Count != catalog.Items.Length ||
             catalog.Recipes.Select(r => r.Id).Distinct(StringComparer.Ordinal).Count() != catalog.Recipes.Length ||
             catalog.Items.Any(i => !i.Id.StartsWith("yunmaku-object:", StringComparison.Ordinal) || i.ExternalId is null) ||
             catalog.Recipes.Any(r => !ids.Contains(r.OutputId) || r.OutputQuantity <= 0 || r.RequiredLevel < 1 ||

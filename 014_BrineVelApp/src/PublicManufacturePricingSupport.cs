@@ -35,13 +35,13 @@ internal static class PublicManufacturePricingSupport
         var bytes = buffer.ToArray();
         var digest = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
         // Any change to the embedded file, even whitespace, fails this digest check.
-        if (digest != "64eceb5fd6c65c51d541e929d39bae7724412a47ac08c731aff2607f5e86011e")
+        if (digest != "6a154571041336feeb73da935093e40721480d5159c53416e9ec9c9a78f22222")
             throw new InvalidDataException("manufacture_support_changed");
         var value = EconomyJson.Read<ManufacturePricingSupport>(bytes);
         // Counts are fixed to the snapshot's shape; editing the data requires changing these
         // counts and the digest together.
-        if (value.SchemaVersion != 1 || value.CashPrices.Length != 12 || value.Exchanges.Length != 3 ||
-            value.Bindings.Length != 24 || value.Items.Length != 6 || value.UnitCorrections.Length != 10)
+        if (value.SchemaVersion != 1 || value.CashPrices.Length != 2 || value.Exchanges.Length != 1 ||
+            value.Bindings.Length != 3 || value.Items.Length != 1 || value.UnitCorrections.Length != 1)
             throw new InvalidDataException("manufacture_support_invalid");
         return value;
     }

@@ -37,7 +37,7 @@ internal static class PublicMilitarySupplyPrices
         using var stream = typeof(PublicMilitarySupplyPrices).Assembly.GetManifestResourceStream(
             "BrineVel.App.MilitarySupplyPrices.json") ?? throw new InvalidDataException("military_supply_resource_missing");
         using var buffer = new MemoryStream(); stream.CopyTo(buffer); var bytes = buffer.ToArray();
-        if (Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != "8179bb142b4e9e660d6bce8e1d0ce7754dbf5414e8ab1538926a506e85ba372f")
+        if (Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != "2beb5543107b273b6454a9606073c38baadbfec0fbdc6aabd557916c6c418e39")
             throw new InvalidDataException("military_supply_resource_changed");
         var rows = EconomyJson.Read<MilitarySupplyPrice[]>(bytes); var rules = PublicManufactureCatalog.Load();
         // Exactly two rows with distinct item ids, each matching a catalog item by id, name, grade

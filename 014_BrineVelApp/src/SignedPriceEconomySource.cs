@@ -22,7 +22,7 @@ internal sealed class SignedPriceEconomySource : IEconomySource, IDisposable
         Func<CancellationToken, Task<ManufactureReferenceQuote[]>>? manufactureReferences = null)
     { this.refresh = refresh; this.loadoutSource = loadoutSource; this.ownedReader = ownedReader; this.manufactureRules = manufactureRules;
         this.manufactureReferences = manufactureReferences; }
-    public EconomySourceMode Mode => EconomySourceMode.Server;
+    public EconomySourceMode Mode => EconomySourceMode.SignedCurrentPrices;
     internal static SignedPriceEconomySource CreateProduction(string cacheRoot, EconomyClient loadouts)
     {
         LiveReader reader = new(cacheRoot);
@@ -71,7 +71,7 @@ internal sealed class SignedPriceEconomySource : IEconomySource, IDisposable
                 // Items missing from the local definitions fall back to category "未分类", rarity 0
                 // and the per-piece unit.
                 return new EconomyItem(item.StableItemId, null, item.StandardName, definition?.Category ?? "未分类", definition?.Rarity ?? 0,
-                    definition?.PricingUnit == ItemPricingUnit.BulletRound ? "发" : "件");
+                    definition?.PricingUnit == ItemPricingUnit.Round ? "发" : "件");
             }).ToArray(),
             [], []) { ManufactureRules = manufactureRules?.Invoke() };
         // References are awaited only after the catalog is built. If they throw, the whole batch
@@ -101,7 +101,7 @@ internal sealed class SignedPriceEconomySource : IEconomySource, IDisposable
             {
                 PriceReleaseConfiguration release = PriceReleaseConfiguration.Load(Path.Combine(AppContext.BaseDirectory, "price-sync.json"));
                 PackageVerifier verifier = new(release.Channel, new Dictionary<string, byte[]> { [release.KeyId] = Convert.FromBase64String(release.PublicKeyBase64) });
-                _transport = new HttpsPriceTransport(PriceAccessMode.Public);
+                _transport = new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly);
                 _service = new PriceSyncService(_transport, verifier,
                     new PriceCache(Path.Combine(cacheRoot, "signed-prices", release.Channel), verifier), release.Channel);
                 await _service.InitializeAsync(cancellation).ConfigureAwait(false);
