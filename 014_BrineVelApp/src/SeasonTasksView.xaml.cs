@@ -508,7 +508,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
                         .Select(x => (x.Item1, Index: remaining.IndexOf(x.Item1, StringComparison.Ordinal)))
                         .Where(x => x.Index >= 0)
                         .OrderBy(x => x.Index)
-                        .FirstOrDefault(("", -1));
+                        .FirstOrDefault(("", Index: -1));
                     if (match.Index < 0) { body.Inlines.Add(new System.Windows.Documents.Run(remaining)); break; }
                     body.Inlines.Add(new System.Windows.Documents.Run(remaining[..match.Index]));
                     body.Inlines.Add(new System.Windows.Documents.Run(match.Item1)

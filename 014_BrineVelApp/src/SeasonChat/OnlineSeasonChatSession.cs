@@ -85,10 +85,9 @@ internal sealed class OnlineSeasonChatSession:ISeasonChatSession,IDisposable
     Available=true;Status="聊天室已连接";Changed?.Invoke(this,EventArgs.Empty);
    }
   }catch(Exception error){if(Current){Available=false;_members.Clear();_counts.Clear();Status=Friendly(error);Changed?.Invoke(this,EventArgs.Empty);}}
-  finally{_refreshing=false;}
-  // Runs after _refreshing is cleared, so a Join or Leave during the pulse gets its own refresh
-  // rather than being skipped by the guard.
-  if(Current && state.Sequence!=_sequence)_=RefreshAsync();
+  // Runs in finally, after _refreshing is cleared and also after the early return for a stale
+  // pulse, so a Join or Leave during the pulse gets its own refresh rather than being skipped.
+  finally{_refreshing=false;if(Current && state.Sequence!=_sequence)_=RefreshAsync();}
  }
  public void Join(string roomId)
  {

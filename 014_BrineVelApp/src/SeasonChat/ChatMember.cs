@@ -1,0 +1,5 @@
+using BrineVel.Auth;
+
+namespace BrineVel.App.SeasonChat;
+
+internal sealed record ChatMember(string UserId, PublicUserPresentation Profile);

@@ -1,0 +1,3 @@
+namespace BrineVel.App.SeasonChat;
+
+internal sealed record ChatMention(ChatMessage Message, string AuthorName);
