@@ -13,4 +13,6 @@ internal sealed record ModelTrustConfiguration(
     [property: JsonPropertyName("license_signing_keys"), JsonRequired]
     Dictionary<string, string> LicenseSigningKeys,
     [property: JsonPropertyName("production_runtime_approval")]
-    ProductionRuntimeActivationApproval? ProductionRuntimeApproval = null);
+    ProductionRuntimeActivationApproval? ProductionRuntimeApproval = null,
+    [property: JsonPropertyName("test_runtime_approval")]
+    TestRuntimeActivationApproval? TestRuntimeApproval = null);
