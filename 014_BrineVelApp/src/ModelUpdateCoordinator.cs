@@ -119,8 +119,8 @@ internal sealed class CurrentModelUpdateCoordinator
             staged.Receipt,
             activated,
             staged.ReusedVerifiedDownload
-                ? ModelDeliverySource.VerifiedDownload
-                : ModelDeliverySource.FreshVerifiedDownload);
+                ? ModelDeliverySource.VerifiedDownloadCache
+                : ModelDeliverySource.NetworkDownload);
     }
 
     private void RequireApproved(ModelPackageDescriptor descriptor)
