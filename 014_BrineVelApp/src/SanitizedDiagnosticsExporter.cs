@@ -114,8 +114,9 @@ internal static class SanitizedDiagnosticsExporter
                                 total += read;
                             }
 
-                            // Count only the newline-complete snapshot.
-                            var completeEnd = Array.LastIndexOf(bytes, (byte)'\n', total - 1, total) + 1;
+                            // Count only the newline-complete snapshot; a file that shrank to
+                            // nothing has none.
+                            var completeEnd = total == 0 ? 0 : Array.LastIndexOf(bytes, (byte)'\n', total - 1, total) + 1;
                             // A snapshot with no complete line is left out entirely.
                             if (completeEnd == 0)
                             {
