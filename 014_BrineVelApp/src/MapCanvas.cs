@@ -43,7 +43,7 @@ sealed class MapCanvas : FrameworkElement
     {
         // Surface framing per map image: center as fractions of the image size,
         // zoom relative to the ordinary Fit scale.
-        "034234cf47f064fa9b17b709ae646d09986d0416376d785cfaf219d44fe0a7f2" => (0.525989, 0.371692, 1.994835),
+        "b9c6480594098292a0bed736af8b64ff0cf4becdd6cedafad9483345ea12000e" => (0.525989, 0.371692, 1.994835),
         "fed9509201bd6f0ec9e922ef5a4e372282fad050e423512d0d4d379e4d2a2379" => (0.511295, 0.526817, 1.597764),
         "37253c5fe6c03188c7166f277b31d4a1228bcda6018adc58f21174e6d6d7ab32" => (0.545436, 0.514526, 1.93729),
         "2dd4ec630b5a69da2c5b8ff5c2635e37d648cca1bf2f89b5966774720bd3be01" => (0.561823, 0.534168, 1.53743),

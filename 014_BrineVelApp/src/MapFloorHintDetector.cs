@@ -21,7 +21,7 @@ internal sealed class MapFloorHintDetector : IDisposable
     /// Evidence is held for 900 ms, so a label hidden briefly by a fade is reported as held rather
     /// than lost.
     /// </summary>
-    private readonly MapEvidenceGate<MapFloorHint> presence = new(TimeSpan.FromMilliseconds(900), confirmImmediately: false);
+    private readonly MapEvidenceGate<MapFloorHint> presence = new(TimeSpan.FromMilliseconds(900));
     internal MapFloorHintDetector()
     {
         foreach (var (name, resource) in new[]
@@ -35,7 +35,7 @@ internal sealed class MapFloorHintDetector : IDisposable
             using var copy = new MemoryStream();
             resource_stream.CopyTo(copy);
             var image = Cv2.ImDecode(copy.ToArray(), ImreadModes.Grayscale);
-            Cv2.MinMaxLoc(image, out var minimum, out var maximum);
+            Cv2.MinMaxLoc(image, out double minimum, out double maximum);
             var mask = new Mat();
             // The mask keeps pixels above 72% of the glyph's own range, e.g. min 20 and max 220
             // gives a cut at 164.
@@ -64,7 +64,7 @@ internal sealed class MapFloorHintDetector : IDisposable
                 var scale = gray.Height / 1440d * zoom;
                 using var resized = new Mat();
                 Cv2.Resize(candidate.Image, resized, default, scale, scale, InterpolationFlags.Linear);
-                Cv2.MinMaxLoc(resized, out var local_min, out var local_max);
+                Cv2.MinMaxLoc(resized, out double local_min, out double local_max);
                 using var local = new Mat();
                 Cv2.Threshold(resized, local, local_min + ((local_max - local_min) * (right ? 0.85 : 0.72)), 255, ThresholdTypes.Binary);
                 // MatchTemplate needs a template strictly smaller than the search band; oversized

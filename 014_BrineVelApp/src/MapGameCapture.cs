@@ -64,7 +64,7 @@ internal sealed class MapGameCapture : IDisposable
             item = GraphicsCaptureItemFactory.CreateForWindow(hwnd);
             try
             {
-                capture = new WgcCaptureSession(device, item, input, hwnd, borderlessFullscreen: true)
+                capture = new WgcCaptureSession(device, item, input, hwnd, preferBorderlessDesktop: true)
                 {
                     MinimumFrameInterval = TimeSpan.FromMilliseconds(150)
                 };
@@ -124,7 +124,7 @@ internal sealed class MapGameCapture : IDisposable
                     lock (gate) { wantsFloorHints = leases.Any(lease => lease.DetectFloorHints); wantsMinimap = leases.Any(lease => lease.Purpose == MapCapturePurpose.Minimap); }
                     // The minimap HUD is searched only when a minimap lease exists and the large
                     // map is not showing.
-                    if (wantsMinimap && page.Page == GamePage.Overview && !page.MapAnchorMatched)
+                    if (wantsMinimap && page.Page == GamePage.Unknown && !page.MapAnchorMatched)
                     {
                         minimapHud ??= new();
                         using var borrowed = new CapturedFrameMat(frame.Retain());
@@ -152,7 +152,7 @@ internal sealed class MapGameCapture : IDisposable
                         Latest?.MinimapAnchor != page.MinimapAnchor || DateTimeOffset.UtcNow - lastPageLog > TimeSpan.FromSeconds(5))
                     {
                         lastPageLog = DateTimeOffset.UtcNow;
-                        RuntimeLog.Write(RuntimeLogEvent.PageDetection, RuntimeLogLevel.Verbose,
+                        RuntimeLog.Write(RuntimeLogEvent.CapturePageDetection, RuntimeLogLevel.Info,
                             new Dictionary<string, object?>
                             {
                                 ["page"] = page.Page, ["capture_width"] = frame.Width, ["capture_height"] = frame.Height,
@@ -195,7 +195,7 @@ internal sealed class MapGameCapture : IDisposable
     internal static bool ShouldPublish(MapCapturePurpose purpose, GamePageObservation page) => purpose switch
     {
         // Minimap consumers do not need a large-map content anchor.
-        MapCapturePurpose.Minimap => page.Page == GamePage.Overview && !page.MapAnchorMatched && page.MinimapAnchor != MinimapHudAnchor.None,
+        MapCapturePurpose.Minimap => page.Page == GamePage.Unknown && !page.MapAnchorMatched && page.MinimapAnchor != MinimapHudAnchor.None,
         // A missing/partial floor label is an unknown temporary overlay state, not permission
         // to publish a large-map highlight.
         _ => page.Page == GamePage.Map && page.MapAnchorMatched && page.FloorHint?.TemporarilyMissing != true

@@ -1,0 +1,8 @@
+namespace BrineVel.App;
+
+internal enum ShortcutAction
+{
+    ToggleRecognition,
+    ToggleOverlay,
+    ClearResults
+}
