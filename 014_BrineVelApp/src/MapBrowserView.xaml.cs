@@ -1,7 +1,6 @@
 using BrineVel.App.Minimap;
 using BrineVel.App.MapTracking;
 using BrineVel.ClientObservability;
-using OpenCvSharp;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
