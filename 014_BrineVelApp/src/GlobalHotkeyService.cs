@@ -121,7 +121,7 @@ internal sealed class GlobalHotkeyService : IDisposable
                     false, $"{pair.Value.DisplayText} 与“{ActionName(conflict.Key)}”冲突。",
                     conflict.Key);
         }
-        return new HotkeyRegistrationResult(true);
+        return new HotkeyRegistrationResult(true, null);
     }
 
     public HotkeyRegistrationResult TryApply(
@@ -236,7 +236,7 @@ internal sealed class GlobalHotkeyService : IDisposable
         catch (Exception ex)
         {
             RuntimeLog.Write(RuntimeLogEvent.HotkeyFailed, RuntimeLogLevel.Error,
-                detail: null, exception: ex);
+                details: null, exception: ex);
             _workerError = $"快捷键监听异常（{ex.GetType().Name}），请重启助手。";
             InvalidateDelivery();
             if (!ready.TrySetException(ex))
@@ -331,7 +331,7 @@ internal sealed class GlobalHotkeyService : IDisposable
         var candidate = ValidateCandidate(action, binding);
         if (!candidate.Success) return candidate;
         if (_registered.TryGetValue(action, out var registered) && registered == binding)
-            return new HotkeyRegistrationResult(true);
+            return new HotkeyRegistrationResult(true, null);
         _configured.TryGetValue(action, out var previous);
         if (!UnregisterAction(action)) return _registrationErrors[action];
         if (!Register(action, binding, out var error))
@@ -366,7 +366,7 @@ internal sealed class GlobalHotkeyService : IDisposable
         _registrationErrors.Remove(action);
         ResetPresses();
         UpdateSampling();
-        return new HotkeyRegistrationResult(true);
+        return new HotkeyRegistrationResult(true, null);
     }
 
     private HotkeyRegistrationResult ValidateCandidate(
@@ -381,7 +381,7 @@ internal sealed class GlobalHotkeyService : IDisposable
                     false, $"“{ActionName(action)}”的 {binding.DisplayText} 与“{ActionName(current.Key)}”冲突。",
                     action);
         }
-        return new HotkeyRegistrationResult(true);
+        return new HotkeyRegistrationResult(true, null);
     }
 
     private static HotkeyRegistrationResult InvalidBinding(
@@ -643,7 +643,7 @@ internal sealed class GlobalHotkeyService : IDisposable
             if (!UnregisterAction(action) && failure is null)
                 failure = _registrationErrors[action];
         }
-        return failure ?? new HotkeyRegistrationResult(true);
+        return failure ?? new HotkeyRegistrationResult(true, null);
     }
 
     /// <summary>

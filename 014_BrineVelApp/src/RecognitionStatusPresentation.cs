@@ -48,11 +48,11 @@ internal static class RecognitionStatusMapper
                 : new UiStatus("已关闭", UiStatusTone.Idle);
         var price = priceState switch
         {
-            BrineVel.Core.PriceState.Ready => new UiStatus("数据正常", UiStatusTone.Success),
-            BrineVel.Core.PriceState.PartialStale => new UiStatus("部分价格已过期", UiStatusTone.Warning),
+            BrineVel.Core.PriceState.Fresh => new UiStatus("数据正常", UiStatusTone.Success),
+            BrineVel.Core.PriceState.Partial => new UiStatus("部分价格已过期", UiStatusTone.Warning),
             BrineVel.Core.PriceState.Stale => new UiStatus("数据已过期", UiStatusTone.Warning),
-            BrineVel.Core.PriceState.Outage => new UiStatus("价格服务异常", UiStatusTone.Error),
-            BrineVel.Core.PriceState.Recovering => new UiStatus("价格服务异常", UiStatusTone.Error),
+            BrineVel.Core.PriceState.Unavailable => new UiStatus("价格服务异常", UiStatusTone.Error),
+            BrineVel.Core.PriceState.Invalid => new UiStatus("价格服务异常", UiStatusTone.Error),
             _ => new UiStatus("数据不完整", UiStatusTone.Warning)
         };
         // The overlay counts as on only while Running, even when it is enabled.

@@ -1,0 +1,195 @@
+using System.Collections.Immutable;
+using System.Text;
+using System.Text.Json.Nodes;
+using BrineVel.App;
+using BrineVel.Auth;
+using BrineVel.Core;
+using BrineVel.Inference.ModelPackages;
+using BrineVel.Inference.Pipeline;
+using BrineVel.Inference.Postprocessing;
+using BrineVel.Inference.Runtime;
+using BrineVel.Platform.Windows;
+using BrineVel.PriceSync;
+using BrineVel.Tests.Inference;
+using BrineVel.Tests.InferencePipeline;
+
+namespace BrineVel.Tests.App;
+
+public sealed class RecognitionTests
+{
+    private const string ClassifierId = "general-cls-test-onnx-dynamic";
+    private const string LabelsPath = "labels/general-cls-test.json";
+
+    /// <summary>The boxes the UI detector reports for the page the test draws.</summary>
+    private sealed class PageDetector(IReadOnlyList<YoloDetection> detections) : IItemDetector
+    {
+        public IReadOnlyList<YoloDetection> Detect(ReadOnlyMemory<byte> bgra, int width, int height, int stride) => detections;
+        public void Dispose() { }
+    }
+
+    /// <summary>
+    /// The tiny ONNX classifier's package with catalogue names in its class map; the class it
+    /// always ranks first (the last) is the bandage.
+    /// </summary>
+    private static Dictionary<string, ReadOnlyMemory<byte>> ClassifierPackage(string[] names)
+    {
+        var files = InferenceTestData.Package(ClassifierId, InferenceTestData.Classifier(names.Length), names.Length)
+            .ToDictionary(file => file.Key, file => file.Value.ToArray());
+        var labels = JsonNode.Parse(files[LabelsPath])!;
+        foreach (var item in labels["classes"]!.AsArray()) item!["name"] = names[(int)item["index"]!];
+        files[LabelsPath] = Encoding.UTF8.GetBytes(labels.ToJsonString());
+        var manifest = JsonNode.Parse(files["package-manifest.json"])!;
+        var entry = manifest["files"]!.AsArray().Single(file => (string)file!["path"]! == LabelsPath)!;
+        entry["size_bytes"] = files[LabelsPath].Length;
+        entry["sha256"] = InferenceTestData.Sha256(files[LabelsPath]);
+        files["package-manifest.json"] = Encoding.UTF8.GetBytes(manifest.ToJsonString());
+        var approval = JsonNode.Parse(files["approval.json"])!;
+        approval["equivalence_evidence"]!["payload_manifest_sha256"] = InferenceTestData.Sha256(files["package-manifest.json"]);
+        files["approval.json"] = Encoding.UTF8.GetBytes(approval.ToJsonString());
+        return files.ToDictionary(file => file.Key, file => (ReadOnlyMemory<byte>)file.Value);
+    }
+
+    /// <summary>A 1280 x 720 harvest page: the rendered title and a backpack of 3 x 2 cards.</summary>
+    private static (byte[] Pixels, List<YoloDetection> Detections) HarvestPage()
+    {
+        const int width = 1280;
+        var pixels = PipelineImages.Blank(width, 720, 20);
+        var template = InventoryPageHeaderTemplates.All.Single(item => item.Title == "本局收获");
+        using (var gray = template.Render())
+        {
+            gray.GetArray(out byte[] values);
+            for (var y = 0; y < template.Height; y++)
+                for (var x = 0; x < template.Width; x++)
+                    PipelineImages.Fill(pixels, width, 200 + x, 100 + y, 201 + x, 101 + y, values[y * template.Width + x]);
+        }
+        PipelineImages.Fill(pixels, width, 600, 200, 1020, 500, 50);
+        var cards = PipelineImages.Grid(pixels, width, 650, 280, 3, 2, 64, 64);
+        var detections = new List<YoloDetection>
+        {
+            new(0, "player_panel", 0.9f, new DetectionBounds(580, 180, 1040, 520)),
+            new(1, "backpack_section", 0.9f, new DetectionBounds(600, 200, 1020, 500)),
+        };
+        detections.AddRange(cards.Select(bounds => new YoloDetection(2, "item_box", 0.8f, bounds)));
+        return (pixels, detections);
+    }
+
+    private static VerifiedPriceCatalog SignedPrices(DateTimeOffset now)
+    {
+        var item = new PriceItem("df-tid-4001", "弹力绷带", 10_000, now.AddHours(-1), now.AddHours(23), "internal-market-screen-v1", "first_party_collector");
+        var reference = new PackageReference("full", "/full", "application/gzip", "gzip", 1, new string('a', 64));
+        var manifest = new Manifest(3, "price_delivery", Guid.NewGuid().ToString("D"), "stable", 7, now, now.AddHours(-1), now.AddHours(23), 1, reference, null!);
+        var catalog = new VerifiedPriceCatalog();
+        catalog.ActivateV3(new Snapshot(manifest, "\"e\"", ImmutableDictionary<string, PriceItem>.Empty.Add(item.StableItemId, item)), now);
+        return catalog;
+    }
+
+    [Fact]
+    public void CapturedHarvestPageIsRecognizedPricedAndTotalled()
+    {
+        var (pixels, detections) = HarvestPage();
+        string[] names = ["物品0", "物品1", "物品2", "弹力绷带"];
+        using var package = InMemoryModelPackageLoader.Load(ClassifierPackage(names));
+        // The tiny classifier ranks its last class first at about 0.46, so the test lowers the
+        // acceptance floors to that; every other rule stays as shipped.
+        var options = new FrameRecognitionOptions
+        {
+            UseGeneralClassifierOnly = true, LocalizedTitleOcrBudget = 0,
+            GeneralClassifierThreshold = 0.4f, GeneralClassifierMinimumConfidence = 0.4f, GeneralClassifierMinimumMargin = 0.1f,
+        };
+        using var recognizer = new WindowsFrameRecognizer(new PageDetector(detections), null,
+            new OrtItemClassifier(package, ClassifierId, InferenceProvider.Cpu), null, names, options: options);
+        var time = new ManualTime();
+        // The worker is not disposed here: that closes its overlay window, which is WPF.
+        var worker = new RecognitionWorker(() => new RecognitionGateDecision(false, "login_required", null),
+            SignedPrices(DateTimeOffset.UtcNow), time: time);
+        worker.Attach(recognizer);
+        using var gate = worker.PageGate!;
+
+        // The page title has to be seen twice before the recognizer runs.
+        Assert.Empty(worker.Process(PipelineImages.Frame(pixels, 1280, 720)).Labels);
+        time.Advance(TimeSpan.FromMilliseconds(300));
+        var shown = worker.Process(PipelineImages.Frame(pixels, 1280, 720));
+
+        Assert.Equal(6, shown.Labels.Length);
+        Assert.NotNull(shown.HarvestHeader);
+        Assert.All(shown.Labels, label =>
+        {
+            Assert.Equal(("弹力绷带", "df-tid-4001", PriceState.Fresh), (label.Name, label.StableItemId, label.PriceEvidence?.State));
+            Assert.Equal("0.87w", OverlayLayout.FormatLabelPrice(label)?.text);
+        });
+        // The safe box holding the top row of three cards totals their net prices.
+        var safeBox = new SafeBoxSummary(new LabelBounds(600, 210, 60, 20), new LabelBounds(660, 210, 120, 20), new LabelBounds(640, 270, 210, 80));
+        Assert.Equal("总值：26,100", safeBox.TextFor(shown.Labels));
+    }
+
+    [Theory]
+    [InlineData("红点瞄准镜", true, true, false, false)]     // attachment: only its own flag counts
+    [InlineData("弹力绷带", true, false, true, false)]       // medicine
+    [InlineData("不在目录里的物品", false, true, true, false)] // unknown items count as materials
+    public void DisplayFilterKeepsALabelByItsKind(string name, bool materials, bool medicines, bool attachments, bool kept)
+    {
+        var frame = new LabelFrame(FrameId.New(), DateTimeOffset.UnixEpoch, new TargetId("game"), new Viewport(0, 0, 100, 100),
+            [new Label(name, new LabelBounds(0, 0, 10, 10))], new Dictionary<string, string>()) { HarvestHeader = new LabelBounds(0, 0, 50, 10) };
+
+        var filtered = RecognitionDisplayFilter.Apply(frame, new RecognitionDisplayScope(materials, medicines, attachments));
+
+        Assert.Equal(kept, !filtered.Labels.IsEmpty);
+        Assert.Equal(frame.HarvestHeader, filtered.HarvestHeader);
+    }
+
+    [Theory]
+    [InlineData(PriceState.Fresh, "数据正常", nameof(UiStatusTone.Success))]
+    [InlineData(PriceState.Partial, "部分价格已过期", nameof(UiStatusTone.Warning))]
+    [InlineData(PriceState.Stale, "数据已过期", nameof(UiStatusTone.Warning))]
+    [InlineData(PriceState.Unavailable, "价格服务异常", nameof(UiStatusTone.Error))]
+    [InlineData(PriceState.Invalid, "价格服务异常", nameof(UiStatusTone.Error))]
+    [InlineData(PriceState.Missing, "数据不完整", nameof(UiStatusTone.Warning))]
+    public void StatusShowsThePriceState(PriceState state, string text, string tone) =>
+        Assert.Equal(new UiStatus(text, Enum.Parse<UiStatusTone>(tone)),
+            RecognitionStatusMapper.Map(RecognitionLifecycleState.Running, true, true, false, state, true).Price);
+
+    [Theory]
+    [InlineData(nameof(RecognitionLifecycleState.Stopped), "已关闭", "已关闭", "已关闭")]
+    [InlineData(nameof(RecognitionLifecycleState.Starting), "启动中", "未检测到游戏", "已关闭")]
+    [InlineData(nameof(RecognitionLifecycleState.WaitingForGame), "等待游戏", "未检测到游戏", "已关闭")]
+    [InlineData(nameof(RecognitionLifecycleState.ValidatingModel), "模型验证中", "已关闭", "已关闭")]
+    [InlineData(nameof(RecognitionLifecycleState.Running), "运行中", "已关闭", "已开启")]
+    [InlineData(nameof(RecognitionLifecycleState.Stopping), "停止中", "已关闭", "已关闭")]
+    [InlineData(nameof(RecognitionLifecycleState.Error), "错误", "已关闭", "已关闭")]
+    public void StatusShowsTheLifecycle(string state, string text, string game, string overlay)
+    {
+        var lifecycle = Enum.Parse<RecognitionLifecycleState>(state);
+        var status = RecognitionStatusMapper.Map(lifecycle, false, false, false, PriceState.Fresh, true);
+
+        Assert.Equal((text, game, overlay), (status.Lifecycle.Text, status.Game.Text, status.Overlay.Text));
+        // A detected game is green only while running.
+        Assert.Equal(lifecycle == RecognitionLifecycleState.Running ? UiStatusTone.Success : UiStatusTone.Warning,
+            RecognitionStatusMapper.Map(lifecycle, true, false, false, PriceState.Fresh, true).Game.Tone);
+        Assert.Equal(lifecycle == RecognitionLifecycleState.Error ? "启动失败" : "已关闭", status.Model.Text);
+    }
+
+    [Fact]
+    public void PressGateCountsEachKeyDownOnceWhicheverReportComesFirst()
+    {
+        var gate = new HotkeyPressGate(100, pressed: true);
+        // Held when the gate was made: neither the held key nor an older queued message fires.
+        Assert.False(gate.Observe(true, 108));
+        Assert.False(gate.NativeMessage(90, 110, true));
+        Assert.False(gate.Observe(false, 150));
+
+        // The native message counts the press; sampling the same held key does not.
+        Assert.True(gate.NativeMessage(160, 165, true));
+        Assert.False(gate.Observe(true, 170));
+        Assert.False(gate.Observe(false, 200));
+
+        // Sampling counts the press; its native message, even arriving after the release, does not.
+        Assert.True(gate.Observe(true, 300));
+        Assert.False(gate.NativeMessage(298, 305, true));
+        Assert.False(gate.Observe(false, 320));
+        Assert.False(gate.NativeMessage(299, 330, false));
+
+        // A tap too short for the sampling still counts once through its message.
+        Assert.True(gate.NativeMessage(400, 410, false));
+        Assert.False(gate.Observe(false, 416));
+    }
+}
