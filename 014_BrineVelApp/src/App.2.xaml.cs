@@ -122,7 +122,7 @@ internal static class ModelPreparationUiPolicy
     /// <summary>
     /// A message appears only for a ready snapshot with no error; any other source yields null.
     /// </summary>
-    public static string? GetCompletedUpdateMessage(ModelPreparationSnapshot snapshot,ModelDeliverySource? source)=>snapshot.IsReady&&string.IsNullOrWhiteSpace(snapshot.ErrorCode)&&source is ModelDeliverySource.AlreadyCurrent?"已是最新版本":snapshot.IsReady&&string.IsNullOrWhiteSpace(snapshot.ErrorCode)&&source is ModelDeliverySource.Delta or ModelDeliverySource.Full?"更新完成":null;
+    public static string? GetCompletedUpdateMessage(ModelPreparationSnapshot snapshot,ModelDeliverySource? source)=>snapshot.IsReady&&string.IsNullOrWhiteSpace(snapshot.ErrorCode)&&source is ModelDeliverySource.StoredActivation?"已是最新版本":snapshot.IsReady&&string.IsNullOrWhiteSpace(snapshot.ErrorCode)&&source is ModelDeliverySource.VerifiedDownloadCache or ModelDeliverySource.NetworkDownload?"更新完成":null;
     /// <summary>
     /// Ready with an error code means the current model still works and only the server update
     /// failed; unknown codes are shown verbatim and offered a retry.
