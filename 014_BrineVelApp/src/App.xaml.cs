@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using BrineVel.GameOptimization.Windows;
+using BrineVel.Platform.Windows;
 
 namespace BrineVel.App;
 
@@ -69,7 +70,7 @@ public partial class App : Application
             return;
         }
         // Startup statistics begin as not blocked; a later tool exit begins them again with true.
-        StartupExitStatistics.Begin(ToolRestrictionExitRequested: false);
+        StartupExitStatistics.Begin(blocked: false);
         HistoryReplay?.RecordSelection(ClientRuntimeProfile.Resolve().LocalRoot);
         base.OnStartup(e);
 
@@ -91,7 +92,7 @@ public partial class App : Application
             return;
         }
 
-        if (decision == StartupElevationDecision.OfferAdministrator)
+        if (decision == StartupElevationDecision.Ask)
         {
             var choice = MessageBox.Show(
                 "是否以管理员权限启动三角洲助手？\n\n" +
@@ -185,7 +186,7 @@ public partial class App : Application
         _toolMonitor?.Dispose();
         // 停止原主窗口前改变关闭模式，确保仅剩助手终端页。
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        StartupExitStatistics.Begin(ToolRestrictionExitRequested: true);
+        StartupExitStatistics.Begin(blocked: true);
         if (MainWindow is { } compatibilityWindow)
         {
             compatibilityWindow.IsEnabled = false;

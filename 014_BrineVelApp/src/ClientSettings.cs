@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BrineVel.ClientObservability;
 
 namespace BrineVel.App;
 
@@ -11,6 +10,9 @@ internal sealed class ClientSettings
     internal const string FileName = "settings.json";
 
     public UsageStatisticsPreference UsageStatisticsPreference { get; set; } = UsageStatisticsPreference.ProductDefault;
+
+    /// <summary>What closing the main window does once the user ticked "remember"; Ask until then.</summary>
+    public CloseBehavior CloseBehavior { get; set; } = CloseBehavior.Ask;
 
     private static readonly JsonSerializerOptions Json = new()
     {
@@ -25,9 +27,11 @@ internal sealed class ClientSettings
         try
         {
             var stored = JsonSerializer.Deserialize<Stored>(File.ReadAllBytes(Path.Combine(localRoot, FileName)), Json);
-            return stored?.UsageStatistics is { } preference
-                ? new ClientSettings { UsageStatisticsPreference = preference }
-                : new ClientSettings();
+            return new ClientSettings
+            {
+                UsageStatisticsPreference = stored?.UsageStatistics ?? UsageStatisticsPreference.ProductDefault,
+                CloseBehavior = stored?.CloseBehavior ?? CloseBehavior.Ask,
+            };
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -39,8 +43,8 @@ internal sealed class ClientSettings
     {
         Directory.CreateDirectory(localRoot);
         File.WriteAllBytes(Path.Combine(localRoot, FileName),
-            JsonSerializer.SerializeToUtf8Bytes(new Stored(UsageStatisticsPreference), Json));
+            JsonSerializer.SerializeToUtf8Bytes(new Stored(UsageStatisticsPreference, CloseBehavior), Json));
     }
 
-    private sealed record Stored(UsageStatisticsPreference? UsageStatistics);
+    private sealed record Stored(UsageStatisticsPreference? UsageStatistics, CloseBehavior? CloseBehavior);
 }

@@ -15,7 +15,6 @@ using BrineVel.Inference.Pipeline;
 using BrineVel.Platform.Windows;
 using BrineVel.Recognition;
 using BrineVel.PriceSync;
-using OpenCvSharp;
 using System.Linq;
 using System.Threading;
 using System.Threading.Channels;
@@ -92,9 +91,9 @@ public partial class MainWindow : Window
             _observationAuthenticationSessionKey = null;
             _observationReporter?.Revoke();
             var snapshot = _accountRuntime.Session.Snapshot;
-            // After invalidation the keys stay cleared except in these locally sustained states,
-            // where the current snapshot is still used as the identity.
-            if (snapshot.State is ProductSessionState.LocalClock or ProductSessionState.LocalGrace or ProductSessionState.NetworkEntitlementUnavailable)
+            // The offline state (the session's one for clock, grace or network trouble) resyncs from
+            // the current snapshot; every other state keeps the keys cleared.
+            if (snapshot.State is ProductSessionState.OfflineAuthenticationRequired)
 				SynchronizeObservationIdentity(snapshot);
         }
         if (!_closing) Dispatcher.BeginInvoke(SampleClientObservation);
@@ -176,7 +175,7 @@ public partial class MainWindow : Window
                 lock (_observationIdentityGate)
                     _observationReporter.Update(new ObservationRuntime(_observationAccountKey,
                         new ObservationVersions(_runtimeProfile.ClientVersion, (string?)null, (string?)null, (int?)null),
-                        _worker is null ? ObservationRecognitionState.Disabled : ObservationRecognitionState.Exception,
+                        ObservationRecognitionState.NotRunning,
                         false, 0, _observationSuspended)
                     {
                         DeviceKey = _observationDeviceKey,
@@ -503,10 +502,10 @@ public partial class MainWindow : Window
         var snapshot = _accountRuntime.Session.Snapshot;
         // The account row shows for any non-anonymous state that has a profile, even when not
         // fully authenticated.
-        var display = snapshot.Profile is not null && snapshot.State is not ProductSessionState.Anonymous;
+        var display = snapshot.Profile is not null && snapshot.State is not ProductSessionState.SignedOut;
         SidebarAccountRow.Visibility = display ? Visibility.Visible : Visibility.Collapsed;
         SidebarLoginButton.Visibility = display ? Visibility.Collapsed : Visibility.Visible;
-        SidebarLoginButton.IsEnabled = !display && snapshot.State != ProductSessionState.Starting;
+        SidebarLoginButton.IsEnabled = !display && snapshot.State != ProductSessionState.Restoring;
         var presentation = _accountRuntime.Session.CachedUserPresentation;
         SidebarUsernameText.Text = display
             ? string.IsNullOrWhiteSpace(presentation?.Nickname) ? snapshot.Profile!.Username : presentation!.Nickname!
