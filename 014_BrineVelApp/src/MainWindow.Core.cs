@@ -113,8 +113,8 @@ public partial class MainWindow
         _closing ? Task.FromResult(false) : _models.PrepareAsync();
 
     /// <summary>
-    /// The settings area: the account window, with the close and usage-statistics choices the
-    /// settings carry.
+    /// The settings area: the account window, with the update check and the close and
+    /// usage-statistics choices the settings carry.
     /// </summary>
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
@@ -149,7 +149,10 @@ public partial class MainWindow
             _settings.CloseBehavior = (CloseBehavior)closing.SelectedIndex;
             SaveSettings();
         };
+        var update = new Button { Content = "检查更新", Margin = new Thickness(16, 0, 16, 8), HorizontalAlignment = HorizontalAlignment.Left };
+        update.Click += async (_, _) => await CheckForUpdateAsync(window);
         var settings = new StackPanel();
+        settings.Children.Add(update);
         settings.Children.Add(closing);
         settings.Children.Add(statistics);
         var account = (UIElement)window.Content;
@@ -162,6 +165,33 @@ public partial class MainWindow
         window.Closed += (_, _) => _settingsWindow = null;
         _settingsWindow = window;
         window.Show();
+    }
+
+    /// <summary>
+    /// Asks the website for a newer client; a verified download is handed to the updater and the app
+    /// exits without the close choice.
+    /// </summary>
+    private async Task CheckForUpdateAsync(Window owner)
+    {
+        try
+        {
+            using var website = ClientSupportService.CreateProduction();
+            var check = await website.CheckForUpdatesAsync(_runtimeProfile.ClientVersion);
+            if (!check.IsUpdateAvailable)
+            {
+                MessageBox.Show(owner, $"当前已是最新版本（v{check.CurrentVersion}）。", "检查更新");
+                return;
+            }
+            _exitConfirmed = true;
+            if (!ClientCommunicationFlow.DownloadAndStartUpdater(owner, check.CurrentVersion, check.LatestVersion))
+                _exitConfirmed = false;
+        }
+        catch (Exception exception) when (exception is ClientSupportException or HttpRequestException
+            or TaskCanceledException or IOException or ArgumentException)
+        {
+            _exitConfirmed = false;
+            MessageBox.Show(owner, exception.Message, "检查更新");
+        }
     }
 
     private void SaveSettings()
