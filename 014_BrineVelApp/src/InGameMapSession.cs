@@ -245,7 +245,8 @@ internal sealed class InGameMapSession : IDisposable
                 if (!hidden) Report("等待打开游戏大地图…");
                 return;
             }
-            FollowFloorHint(capture.Page);
+            // Switching views restarts this session, so the rest of the tick belongs to the old view.
+            if (FollowFloorHint(capture.Page)) return;
             if (identity.Bounds != snapshot.PhysicalBounds || identity.Dpi != snapshot.Dpi || identity.GeometryRevision != capture.Geometry?.Revision)
             {
                 Invalidate();
@@ -287,14 +288,15 @@ internal sealed class InGameMapSession : IDisposable
     /// <summary>
     /// A confirmed floor label that names another view of this map switches to it, once per label.
     /// </summary>
-    private void FollowFloorHint(GamePageObservation? page)
+    private bool FollowFloorHint(GamePageObservation? page)
     {
-        if (!automaticFloor || catalog is null || view is null || page?.FloorHint is not { Confirmed: true, TemporarilyMissing: false } hint) return;
+        if (!automaticFloor || catalog is null || view is null || page?.FloorHint is not { Confirmed: true, TemporarilyMissing: false } hint) return false;
         var id = MapFloorHintDetector.Resolve(hint, catalog, view);
-        if (id is null || id == view.Id || id == automaticViewId) return;
+        if (id is null || id == view.Id || id == automaticViewId) return false;
         automaticViewId = id;
         Invalidate(); Report("已识别楼层，正在切换地图图层…");
         AutomaticViewSelected?.Invoke(id);
+        return true;
     }
 
     /// <summary>
