@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using BrineVel.App;
+using BrineVel.Auth;
 using BrineVel.App.MapTracking;
 
 namespace BrineVel.Tests.App;
@@ -100,4 +101,13 @@ public sealed class MapDataTests : IDisposable
     [Fact]
     public void DailyPasswordsRefuseMalformedJson() =>
         Assert.ThrowsAny<System.Text.Json.JsonException>(() => DailyMapPasswords.Parse("""{"date":"2025-01-01","entries":{""", new DateOnly(2025, 1, 1)));
+
+    [Theory]
+    [InlineData(ProductSessionState.Authenticated, true, true)]
+    [InlineData(ProductSessionState.NoModelEntitlement, true, true)]
+    [InlineData(ProductSessionState.Authenticated, false, false)]
+    [InlineData(ProductSessionState.SignedOut, true, false)]
+    [InlineData(ProductSessionState.DeviceRevoked, true, false)]
+    public void MapPaneNeedsASignedInAccount(ProductSessionState state, bool hasProfile, bool allowed) =>
+        Assert.Equal(allowed, MapAccessPolicy.Allows(state, hasProfile));
 }
