@@ -34,7 +34,6 @@ public partial class MainWindow
     private readonly ClientObservationActivitySampler _observationActivity = new();
     private readonly object _observationIdentityGate = new();
     private bool _closing;
-    private bool _exitConfirmed;
     private UsageStatisticsPreference? _appliedUsagePreference;
     private ObservationStatisticsPolicy? _usagePolicy;
     private ObservationReporter? _observationReporter;
@@ -149,10 +148,7 @@ public partial class MainWindow
             _settings.CloseBehavior = (CloseBehavior)closing.SelectedIndex;
             SaveSettings();
         };
-        var update = new Button { Content = "检查更新", Margin = new Thickness(16, 0, 16, 8), HorizontalAlignment = HorizontalAlignment.Left };
-        update.Click += async (_, _) => await CheckForUpdateAsync(window);
         var settings = new StackPanel();
-        settings.Children.Add(update);
         settings.Children.Add(closing);
         settings.Children.Add(statistics);
         var account = (UIElement)window.Content;
@@ -165,33 +161,6 @@ public partial class MainWindow
         window.Closed += (_, _) => _settingsWindow = null;
         _settingsWindow = window;
         window.Show();
-    }
-
-    /// <summary>
-    /// Asks the website for a newer client; a verified download is handed to the updater and the app
-    /// exits without the close choice.
-    /// </summary>
-    private async Task CheckForUpdateAsync(Window owner)
-    {
-        try
-        {
-            using var website = ClientSupportService.CreateProduction();
-            var check = await website.CheckForUpdatesAsync(_runtimeProfile.ClientVersion);
-            if (!check.IsUpdateAvailable)
-            {
-                MessageBox.Show(owner, $"当前已是最新版本（v{check.CurrentVersion}）。", "检查更新");
-                return;
-            }
-            _exitConfirmed = true;
-            if (!ClientCommunicationFlow.DownloadAndStartUpdater(owner, check.CurrentVersion, check.LatestVersion))
-                _exitConfirmed = false;
-        }
-        catch (Exception exception) when (exception is ClientSupportException or HttpRequestException
-            or TaskCanceledException or IOException or ArgumentException)
-        {
-            _exitConfirmed = false;
-            MessageBox.Show(owner, exception.Message, "检查更新");
-        }
     }
 
     private void SaveSettings()
@@ -246,7 +215,7 @@ public partial class MainWindow
             return;
         }
         // The user's close asks (or follows the remembered choice); an exit the app starts does not.
-        if (!_closing && !_exitConfirmed && !App.IsSessionEnding &&
+        if (!_closing && !App.IsSessionEnding &&
             Application.Current is not App { ToolRestrictionExitRequested: true })
         {
             var behavior = _settings.CloseBehavior;
