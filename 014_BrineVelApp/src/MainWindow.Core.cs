@@ -112,8 +112,8 @@ public partial class MainWindow
         _closing ? Task.FromResult(false) : _models.PrepareAsync();
 
     /// <summary>
-    /// The settings area: the account window, with the update check and the close and
-    /// usage-statistics choices the settings carry.
+    /// The settings area: the account window, with the close and usage-statistics choices the
+    /// settings carry.
     /// </summary>
     private void Settings_Click(object sender, RoutedEventArgs e)
     {

@@ -7,7 +7,6 @@ using BrineVel.Core;
 using BrineVel.Inference.ModelPackages;
 using BrineVel.Inference.Pipeline;
 using BrineVel.Platform.Windows;
-using BrineVel.PriceSync;
 
 namespace BrineVel.App;
 
@@ -24,8 +23,8 @@ public partial class MainWindow
     private ShortcutAction? _capturingShortcut;
     /// <summary>The shortcuts bound in this run; none until the user sets one.</summary>
     private Dictionary<ShortcutAction, ShortcutBinding> _shortcuts = [];
-    private HttpsPriceTransport? _priceTransport;
-    private PriceSyncService? _priceSync;
+    /// <summary>The signed price feed, read as the economy's signed source reads it.</summary>
+    private SignedPriceEconomySource.LiveReader? _priceReader;
 
     private WgcCaptureSession? _capture => _worker.Capture;
     private InventoryPageGatedRecognizer? _pageGate => _worker.PageGate;
@@ -36,7 +35,8 @@ public partial class MainWindow
     private void InitializeRecognition()
     {
         _recognitionAuthorizer = new RecognitionAuthorizer(_accountRuntime.Session, () => _models.ModelState);
-        _worker = new RecognitionWorker(_recognitionAuthorizer.Evaluate, _prices, ReadSignedPricesAsync);
+        _priceReader = new SignedPriceEconomySource.LiveReader(Path.Combine(_localRoot, "recognition"));
+        _worker = new RecognitionWorker(_recognitionAuthorizer.Evaluate, _prices, _priceReader.RefreshAsync);
         _worker.Changed += () => Dispatcher.BeginInvoke(UpdateRecognitionStatus);
         _models.Changed += (_, _) => Dispatcher.BeginInvoke(UpdateRecognitionStatus);
         // Sign-out or a changed device stops recognition; the user starts it again.
@@ -61,26 +61,6 @@ public partial class MainWindow
 
     private void RecognitionSecurityInvalidated(object? sender, EventArgs e) =>
         Dispatcher.BeginInvoke(() => { if (!_closing) _worker.Stop(); });
-
-    /// <summary>The signed price feed, read as the economy's signed source reads it.</summary>
-    private async Task<Snapshot> ReadSignedPricesAsync(CancellationToken cancellation)
-    {
-        if (_priceSync is null)
-        {
-            var release = PriceReleaseConfiguration.Load(Path.Combine(AppContext.BaseDirectory, "price-sync.json"));
-            var verifier = new PackageVerifier(release.Channel,
-                new Dictionary<string, byte[]> { [release.KeyId] = Convert.FromBase64String(release.PublicKeyBase64) });
-            _priceTransport = new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly);
-            _priceSync = new PriceSyncService(_priceTransport, verifier,
-                new PriceCache(Path.Combine(_localRoot, "recognition", "signed-prices", release.Channel), verifier), release.Channel);
-            await _priceSync.InitializeAsync(cancellation).ConfigureAwait(false);
-        }
-        await _priceSync.SyncAsync(cancellation).ConfigureAwait(false);
-        var status = _priceSync.Status;
-        return status.Error is null
-            ? status.Snapshot ?? throw new PriceSyncException("price_unavailable")
-            : throw new PriceSyncException(status.Error);
-    }
 
     /// <summary>
     /// Builds the recognizer from the unlocked package for the model preparation; the bundle is
@@ -205,6 +185,6 @@ public partial class MainWindow
         _accountRuntime.SecurityContextInvalidated -= RecognitionSecurityInvalidated;
         _hotkeys?.Dispose();
         _worker.Dispose();
-        _priceTransport?.Dispose();
+        _priceReader?.Dispose();
     }
 }

@@ -84,7 +84,7 @@ internal sealed class SignedPriceEconomySource : IEconomySource, IDisposable
     public Task<LoadoutSnapshot> LoadoutsAsync(string account, int lv, CancellationToken cancellation) => loadoutSource.LoadoutsAsync(account, lv, cancellation);
     public void Dispose() => ownedReader?.Dispose();
     private sealed record MarketBatch(EconomyCatalog Catalog, HistoricalBatch Prices);
-    private sealed class LiveReader(string cacheRoot) : IDisposable
+    internal sealed class LiveReader(string cacheRoot) : IDisposable
     {
         /// <summary>
         /// Redirects are refused and each reference request gives up after 8 seconds.
