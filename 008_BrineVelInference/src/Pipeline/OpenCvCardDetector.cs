@@ -229,7 +229,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                 {
                     var a = cluster[u].Rect;
                     var b = cluster[v].Rect;
-                    // Pairs where one rectangle relates to the other by the check in A, in either
+                    // Pairs where one rectangle holds the other (ContainsWithTolerance), in either
                     // order, are skipped. Only pieces that are at most 0.2 cells apart on both
                     // axes are joined into a bounding box.
                     if (ContainsWithTolerance(a, b) || ContainsWithTolerance(b, a)) continue;
