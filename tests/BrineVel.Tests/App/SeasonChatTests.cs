@@ -35,13 +35,17 @@ public sealed class SeasonChatTests
         Assert.Equal("阿博", joined.Mentions.Single().AuthorName);
         Assert.Equal([UserId], joined.Mentions.Single().Message.MentionIds);
         Assert.Equal("op_luna", joined.Rooms.Single().Members.Single().Profile.AvatarId);
+        Assert.Equal("@阿狸 集合", joined.Messages.Single().Text);
         Assert.Equal(["u-bob"], sent.MentionIds);
+        Assert.Equal("m3", sent.Id);
         var bodies = server.Requests.Where(r => r.Route.Contains("season-chat")).Select(r => r.Body).ToArray();
         Assert.Equal($$"""{"connection_id":"c1","sequence":1,"room_id":"{{room}}"}""", bodies[0]);
         Assert.Contains("\"mention_ids\":[\"u-bob\"]", bodies[1]);
+        Assert.Contains("\"client_message_id\":\"cm-1\"", bodies[1]);
         Assert.Equal("""{"connection_id":"c1","message_id":"m2"}""", bodies[2]);
         // Leave writes the state with no room under the next sequence.
         Assert.Equal("""{"connection_id":"c1","sequence":2,"room_id":null}""", bodies[3]);
+        Assert.All(server.Requests.Where(r => r.Route.Contains("season-chat")), r => Assert.Equal("Bearer access-1", r.Request.Headers.Authorization!.ToString()));
     }
 
     [Fact]

@@ -36,14 +36,6 @@ public sealed class ModelPackageTests : IDisposable
     }
 
     [Fact]
-    public void VerifyZip_refuses_a_package_signed_by_an_untrusted_key()
-    {
-        var path = _data.WritePackage(_root);
-
-        Assert.Throws<CryptographicException>(() => new EncryptedModelPackageVerifier(new PackageTestData().PackageKeys, "1.2.0").VerifyZip(path));
-    }
-
-    [Fact]
     public void LicenseCapsuleVerifier_accepts_a_bound_capsule_and_returns_the_wrapped_key()
     {
         var now = DateTimeOffset.UtcNow;

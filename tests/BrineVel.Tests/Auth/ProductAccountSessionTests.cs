@@ -192,25 +192,6 @@ public sealed class ProductAccountSessionTests
     }
 
     [Fact]
-    public async Task Season_chat_pulse_and_send_go_out_with_the_account_token()
-    {
-        var (session, server, _) = SignedInServer();
-        await session.LoginAsync("alice", "secret-pass");
-        var message = $$"""{"id":"m1","room_id":"task-1","author_id":"{{UserId}}","text":"集合","mention_ids":[],"sent_at":"{{Time(DateTimeOffset.UtcNow)}}"}""";
-        server.On("POST /api/v1/season-chat/pulse", HttpStatusCode.OK,
-            $$"""{"room_id":"task-1","sequence":2,"rooms":[{"room_id":"task-1","members":[],"count":1}],"participants":[],"profiles":[],"messages":[{{message}}],"mentions":[]}""");
-        server.On("POST /api/v1/season-chat/messages", HttpStatusCode.OK, message);
-
-        var pulse = await session.PulseChatAsync(UserId, new SeasonChatStateWrite("c1", 1, "task-1"), CancellationToken.None);
-        var sent = await session.SendChatAsync(UserId, new SeasonChatMessageWrite("c1", 2, "task-1", "cm-1", "集合", []), CancellationToken.None);
-
-        Assert.Equal("集合", pulse.Messages.Single().Text);
-        Assert.Equal("m1", sent.Id);
-        Assert.Contains("\"client_message_id\":\"cm-1\"", server.Requests.Last().Body);
-        Assert.All(server.Requests.Where(r => r.Route.Contains("season-chat")), r => Assert.Equal("Bearer access-1", r.Request.Headers.Authorization!.ToString()));
-    }
-
-    [Fact]
     public async Task Season_progress_is_read_and_a_conflict_comes_back_as_a_result()
     {
         var (session, server, _) = SignedInServer();

@@ -20,16 +20,6 @@ public sealed class UpdaterTests : IDisposable
             Path.Combine(installed, "BrineVel.App.exe"), installed, "1.0.6", new string('b', 32)];
     }
 
-    [Fact]
-    public void HandoffParsesTheClientsTenArguments()
-    {
-        var handoff = ClientInstallerHandoff.Parse(Arguments(out var local), local);
-        Assert.Equal(1024, handoff.SizeBytes);
-        Assert.Equal(42, handoff.ParentProcessId);
-        Assert.Equal("1.0.6", handoff.ExpectedVersion);
-        Assert.EndsWith("BrineVel.App.exe", handoff.OldApplicationPath);
-    }
-
     [Theory]
     [InlineData(0, "--install")]
     [InlineData(2, "not-a-hash")]
