@@ -25,7 +25,7 @@ public sealed class EconomySourceTests : IDisposable
         var observed = DateTimeOffset.UtcNow.AddHours(-1);
         feed.Publish(42, [SignedFeed.Item(1001, "AKM突击步枪", 50000, observed), SignedFeed.Item(2001, "7.62x39mm PS", 900, observed),
             SignedFeed.Item(9, "未收录物资", 10, observed)]);
-        var service = new PriceSyncService(new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly, new StubHandler(feed.Respond)),
+        var service = new PriceSyncService(new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly, new ReplyHandler(feed.Respond)),
             feed.Verifier(), new PriceCache(_root, feed.Verifier()), SignedFeed.Channel);
         using var source = new SignedPriceEconomySource(async cancellation =>
         {
@@ -67,7 +67,7 @@ public sealed class EconomySourceTests : IDisposable
     [Fact]
     public async Task Yunmaku_page_gives_a_two_hour_quote_read_as_china_time()
     {
-        var handler = new StubHandler(request => request.RequestUri!.Query.Contains(Uri.EscapeDataString("HVK旋风强化导气"))
+        var handler = new ReplyHandler(request => request.RequestUri!.Query.Contains(Uri.EscapeDataString("HVK旋风强化导气"))
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Page(), Encoding.UTF8) }
             : new HttpResponseMessage(HttpStatusCode.NotFound));
 

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using BrineVel.Auth;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 
 namespace BrineVel.Tests.Auth;
@@ -53,7 +52,7 @@ internal sealed class PackageTestData
             ciphertexts.Add(cipher);
         }
         var manifest = Encoding.UTF8.GetBytes($$"""{"schema_version":1,"artifact_type":"encrypted_model_package","package_id":"pkg-1","package_version":"{{packageVersion}}","model_version":"m1","created_at":"2025-01-01T00:00:00Z","signing_key_id":"{{PackageKeyId}}","compatibility":{"minimum_client_version":"1.0.0","model_contract_version":"mc1","input_contract_version":"in1","output_contract_version":"out1","class_count":2},"encryption":{"algorithm":"AES-256-GCM","dek_key_id":"dek-1","nonce_bytes":12,"tag_bytes":16,"aad_version":1},"files":[{{string.Join(',', files)}}]}""");
-        var signature = Sign(PackageKey, EncryptedModelPackageVerifier.SignatureDomain, manifest);
+        var signature = TestSigning.Ed25519(PackageKey, EncryptedModelPackageVerifier.SignatureDomain, manifest);
         if (tamper == "manifest") manifest = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(manifest).Replace("\"class_count\":2", "\"class_count\":3"));
         if (tamper == "ciphertext") ciphertexts[1][0] ^= 0x01;
 
@@ -75,7 +74,7 @@ internal sealed class PackageTestData
             ArtifactIds, Convert.ToBase64String(DeviceKey.Encrypt(Dek, RSAEncryptionPadding.OaepSHA256)), "RSA-OAEP-SHA256",
             AuthData.Time(issuedAt), AuthData.Time(issuedAt), AuthData.Time(issuedAt + lifetime), AuthData.Time(issuedAt.AddDays(30)),
             "1.0.0", LicenseKeyId, new LicenseSignatureEnvelope("Ed25519", LicenseKeyId, ""));
-        var signature = Sign(LicenseKey, LicenseCapsuleVerifier.Domain, CanonicalJson.Serialize(unsigned.ToUnsigned()));
+        var signature = TestSigning.Ed25519(LicenseKey, LicenseCapsuleVerifier.Domain, CanonicalJson.Serialize(unsigned.ToUnsigned()));
         return unsigned with { Signature = new LicenseSignatureEnvelope("Ed25519", LicenseKeyId, Convert.ToBase64String(signature)) };
     }
 
@@ -86,15 +85,6 @@ internal sealed class PackageTestData
     {
         using var stream = zip.CreateEntry(name, CompressionLevel.NoCompression).Open();
         stream.Write(data);
-    }
-
-    private static byte[] Sign(Ed25519PrivateKeyParameters key, byte[] domain, byte[] message)
-    {
-        var signer = new Ed25519Signer();
-        signer.Init(true, key);
-        signer.BlockUpdate(domain, 0, domain.Length);
-        signer.BlockUpdate(message, 0, message.Length);
-        return signer.GenerateSignature();
     }
 
     private static string Hex(byte[] value) => Convert.ToHexString(value).ToLowerInvariant();

@@ -14,7 +14,7 @@ public sealed class HttpsPriceTransportTests
     [InlineData("https://api.price-feed.example:8443/api/v3/manifest")]
     public async Task OriginPinRefusesAnotherHost(string path)
     {
-        var handler = new StubHandler(_ => Ok());
+        var handler = new ReplyHandler(_ => Ok());
         using var transport = new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly, handler);
 
         var error = await Assert.ThrowsAsync<PriceSyncException>(() => transport.GetAsync(path, null, 1024, default));
@@ -26,7 +26,7 @@ public sealed class HttpsPriceTransportTests
     [Fact]
     public async Task AnonymousModeSendsNoToken()
     {
-        var handler = new StubHandler(_ => Ok());
+        var handler = new ReplyHandler(_ => Ok());
         using var transport = new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly, handler);
 
         await transport.GetAsync("api/v3/manifest", null, 1024, default);
@@ -38,7 +38,7 @@ public sealed class HttpsPriceTransportTests
     public async Task Unauthorized401RefreshesOnceAndRetriesWithNewToken()
     {
         var refresh = new string('r', 40);
-        var handler = new StubHandler(request => request.RequestUri!.AbsolutePath == "/api/v1/auth/refresh"
+        var handler = new ReplyHandler(request => request.RequestUri!.AbsolutePath == "/api/v1/auth/refresh"
             ? Ok($$"""{"token_type":"bearer","access_token":"new","refresh_token":"{{new string('n', 40)}}","expires_in":900}""")
             : request.Headers.Authorization?.Parameter == "new" ? Ok() : new HttpResponseMessage(HttpStatusCode.Unauthorized));
         var store = new MemoryCredentials(new TokenPair("bearer", "old", refresh, 900));

@@ -14,7 +14,7 @@ public sealed class PriceSyncServiceTests : IDisposable
     public void Dispose() { if (Directory.Exists(_root)) Directory.Delete(_root, true); }
 
     private PriceSyncService Service(HttpsPriceTransport? transport = null) =>
-        new(transport ?? new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly, new StubHandler(_feed.Respond)),
+        new(transport ?? new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly, new ReplyHandler(_feed.Respond)),
             _feed.Verifier(), new PriceCache(_root, _feed.Verifier()), SignedFeed.Channel);
 
     private async Task<PriceSyncService> SyncedOnce()
@@ -97,7 +97,7 @@ public sealed class PriceSyncServiceTests : IDisposable
     public async Task Http403DropsTokenAndKeepsLastGood(bool authenticated, string code)
     {
         var store = new MemoryCredentials(new TokenPair("bearer", "access", new string('r', 40), 900));
-        var handler = new StubHandler(_ => new HttpResponseMessage(HttpStatusCode.Forbidden));
+        var handler = new ReplyHandler(_ => new HttpResponseMessage(HttpStatusCode.Forbidden));
         var service = Service(authenticated ? new HttpsPriceTransport(store, handler) : new HttpsPriceTransport(PriceAccessMode.AnonymousReadOnly, handler));
 
         await service.SyncAsync();

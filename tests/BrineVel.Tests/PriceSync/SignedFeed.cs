@@ -3,7 +3,6 @@ using System.Net;
 using System.Text.Json;
 using BrineVel.PriceSync;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 
 namespace BrineVel.Tests.PriceSync;
@@ -40,10 +39,7 @@ internal sealed class SignedFeed
             items.Max(i => i.ExpiresAt), items.Length, Reference("full", full, null), delta is null ? null! : Reference("delta", delta, deltaBase));
         using var document = JsonDocument.Parse(PriceJson.Write(manifest));
         var canonical = PackageVerifier.Canonical(document.RootElement);
-        var signer = new Ed25519Signer();
-        signer.Init(true, _key);
-        signer.BlockUpdate(canonical, 0, canonical.Length);
-        var signature = signer.GenerateSignature();
+        var signature = TestSigning.Ed25519(_key, canonical);
         if (tamperSignature) signature[0] ^= 1;
         if (tamperGzip) full[^1] ^= 1;
         Files["/api/v3/manifest"] = PriceJson.Write(new Delivery("fresh", "", manifest, new Signature("Ed25519", "k1", Convert.ToBase64String(signature))));
@@ -65,20 +61,6 @@ internal sealed class SignedFeed
         using var output = new MemoryStream();
         using (var gzip = new GZipStream(output, CompressionLevel.Fastest)) gzip.Write(json);
         return output.ToArray();
-    }
-}
-
-/// <summary>Answers every request through a function and keeps what was sent.</summary>
-internal sealed class StubHandler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
-{
-    public List<(HttpRequestMessage Request, string Body)> Sent { get; } = new();
-
-    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
-    {
-        Sent.Add((request, request.Content is null ? "" : await request.Content.ReadAsStringAsync(cancellation)));
-        var response = respond(request);
-        response.RequestMessage = request;
-        return response;
     }
 }
 

@@ -21,7 +21,7 @@ public sealed class ClientCommunicationTests : IDisposable
     private const string Website = "<p><a href=\"" + InstallerUrl + "\">Windows 下载</a></p>";
 
     private static ClientCommunicationService Service(string body, string mediaType = "application/json") =>
-        new(new HttpClient(new CommunicationHandler(_ => CommunicationHandler.Reply(body, mediaType))));
+        new(new HttpClient(new ReplyHandler(_ => ReplyHandler.Reply(body, mediaType))));
 
     [Fact]
     public async Task AnnouncementsRefreshIntoTheStorePinnedFirstAndUnread()
@@ -86,9 +86,9 @@ public sealed class ClientCommunicationTests : IDisposable
     [Fact]
     public async Task UpdateCheckConfirmsTheReleaseTheWebsiteLists()
     {
-        var handler = new CommunicationHandler(request => request.RequestUri!.Host == "api.client-service.example"
-            ? CommunicationHandler.Reply(Release(), "application/json")
-            : CommunicationHandler.Reply(Website, "text/html"));
+        var handler = new ReplyHandler(request => request.RequestUri!.Host == "api.client-service.example"
+            ? ReplyHandler.Reply(Release(), "application/json")
+            : ReplyHandler.Reply(Website, "text/html"));
         using var service = new ClientCommunicationService(new HttpClient(handler));
         using var website = new ClientSupportService(new HttpClient(handler));
 
@@ -153,8 +153,8 @@ public sealed class ClientCommunicationTests : IDisposable
     public async Task InstallerDownloadIsVerifiedAndCachedUnderItsHash()
     {
         var release = await ReleaseFor(Installer);
-        using var download = new ClientInstallerDownload(new HttpClient(new CommunicationHandler(
-            _ => CommunicationHandler.Reply(Installer, "application/octet-stream"))));
+        using var download = new ClientInstallerDownload(new HttpClient(new ReplyHandler(
+            _ => ReplyHandler.Reply(Installer, "application/octet-stream"))));
 
         var path = await download.DownloadAsync(release, _root);
 
@@ -172,8 +172,8 @@ public sealed class ClientCommunicationTests : IDisposable
         var served = fault == "header" ? new byte[] { (byte)'P', (byte)'K', 1, 2 } : Installer;
         var release = await ReleaseFor(fault == "hash" ? [(byte)'M', (byte)'Z', 9, 9] : served);
         if (fault == "size") served = [.. served, 0];
-        using var download = new ClientInstallerDownload(new HttpClient(new CommunicationHandler(
-            _ => CommunicationHandler.Reply(served, "application/octet-stream",
+        using var download = new ClientInstallerDownload(new HttpClient(new ReplyHandler(
+            _ => ReplyHandler.Reply(served, "application/octet-stream",
                 fault == "status" ? HttpStatusCode.PartialContent : HttpStatusCode.OK))));
 
         var error = await Assert.ThrowsAsync<ClientSupportException>(() => download.DownloadAsync(release, _root));
