@@ -12,6 +12,7 @@ using BrineVel.Platform.Windows;
 using BrineVel.PriceSync;
 using BrineVel.Tests.Inference;
 using BrineVel.Tests.InferencePipeline;
+using Microsoft.Extensions.Time.Testing;
 
 namespace BrineVel.Tests.App;
 
@@ -19,13 +20,6 @@ public sealed class RecognitionTests
 {
     private const string ClassifierId = "general-cls-test-onnx-dynamic";
     private const string LabelsPath = "labels/general-cls-test.json";
-
-    /// <summary>The boxes the UI detector reports for the page the test draws.</summary>
-    private sealed class PageDetector(IReadOnlyList<YoloDetection> detections) : IItemDetector
-    {
-        public IReadOnlyList<YoloDetection> Detect(ReadOnlyMemory<byte> bgra, int width, int height, int stride) => detections;
-        public void Dispose() { }
-    }
 
     /// <summary>
     /// The tiny ONNX classifier's package with catalogue names in its class map; the class it
@@ -96,9 +90,9 @@ public sealed class RecognitionTests
             UseGeneralClassifierOnly = true, LocalizedTitleOcrBudget = 0,
             GeneralClassifierThreshold = 0.4f, GeneralClassifierMinimumConfidence = 0.4f, GeneralClassifierMinimumMargin = 0.1f,
         };
-        using var recognizer = new WindowsFrameRecognizer(new PageDetector(detections), null,
+        using var recognizer = new WindowsFrameRecognizer(new FixedDetector(detections), null,
             new OrtItemClassifier(package, ClassifierId, InferenceProvider.Cpu), null, names, options: options);
-        var time = new ManualTime();
+        var time = new FakeTimeProvider();
         // The worker is not disposed here: that closes its overlay window, which is WPF.
         var worker = new RecognitionWorker(() => new RecognitionGateDecision(false, "login_required", null),
             SignedPrices(DateTimeOffset.UtcNow), time: time);

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using BrineVel.Auth;
+using Microsoft.Extensions.Time.Testing;
 using static BrineVel.Tests.Auth.AuthData;
 
 namespace BrineVel.Tests.Auth;
@@ -75,7 +76,7 @@ public sealed class AccountRulesTests
     [Fact]
     public void ServerTimeProvider_follows_the_server_and_never_runs_backwards()
     {
-        var local = new ManualClock(new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero));
+        var local = new FakeTimeProvider(new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero));
         var time = new ServerTimeProvider(local);
         var server = local.GetUtcNow().AddHours(1);
 
@@ -94,14 +95,5 @@ public sealed class AccountRulesTests
         local.Advance(TimeSpan.FromMinutes(3));
         Assert.False(time.TrySynchronize(server.AddHours(5), started, local.GetTimestamp()));
         Assert.True(time.GetUtcNow() < server.AddHours(1));
-    }
-
-    private sealed class ManualClock(DateTimeOffset start) : TimeProvider
-    {
-        private long _ticks;
-        public void Advance(TimeSpan by) => _ticks += by.Ticks;
-        public override DateTimeOffset GetUtcNow() => start.AddTicks(_ticks);
-        public override long GetTimestamp() => _ticks;
-        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
     }
 }

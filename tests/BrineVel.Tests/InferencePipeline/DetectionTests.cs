@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using BrineVel.Inference.Pipeline;
 using BrineVel.Recognition;
+using Microsoft.Extensions.Time.Testing;
 
 namespace BrineVel.Tests.InferencePipeline;
 
@@ -36,7 +37,7 @@ public sealed class DetectionTests
                 for (var x = 0; x < template.Width; x++)
                     PipelineImages.Fill(pixels, width, 200 + x, 100 + y, 201 + x, 101 + y, values[y * template.Width + x]);
         }
-        using var detector = new InventoryPageHeaderDetector(new ManualTime());
+        using var detector = new InventoryPageHeaderDetector(new FakeTimeProvider());
 
         var match = detector.Detect(PipelineImages.Frame(pixels, width, height));
 
@@ -44,7 +45,7 @@ public sealed class DetectionTests
         Assert.Equal("本局收获", match.Title);
         Assert.InRange(match.Bounds.Left, 195, 205);
         Assert.InRange(match.Bounds.Top, 95, 105);
-        using var blankDetector = new InventoryPageHeaderDetector(new ManualTime());
+        using var blankDetector = new InventoryPageHeaderDetector(new FakeTimeProvider());
         Assert.Null(blankDetector.Detect(PipelineImages.Frame(PipelineImages.Blank(width, height, 20), width, height)));
     }
 

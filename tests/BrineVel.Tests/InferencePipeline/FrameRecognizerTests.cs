@@ -6,12 +6,6 @@ namespace BrineVel.Tests.InferencePipeline;
 
 public sealed class FrameRecognizerTests
 {
-    private sealed class FixedDetector(IReadOnlyList<YoloDetection> detections) : IItemDetector
-    {
-        public IReadOnlyList<YoloDetection> Detect(ReadOnlyMemory<byte> bgra, int width, int height, int stride) => detections;
-        public void Dispose() { }
-    }
-
     private sealed class FixedClassifier(string name) : IItemClassifier
     {
         public int Images { get; private set; }

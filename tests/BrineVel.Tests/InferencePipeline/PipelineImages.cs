@@ -77,10 +77,9 @@ internal static class PipelineImages
     }
 }
 
-internal sealed class ManualTime : TimeProvider
+/// <summary>The boxes the UI detector reports for the page the test draws.</summary>
+internal sealed class FixedDetector(IReadOnlyList<YoloDetection> detections) : IItemDetector
 {
-    public long Ticks { get; set; } = 1;
-    public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-    public override long GetTimestamp() => Ticks;
-    public void Advance(TimeSpan by) => Ticks += by.Ticks;
+    public IReadOnlyList<YoloDetection> Detect(ReadOnlyMemory<byte> bgra, int width, int height, int stride) => detections;
+    public void Dispose() { }
 }

@@ -3,6 +3,7 @@ using BrineVel.Inference.Ocr;
 using BrineVel.Inference.Pipeline;
 using BrineVel.Inference.Postprocessing;
 using BrineVel.Recognition;
+using Microsoft.Extensions.Time.Testing;
 
 namespace BrineVel.Tests.InferencePipeline;
 
@@ -39,7 +40,7 @@ public sealed class RecognitionTests
     [Fact]
     public void PageGateRunsTheInnerRecognizerOnlyOnceThePageIsConfirmed()
     {
-        var time = new ManualTime();
+        var time = new FakeTimeProvider();
         var header = new FixedHeader("本局收获");
         var inner = new CountingRecognizer();
         // The safe-box summary loads its embedded caption template when the gate is built.

@@ -1,32 +1,26 @@
 using System.Runtime.InteropServices;
 using BrineVel.Core;
 using BrineVel.Platform.Windows;
+using Microsoft.Extensions.Time.Testing;
 
 namespace BrineVel.Tests.PlatformWindows;
 
 public sealed class CaptureTests
 {
-    private sealed class ManualTime : TimeProvider
-    {
-        public long Now;
-        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-        public override long GetTimestamp() => Now;
-    }
-
     [Fact]
     public void ReadbackCadenceGrantsOncePerIntervalUnlessTheGeometryChanges()
     {
-        var time = new ManualTime();
+        var time = new FakeTimeProvider();
         var cadence = new CaptureReadbackCadence(time);
         var interval = TimeSpan.FromMilliseconds(150);
 
         Assert.True(cadence.TryAcquire(interval, 1));
-        time.Now += TimeSpan.FromMilliseconds(100).Ticks;
+        time.Advance(TimeSpan.FromMilliseconds(100));
         Assert.False(cadence.TryAcquire(interval, 1));
         Assert.True(cadence.TryAcquire(interval, 2));
-        time.Now += TimeSpan.FromMilliseconds(149).Ticks;
+        time.Advance(TimeSpan.FromMilliseconds(149));
         Assert.False(cadence.TryAcquire(interval, 2));
-        time.Now += TimeSpan.FromMilliseconds(1).Ticks;
+        time.Advance(TimeSpan.FromMilliseconds(1));
         Assert.True(cadence.TryAcquire(interval, 2));
         cadence.Reset();
         Assert.True(cadence.TryAcquire(interval, 2));
