@@ -48,14 +48,7 @@ public sealed class RecognitionTests
     {
         const int width = 1280;
         var pixels = PipelineImages.Blank(width, 720, 20);
-        var template = InventoryPageHeaderTemplates.All.Single(item => item.Title == "本局收获");
-        using (var gray = template.Render())
-        {
-            gray.GetArray(out byte[] values);
-            for (var y = 0; y < template.Height; y++)
-                for (var x = 0; x < template.Width; x++)
-                    PipelineImages.Fill(pixels, width, 200 + x, 100 + y, 201 + x, 101 + y, values[y * template.Width + x]);
-        }
+        PipelineImages.Title(pixels, width, "本局收获", 200, 100);
         PipelineImages.Fill(pixels, width, 600, 200, 1020, 500, 50);
         var cards = PipelineImages.Grid(pixels, width, 650, 280, 3, 2, 64, 64);
         var detections = new List<YoloDetection>

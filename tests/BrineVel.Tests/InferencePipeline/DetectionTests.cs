@@ -28,15 +28,8 @@ public sealed class DetectionTests
     public void HeaderDetectorRecognisesTheRenderedTitleAndRefusesABlankFrame()
     {
         const int width = 1280, height = 720;
-        var template = InventoryPageHeaderTemplates.All.Single(item => item.Title == "本局收获");
         var pixels = PipelineImages.Blank(width, height, 20);
-        using (var gray = template.Render())
-        {
-            gray.GetArray(out byte[] values);
-            for (var y = 0; y < template.Height; y++)
-                for (var x = 0; x < template.Width; x++)
-                    PipelineImages.Fill(pixels, width, 200 + x, 100 + y, 201 + x, 101 + y, values[y * template.Width + x]);
-        }
+        PipelineImages.Title(pixels, width, "本局收获", 200, 100);
         using var detector = new InventoryPageHeaderDetector(new FakeTimeProvider());
 
         var match = detector.Detect(PipelineImages.Frame(pixels, width, height));

@@ -53,6 +53,17 @@ internal static class PipelineImages
         return bounds;
     }
 
+    /// <summary>Pastes the page title rendered from the embedded header templates at (left, top).</summary>
+    public static void Title(byte[] pixels, int width, string title, int left, int top)
+    {
+        var template = InventoryPageHeaderTemplates.All.Single(item => item.Title == title);
+        using var gray = template.Render();
+        gray.GetArray(out byte[] values);
+        for (var y = 0; y < template.Height; y++)
+            for (var x = 0; x < template.Width; x++)
+                Fill(pixels, width, left + x, top + y, left + x + 1, top + y + 1, values[y * template.Width + x]);
+    }
+
     public static CapturedFrame Frame(byte[] pixels, int width, int height, string target = "game") =>
         new(FrameId.New(), DateTimeOffset.UnixEpoch, new TargetId(target), width, height, width * 4, CapturePixelFormat.Bgra8,
             pixels, new WindowRect(0, 0, width, height), 96, "monitor-1");
