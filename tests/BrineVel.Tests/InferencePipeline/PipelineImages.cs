@@ -53,6 +53,17 @@ internal static class PipelineImages
         return bounds;
     }
 
+    /// <summary>Pastes the page title rendered from the embedded header templates at (left, top).</summary>
+    public static void Title(byte[] pixels, int width, string title, int left, int top)
+    {
+        var template = InventoryPageHeaderTemplates.All.Single(item => item.Title == title);
+        using var gray = template.Render();
+        gray.GetArray(out byte[] values);
+        for (var y = 0; y < template.Height; y++)
+            for (var x = 0; x < template.Width; x++)
+                Fill(pixels, width, left + x, top + y, left + x + 1, top + y + 1, values[y * template.Width + x]);
+    }
+
     public static CapturedFrame Frame(byte[] pixels, int width, int height, string target = "game") =>
         new(FrameId.New(), DateTimeOffset.UnixEpoch, new TargetId(target), width, height, width * 4, CapturePixelFormat.Bgra8,
             pixels, new WindowRect(0, 0, width, height), 96, "monitor-1");
@@ -77,10 +88,9 @@ internal static class PipelineImages
     }
 }
 
-internal sealed class ManualTime : TimeProvider
+/// <summary>The boxes the UI detector reports for the page the test draws.</summary>
+internal sealed class FixedDetector(IReadOnlyList<YoloDetection> detections) : IItemDetector
 {
-    public long Ticks { get; set; } = 1;
-    public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-    public override long GetTimestamp() => Ticks;
-    public void Advance(TimeSpan by) => Ticks += by.Ticks;
+    public IReadOnlyList<YoloDetection> Detect(ReadOnlyMemory<byte> bgra, int width, int height, int stride) => detections;
+    public void Dispose() { }
 }
