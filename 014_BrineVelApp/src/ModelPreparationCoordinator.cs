@@ -59,9 +59,6 @@ internal sealed class ModelPreparationCoordinator : IDisposable
 
     public event EventHandler<ModelPreparationSnapshot>? Changed;
 
-    /// <summary>False when the trust configuration is missing or not the one the gate pins.</summary>
-    public bool IsConfigured => _runtime is not null;
-
     /// <summary>The recognizer of the active model; null until one is ready and after it is invalidated.</summary>
     public IDisposable? Current { get; private set; }
 

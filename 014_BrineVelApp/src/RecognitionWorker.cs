@@ -7,7 +7,7 @@ using BrineVel.PriceSync;
 
 namespace BrineVel.App;
 
-internal sealed record RecognitionWorkerStatistics(bool IsRunning, long ProcessedFrames, long FailedFrames);
+internal sealed record RecognitionWorkerStatistics(bool IsRunning, long FailedFrames);
 
 /// <summary>
 /// The recognition behind the main window: captures the Delta Force window into a newest-frame
@@ -32,7 +32,6 @@ internal sealed class RecognitionWorker : IDisposable
     private bool _overlayEnabled = true;
     private int _running;
     private long _run;
-    private long _processed;
     private long _failed;
 
     internal RecognitionWorker(
@@ -59,10 +58,6 @@ internal sealed class RecognitionWorker : IDisposable
 
     internal InventoryPageGatedRecognizer? PageGate { get; private set; }
 
-    internal RecognitionDisplayScope Scope { get; set; } = RecognitionDisplayScope.All;
-
-    internal OverlayPriceAppearance Appearance { get; set; } = OverlayPriceAppearance.Default;
-
     internal bool IsRequested => _requested;
 
     internal bool OverlayEnabled
@@ -77,7 +72,7 @@ internal sealed class RecognitionWorker : IDisposable
     }
 
     internal RecognitionWorkerStatistics Statistics => new(
-        Volatile.Read(ref _running) != 0, Interlocked.Read(ref _processed), Interlocked.Read(ref _failed));
+        Volatile.Read(ref _running) != 0, Interlocked.Read(ref _failed));
 
     /// <summary>
     /// Status lines of the recognition pane. Without a price snapshot the catalog still says why:
@@ -105,7 +100,7 @@ internal sealed class RecognitionWorker : IDisposable
     internal LabelFrame Process(CapturedFrame frame)
     {
         var gate = PageGate ?? throw new InvalidOperationException("识别器尚未就绪。");
-        var labels = RecognitionDisplayFilter.Apply(gate.Recognize(frame), Scope);
+        var labels = RecognitionDisplayFilter.Apply(gate.Recognize(frame), RecognitionDisplayScope.All);
         return PriceLabelEnricher.Apply(labels, _prices, _time.GetUtcNow());
     }
 
@@ -221,9 +216,7 @@ internal sealed class RecognitionWorker : IDisposable
                     }
                     try
                     {
-                        var shown = Process(frame);
-                        Interlocked.Increment(ref _processed);
-                        Present(shown, target);
+                        Present(Process(frame), target);
                     }
                     catch (Exception exception)
                     {
@@ -253,7 +246,7 @@ internal sealed class RecognitionWorker : IDisposable
         _dispatcher?.BeginInvoke(() =>
         {
             if (!_requested || _overlay is null) return;
-            _overlay.Show(_overlayEnabled ? OverlayLayout.Create(frame, snapshot, OverlayDisplayMode.ProductName, Appearance) : null);
+            _overlay.Show(_overlayEnabled ? OverlayLayout.Create(frame, snapshot, OverlayDisplayMode.ProductName, OverlayPriceAppearance.Default) : null);
         });
     }
 
