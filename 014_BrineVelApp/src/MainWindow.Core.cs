@@ -112,7 +112,8 @@ public partial class MainWindow
         _closing ? Task.FromResult(false) : _models.PrepareAsync();
 
     /// <summary>
-    /// The settings area: the account window, with the usage-statistics choice the settings carry.
+    /// The settings area: the account window, with the close and usage-statistics choices the
+    /// settings carry.
     /// </summary>
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
@@ -135,11 +136,26 @@ public partial class MainWindow
             SaveSettings();
             ApplyUsageStatisticsPreference();
         };
+        // The remembered close choice can be changed back here.
+        var closing = new ComboBox
+        {
+            ItemsSource = new[] { "关闭主窗口时每次询问", "关闭主窗口时最小化", "关闭主窗口时退出程序" },
+            SelectedIndex = (int)_settings.CloseBehavior,
+            Margin = new Thickness(16, 0, 16, 8),
+        };
+        closing.SelectionChanged += (_, _) =>
+        {
+            _settings.CloseBehavior = (CloseBehavior)closing.SelectedIndex;
+            SaveSettings();
+        };
+        var settings = new StackPanel();
+        settings.Children.Add(closing);
+        settings.Children.Add(statistics);
         var account = (UIElement)window.Content;
         window.Content = null;
         var panel = new DockPanel();
-        DockPanel.SetDock(statistics, Dock.Bottom);
-        panel.Children.Add(statistics);
+        DockPanel.SetDock(settings, Dock.Bottom);
+        panel.Children.Add(settings);
         panel.Children.Add(account);
         window.Content = panel;
         window.Closed += (_, _) => _settingsWindow = null;
