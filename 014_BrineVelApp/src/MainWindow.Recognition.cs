@@ -25,6 +25,8 @@ public partial class MainWindow
     private Dictionary<ShortcutAction, ShortcutBinding> _shortcuts = [];
     /// <summary>The signed price feed, read as the economy's signed source reads it.</summary>
     private SignedPriceEconomySource.LiveReader? _priceReader;
+    /// <summary>Keeps the recognition prices current every five minutes while the window is open.</summary>
+    private readonly CancellationTokenSource _priceRefreshStop = new();
 
     private WgcCaptureSession? _capture => _worker.Capture;
     private InventoryPageGatedRecognizer? _pageGate => _worker.PageGate;
@@ -38,6 +40,7 @@ public partial class MainWindow
         _priceReader = new SignedPriceEconomySource.LiveReader(Path.Combine(_localRoot, "recognition"));
         _worker = new RecognitionWorker(_recognitionAuthorizer.Evaluate, _prices, _priceReader.RefreshAsync);
         _worker.Changed += () => Dispatcher.BeginInvoke(UpdateRecognitionStatus);
+        new PriceAutoRefreshLoop(_worker.SynchronizePricesAsync).Start(_priceRefreshStop.Token);
         _models.Changed += (_, _) => Dispatcher.BeginInvoke(UpdateRecognitionStatus);
         // Sign-out or a changed device stops recognition; the user starts it again.
         _accountRuntime.SecurityContextInvalidated += RecognitionSecurityInvalidated;
@@ -185,6 +188,7 @@ public partial class MainWindow
         _accountRuntime.SecurityContextInvalidated -= RecognitionSecurityInvalidated;
         _hotkeys?.Dispose();
         _worker.Dispose();
+        _priceRefreshStop.Cancel();
         _priceReader?.Dispose();
     }
 }
