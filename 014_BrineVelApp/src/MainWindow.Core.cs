@@ -74,6 +74,7 @@ public partial class MainWindow
         InitializeComponent();
         InitializeRecognition();
         _accountRuntime.AccountChanged += AccountChanged;
+        _accountRuntime.Session.UserPresentationChanged += UserPresentationChanged;
         StartClientObservation();
         SelectFeature("Recognition");
         UpdateSidebarAccount();
@@ -100,6 +101,16 @@ public partial class MainWindow
             UpdateSidebarAccount();
             _economyShell?.AccountChanged();
             await RefreshMapAccessAsync();
+        });
+    }
+
+    // The profile editor's save changes the nickname or avatar the sidebar shows.
+    private void UserPresentationChanged(object? sender, EventArgs e)
+    {
+        if (_closing) return;
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (!_closing) UpdateSidebarAccount();
         });
     }
 
@@ -252,6 +263,7 @@ public partial class MainWindow
         StopRecognition();
         StopCopyFeedback();
         _accountRuntime.AccountChanged -= AccountChanged;
+        _accountRuntime.Session.UserPresentationChanged -= UserPresentationChanged;
         _settingsWindow?.Close();
         _mapBrowser?.RevokeAccess();
         _seasonTasks?.Dispose();

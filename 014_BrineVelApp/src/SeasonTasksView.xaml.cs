@@ -700,8 +700,8 @@ public partial class SeasonTasksView : UserControl, IDisposable
             // Only ids whose "@nickname" still appears in the text are sent, so a mention the user
             // deleted by hand is not delivered.
             var mentions = _mentions.GetValueOrDefault(room)?
-                .Where(id => text.Contains("@" + _session.Profile(id)?.Profile.Nickname,
-                                           StringComparison.Ordinal)).ToArray() ?? Array.Empty<string>();
+                .Where(id => _session.Profile(id)?.Profile.Nickname is { } nickname
+                             && text.Contains("@" + nickname, StringComparison.Ordinal)).ToArray() ?? Array.Empty<string>();
             await _session.SendAsync(text, mentions);
             if (_disposed) return;
             // The draft and its mention ids are dropped only if the draft still equals what was
