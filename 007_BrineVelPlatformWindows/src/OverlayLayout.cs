@@ -516,7 +516,7 @@ public static class OverlayLayout
         return (text, tone);
     }
 
-    private static Size Measure(
+    internal static Size Measure(
         string text,
         double fontSize,
         double pixelsPerDip,
