@@ -47,27 +47,16 @@ public sealed partial class OpenCvCardDetector
         SideSupport(horizontal, rect.Bottom - 1, rect.X + 3, rect.Right - 3, rowBoundary: true),
     ];
 
+    /// <summary>
+    /// MaskCoverage along one side; a side off the gradient has no support (MaskCoverage would
+    /// still read the in-image part of its 5 px band).
+    /// </summary>
     private static double SideSupport(Mat gradient, int center, int start, int end, bool rowBoundary)
     {
-        int lineCount = rowBoundary ? gradient.Height : gradient.Width;
-        int length = rowBoundary ? gradient.Width : gradient.Height;
-        start = Math.Max(0, start);
-        end = Math.Min(length, end);
-        if (end <= start || center < 0 || center >= lineCount) return 0d;
-        var indexer = gradient.GetUnsafeGenericIndexer<byte>();
-        int supported = 0;
-        for (int offset = start; offset < end; offset++)
-        {
-            for (int line = Math.Max(0, center - 2); line <= Math.Min(lineCount - 1, center + 2); line++)
-            {
-                if (indexer[rowBoundary ? line : offset, rowBoundary ? offset : line] >= 14)
-                {
-                    supported++;
-                    break;
-                }
-            }
-        }
-        return (double)supported / (end - start);
+        if (center < 0 || center >= (rowBoundary ? gradient.Height : gradient.Width)) return 0d;
+        return rowBoundary
+            ? MaskCoverage(gradient, start, center, end, center, horizontal: true)
+            : MaskCoverage(gradient, center, start, center, end, horizontal: false);
     }
 
     /// <summary>
