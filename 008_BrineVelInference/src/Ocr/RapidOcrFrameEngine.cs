@@ -38,8 +38,9 @@ public sealed class RapidOcrEngine : IRapidOcrEngine
         {
             if (detection.InputMetadata.Count != 1 || detection.OutputMetadata.Count != 1)
                 throw new ModelPackageException("RapidOCR 检测模型输入输出数量不符合批准契约。");
-            orientation = new RapidOcrOrientationClassifier(package);
-            recognizer = new RapidOcrLineRecognizer(package);
+            // Both reuse this asset set: reading it opens a session on the recognition model.
+            orientation = new RapidOcrOrientationClassifier(assets);
+            recognizer = new RapidOcrLineRecognizer(assets);
         }
         catch
         {

@@ -15,8 +15,13 @@ public sealed class RapidOcrLineRecognizer : IDisposable
     private bool _disposed;
 
     public RapidOcrLineRecognizer(VerifiedModelPackage package)
+        : this(RapidOcrAssetSet.FromPackage(package))
     {
-        var assets = RapidOcrAssetSet.FromPackage(package);
+    }
+
+    /// <summary>Takes the asset set a caller already read, so the package is not read again.</summary>
+    internal RapidOcrLineRecognizer(RapidOcrAssetSet assets)
+    {
         _characterMap = assets.CharacterMap;
         _dynamicContract = assets.RecognitionModel.DynamicContract;
         _session = VerifiedFileReader.CreateOrtSession(assets.RecognitionModel);

@@ -15,9 +15,12 @@ public sealed class RapidOcrOrientationClassifier : IDisposable
     private readonly object gate = new();
     private bool disposed;
     public RapidOcrOrientationClassifier(VerifiedModelPackage package)
+        : this(RapidOcrAssetSet.FromPackage(package))
     {
-        ArgumentNullException.ThrowIfNull(package);
-        var assets = RapidOcrAssetSet.FromPackage(package);
+    }
+    /// <summary>Takes the asset set a caller already read, so the package is not read again.</summary>
+    internal RapidOcrOrientationClassifier(RapidOcrAssetSet assets)
+    {
         var model = assets.OrientationModel;
         dynamicContract = model.DynamicContract;
         session = VerifiedFileReader.CreateOrtSession(model);
