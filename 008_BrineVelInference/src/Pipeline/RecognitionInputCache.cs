@@ -86,13 +86,10 @@ internal sealed class RecognitionInputCache
         DetectionBounds bounds,
         BgraImage crop)
     {
-        int left = Math.Clamp((int)Math.Floor(bounds.Left), 0, frame.Width - 1);
-        int top = Math.Clamp((int)Math.Floor(bounds.Top), 0, frame.Height - 1);
         // Right and bottom are clamped to at least one past left and top, so an empty or inverted
         // box still yields a 1-pixel-wide, 1-pixel-tall region rather than a zero or negative
         // size.
-        int right = Math.Clamp((int)Math.Ceiling(bounds.Right), left + 1, frame.Width);
-        int bottom = Math.Clamp((int)Math.Ceiling(bounds.Bottom), top + 1, frame.Height);
+        var (left, top, right, bottom) = BgraCropper.Region(bounds, frame.Width, frame.Height, padding: 0);
 
         // A crop whose size differs from the clamped region can never match, so the row comparison
         // is skipped.
