@@ -96,12 +96,11 @@ internal sealed class RecognitionWorker : IDisposable
         _attached = recognizer;
     }
 
-    /// <summary>One captured frame through the page gate and the recognizer to priced, filtered labels.</summary>
+    /// <summary>One captured frame through the page gate and the recognizer to priced labels.</summary>
     internal LabelFrame Process(CapturedFrame frame)
     {
         var gate = PageGate ?? throw new InvalidOperationException("识别器尚未就绪。");
-        var labels = RecognitionDisplayFilter.Apply(gate.Recognize(frame), RecognitionDisplayScope.All);
-        return PriceLabelEnricher.Apply(labels, _prices, _time.GetUtcNow());
+        return PriceLabelEnricher.Apply(gate.Recognize(frame), _prices, _time.GetUtcNow());
     }
 
     /// <summary>Reads the signed price feed and activates it; the shape PriceAutoRefreshLoop runs.</summary>
