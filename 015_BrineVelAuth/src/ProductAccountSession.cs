@@ -167,11 +167,7 @@ public sealed partial class ProductAccountSession
 			_tokens = null;
 			try
 			{
-				AccountTokens refreshedTokens = await _api.RefreshAsync(new RefreshRequest(storedTokens.RefreshToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-				ValidateTokens(refreshedTokens);
-				_tokenStore.Save(refreshedTokens);
-				_tokens = refreshedTokens;
-				await LoadProfileAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				await RefreshAndLoadProfileAsync(storedTokens.RefreshToken, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 			{
@@ -422,11 +418,7 @@ public sealed partial class ProductAccountSession
 		{
 			try
 			{
-				AccountTokens accountTokens = await _api.RefreshAsync(new RefreshRequest(_tokens.RefreshToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-				ValidateTokens(accountTokens);
-				_tokenStore.Save(accountTokens);
-				_tokens = accountTokens;
-				await LoadProfileAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				await RefreshAndLoadProfileAsync(_tokens.RefreshToken, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			catch
 			{
@@ -530,6 +522,19 @@ public sealed partial class ProductAccountSession
 		{
 			_gate.Release();
 		}
+	}
+
+	/// <summary>
+	/// Trades the refresh token for a new pair, which is validated before it is saved and used,
+	/// then reloads the profile with it. Failures pass to the caller, which decides what they end.
+	/// </summary>
+	private async Task RefreshAndLoadProfileAsync(string refreshToken, CancellationToken cancellationToken)
+	{
+		AccountTokens accountTokens = await _api.RefreshAsync(new RefreshRequest(refreshToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		ValidateTokens(accountTokens);
+		_tokenStore.Save(accountTokens);
+		_tokens = accountTokens;
+		await LoadProfileAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 	}
 
 	/// <summary>
@@ -717,11 +722,7 @@ public sealed partial class ProductAccountSession
 			{
 				try
 				{
-					AccountTokens accountTokens = await _api.RefreshAsync(new RefreshRequest(_tokens.RefreshToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-					ValidateTokens(accountTokens);
-					_tokenStore.Save(accountTokens);
-					_tokens = accountTokens;
-					await LoadProfileAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+					await RefreshAndLoadProfileAsync(_tokens.RefreshToken, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 					// Throws "profile_account_changed" if the reloaded profile is for another user
 					// or no longer authenticated. The catch below then ends the session.
 					EnsureProfileAccount(expectedUserId);
