@@ -460,44 +460,9 @@ public sealed class PackageVerifier
     }
     public static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
-    public static byte[] Canonical(JsonElement element)
-    {
-        using var stream = new MemoryStream();
-        // The encoder decides which characters get escaped, so the canonical bytes, and with them
-        // signatures and ETags, depend on it; changing it stops matching signatures from
-        // verifying.
-        using (var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
-        {
-            WriteCanonical(writer, element);
-        }
-        return stream.ToArray();
-    }
-
-    private static void WriteCanonical(Utf8JsonWriter writer, JsonElement element)
-    {
-        if (element.ValueKind == JsonValueKind.Object)
-        {
-            writer.WriteStartObject();
-            foreach (var p in element.EnumerateObject().OrderBy(p => p.Name, StringComparer.Ordinal))
-            {
-                writer.WritePropertyName(p.Name);
-                WriteCanonical(writer, p.Value);
-            }
-            writer.WriteEndObject();
-            return;
-        }
-        if (element.ValueKind == JsonValueKind.Array)
-        {
-            writer.WriteStartArray();
-            foreach (var child in element.EnumerateArray())
-            {
-                WriteCanonical(writer, child);
-            }
-            writer.WriteEndArray();
-            return;
-        }
-        element.WriteTo(writer);
-    }
+    // Sorted keys, no whitespace, relaxed escaping: the one canonical form, which licences and
+    // model packages are signed in too.
+    public static byte[] Canonical(JsonElement element) => CanonicalJson.Canonicalize(element);
 
     internal static void Require([System.Diagnostics.CodeAnalysis.DoesNotReturnIf(false)] bool condition, string code)
     {

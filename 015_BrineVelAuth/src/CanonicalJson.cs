@@ -13,9 +13,18 @@ public static class CanonicalJson
     public static byte[] Serialize<T>(T value)
     {
         using var document = JsonDocument.Parse(JsonSerializer.SerializeToUtf8Bytes(value, StrictJson.SerializerOptions));
+        return Canonicalize(document.RootElement);
+    }
+
+    /// <summary>The canonical bytes of an element already parsed (the price feed's manifest).</summary>
+    public static byte[] Canonicalize(JsonElement element)
+    {
         using var stream = new MemoryStream();
+        // The encoder decides which characters get escaped, so the canonical bytes, and with them
+        // signatures and ETags, depend on it; changing it stops matching signatures from
+        // verifying.
         using (var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
-            Write(writer, document.RootElement);
+            Write(writer, element);
         return stream.ToArray();
     }
 
