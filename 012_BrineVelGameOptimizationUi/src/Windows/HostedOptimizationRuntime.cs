@@ -10,13 +10,8 @@ namespace BrineVel.GameOptimization.Windows;
 public sealed class HostedOptimizationRuntime : IDisposable
 {
     public HostedOptimizationRuntime(string helperPath)
-        : this(helperPath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrineVel", "GameOptimizer", "journal.json"))
     {
-    }
-
-    internal HostedOptimizationRuntime(string helperPath, string journalPath)
-    {
-        var helper = new GameOptimizerStandIn(journalPath);
+        var helper = new GameOptimizerStandIn(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrineVel", "GameOptimizer", "journal.json"));
         System = new HostedOptimizationService(helper);
         Power = new HostedPowerPlanService(helper);
     }
