@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using BrineVel.Auth;
 
 namespace BrineVel.Tests.Auth;
@@ -11,7 +10,7 @@ internal sealed class FakeAccountServer : HttpMessageHandler
     public List<(string Route, string? Body, HttpRequestMessage Request)> Requests { get; } = new();
 
     public void On(string route, Func<HttpRequestMessage, string?, HttpResponseMessage> respond) => _routes[route] = respond;
-    public void On(string route, HttpStatusCode status, string json) => On(route, (_, _) => Json(status, json));
+    public void On(string route, HttpStatusCode status, string json) => On(route, (_, _) => ReplyHandler.Json(status, json));
     public int Count(string route) => Requests.Count(r => r.Route == route);
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -23,9 +22,6 @@ internal sealed class FakeAccountServer : HttpMessageHandler
         response.Headers.Date ??= DateTimeOffset.UtcNow;
         return response;
     }
-
-    public static HttpResponseMessage Json(HttpStatusCode status, string json) =>
-        new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 }
 
 internal sealed class MemoryTokenStore : IAccountTokenStore

@@ -19,7 +19,7 @@ public sealed class ModelDeliveryAndFeedbackTests
         var cdn = new FakeAccountServer();
         var (session, api, _) = SignedInServer(downloads: cdn);
         await session.LoginAsync("alice", "secret-pass");
-        api.On("POST /api/v1/models/pkg-1/download-ticket", (_, _) => FakeAccountServer.Json(HttpStatusCode.OK,
+        api.On("POST /api/v1/models/pkg-1/download-ticket", (_, _) => ReplyHandler.Json(HttpStatusCode.OK,
             $$"""{"package_id":"pkg-1","object_size_bytes":{{PackageBytes.Length}},"object_sha256":"{{PackageSha}}","download_url":"https://download.coach-service.example/p/pkg-1.zip?sig=1","expires_at":"{{Time(DateTimeOffset.UtcNow.AddMinutes(10))}}"}"""));
         return (session, api, cdn);
     }
@@ -32,7 +32,7 @@ public sealed class ModelDeliveryAndFeedbackTests
         {
             if (request.Headers.IfNoneMatch.Any(tag => tag.Tag == "\"v1\""))
                 return new HttpResponseMessage(HttpStatusCode.NotModified);
-            var response = FakeAccountServer.Json(HttpStatusCode.OK, DescriptorJson(PackageBytes.Length, PackageSha));
+            var response = ReplyHandler.Json(HttpStatusCode.OK, DescriptorJson(PackageBytes.Length, PackageSha));
             response.Headers.ETag = new EntityTagHeaderValue("\"v1\"");
             return response;
         });
@@ -105,7 +105,7 @@ public sealed class ModelDeliveryAndFeedbackTests
     {
         var (session, api, cdn) = await EntitledSession();
         api.On("GET /api/v1/models/current", (request, _) => request.Headers.Authorization!.Parameter == "access-2"
-            ? FakeAccountServer.Json(HttpStatusCode.OK, DescriptorJson(PackageBytes.Length, PackageSha))
+            ? ReplyHandler.Json(HttpStatusCode.OK, DescriptorJson(PackageBytes.Length, PackageSha))
             : new HttpResponseMessage(HttpStatusCode.Unauthorized));
         cdn.On("GET /p/pkg-1.zip", (_, _) => new HttpResponseMessage(HttpStatusCode.Unauthorized));
 

@@ -163,7 +163,7 @@ public sealed class ProductAccountSessionTests
         await session.LoginAsync("alice", "secret-pass");
         const string profile = """{"nickname":"阿狸","avatar_id":"scout","game_id":"","show_game_id":true,"identity_tags":[],"custom_identity_tags":[]}""";
         server.On("GET /api/v1/me/profile", HttpStatusCode.OK, profile);
-        server.On("PUT /api/v1/me/profile", (_, body) => FakeAccountServer.Json(HttpStatusCode.OK, body!));
+        server.On("PUT /api/v1/me/profile", (_, body) => ReplyHandler.Json(HttpStatusCode.OK, body!));
 
         var loaded = await session.GetUserPresentationAsync(UserId);
         Assert.Equal("阿狸", loaded.Nickname);
