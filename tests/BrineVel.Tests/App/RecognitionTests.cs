@@ -1,4 +1,3 @@
-using System.Collections.Immutable;
 using System.Text;
 using System.Text.Json.Nodes;
 using BrineVel.App;
@@ -9,9 +8,10 @@ using BrineVel.Inference.Pipeline;
 using BrineVel.Inference.Postprocessing;
 using BrineVel.Inference.Runtime;
 using BrineVel.Platform.Windows;
-using BrineVel.PriceSync;
+using BrineVel.Tests.Core;
 using BrineVel.Tests.Inference;
 using BrineVel.Tests.InferencePipeline;
+using BrineVel.Tests.PriceSync;
 using Microsoft.Extensions.Time.Testing;
 
 namespace BrineVel.Tests.App;
@@ -60,16 +60,6 @@ public sealed class RecognitionTests
         return (pixels, detections);
     }
 
-    private static VerifiedPriceCatalog SignedPrices(DateTimeOffset now)
-    {
-        var item = new PriceItem("df-tid-4001", "弹力绷带", 10_000, now.AddHours(-1), now.AddHours(23), "internal-market-screen-v1", "first_party_collector");
-        var reference = new PackageReference("full", "/full", "application/gzip", "gzip", 1, new string('a', 64));
-        var manifest = new Manifest(3, "price_delivery", Guid.NewGuid().ToString("D"), "stable", 7, now, now.AddHours(-1), now.AddHours(23), 1, reference, null!);
-        var catalog = new VerifiedPriceCatalog();
-        catalog.ActivateV3(new Snapshot(manifest, "\"e\"", ImmutableDictionary<string, PriceItem>.Empty.Add(item.StableItemId, item)), now);
-        return catalog;
-    }
-
     [Fact]
     public void CapturedHarvestPageIsRecognizedPricedAndTotalled()
     {
@@ -86,9 +76,10 @@ public sealed class RecognitionTests
         using var recognizer = new WindowsFrameRecognizer(new FixedDetector(detections), null,
             new OrtItemClassifier(package, ClassifierId, InferenceProvider.Cpu), null, names, options: options);
         var time = new FakeTimeProvider();
+        var now = DateTimeOffset.UtcNow;
+        var prices = PriceCatalogTests.SignedCatalog(now, SignedFeed.Item(4001, "弹力绷带", 10_000, now.AddHours(-1)));
         // The worker is not disposed here: that closes its overlay window, which is WPF.
-        var worker = new RecognitionWorker(() => new RecognitionGateDecision(false, "login_required", null),
-            SignedPrices(DateTimeOffset.UtcNow), time: time);
+        var worker = new RecognitionWorker(() => new RecognitionGateDecision(false, "login_required", null), prices, time: time);
         worker.Attach(recognizer);
         using var gate = worker.PageGate!;
 

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using BrineVel.Core;
 using BrineVel.PriceSync;
+using BrineVel.Tests.PriceSync;
 
 namespace BrineVel.Tests.Core;
 
@@ -10,16 +11,17 @@ public sealed class PriceCatalogTests
 {
     private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
 
-    private static PriceItem Item(string id, string name, long price, DateTimeOffset observed) =>
-        new(id, name, price, observed, observed.AddHours(24), "internal-market-screen-v1", "first_party_collector");
+    private static VerifiedPriceCatalog SignedCatalog() =>
+        SignedCatalog(Now, SignedFeed.Item(1, "AKM突击步枪", 1000, Now.AddHours(-1)), SignedFeed.Item(2, "红点瞄准镜", 500, Now.AddHours(-30)));
 
-    private static VerifiedPriceCatalog SignedCatalog()
+    /// <summary>A catalog holding <paramref name="items"/> as a v3 snapshot from the price sync, activated at <paramref name="now"/>.</summary>
+    internal static VerifiedPriceCatalog SignedCatalog(DateTimeOffset now, params PriceItem[] items)
     {
-        var items = new[] { Item("df-tid-1", "AKM突击步枪", 1000, Now.AddHours(-1)), Item("df-tid-2", "红点瞄准镜", 500, Now.AddHours(-30)) };
         var reference = new PackageReference("full", "/full", "application/gzip", "gzip", 1, new string('a', 64));
-        var manifest = new Manifest(3, "price_delivery", Guid.NewGuid().ToString("D"), "stable", 7, Now, Now.AddHours(-6), Now.AddHours(23), 2, reference, null!);
+        var manifest = new Manifest(3, "price_delivery", Guid.NewGuid().ToString("D"), "stable", 7, now,
+            items.Min(i => i.ExpiresAt), items.Max(i => i.ExpiresAt), items.Length, reference, null!);
         var catalog = new VerifiedPriceCatalog();
-        catalog.ActivateV3(new Snapshot(manifest, "\"e\"", items.ToImmutableDictionary(i => i.StableItemId)), Now);
+        catalog.ActivateV3(new Snapshot(manifest, "\"e\"", items.ToImmutableDictionary(i => i.StableItemId)), now);
         return catalog;
     }
 
