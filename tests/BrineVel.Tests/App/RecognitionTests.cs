@@ -1,5 +1,3 @@
-using System.Text;
-using System.Text.Json.Nodes;
 using BrineVel.App;
 using BrineVel.Auth;
 using BrineVel.Core;
@@ -19,29 +17,13 @@ namespace BrineVel.Tests.App;
 public sealed class RecognitionTests
 {
     private const string ClassifierId = "general-cls-test-onnx-dynamic";
-    private const string LabelsPath = "labels/general-cls-test.json";
 
     /// <summary>
     /// The tiny ONNX classifier's package with catalogue names in its class map; the class it
     /// always ranks first (the last) is the bandage.
     /// </summary>
-    private static Dictionary<string, ReadOnlyMemory<byte>> ClassifierPackage(string[] names)
-    {
-        var files = InferenceTestData.Package(ClassifierId, InferenceTestData.Classifier(names.Length), names.Length)
-            .ToDictionary(file => file.Key, file => file.Value.ToArray());
-        var labels = JsonNode.Parse(files[LabelsPath])!;
-        foreach (var item in labels["classes"]!.AsArray()) item!["name"] = names[(int)item["index"]!];
-        files[LabelsPath] = Encoding.UTF8.GetBytes(labels.ToJsonString());
-        var manifest = JsonNode.Parse(files["package-manifest.json"])!;
-        var entry = manifest["files"]!.AsArray().Single(file => (string)file!["path"]! == LabelsPath)!;
-        entry["size_bytes"] = files[LabelsPath].Length;
-        entry["sha256"] = InferenceTestData.Sha256(files[LabelsPath]);
-        files["package-manifest.json"] = Encoding.UTF8.GetBytes(manifest.ToJsonString());
-        var approval = JsonNode.Parse(files["approval.json"])!;
-        approval["equivalence_evidence"]!["payload_manifest_sha256"] = InferenceTestData.Sha256(files["package-manifest.json"]);
-        files["approval.json"] = Encoding.UTF8.GetBytes(approval.ToJsonString());
-        return files.ToDictionary(file => file.Key, file => (ReadOnlyMemory<byte>)file.Value);
-    }
+    private static Dictionary<string, ReadOnlyMemory<byte>> ClassifierPackage(string[] names) =>
+        InferenceTestData.Package(ClassifierId, InferenceTestData.Classifier(names.Length), names.Length, names: names);
 
     /// <summary>A 1280 x 720 harvest page: the rendered title and a backpack of 3 x 2 cards.</summary>
     private static (byte[] Pixels, List<YoloDetection> Detections) HarvestPage()

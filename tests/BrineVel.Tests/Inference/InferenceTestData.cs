@@ -32,16 +32,17 @@ internal static class InferenceTestData
 
     /// <summary>
     /// Files of an in-memory package (approval.json and package-manifest.json included) holding one
-    /// classifier with its class map, plus any extra files.
+    /// classifier with its class map (named <paramref name="names"/>, else 物品0, 物品1, …), plus any extra files.
     /// </summary>
-    public static Dictionary<string, ReadOnlyMemory<byte>> Package(string artifactId, byte[] model, int classes, IReadOnlyDictionary<string, byte[]>? extra = null)
+    public static Dictionary<string, ReadOnlyMemory<byte>> Package(string artifactId, byte[] model, int classes,
+        IReadOnlyDictionary<string, byte[]>? extra = null, string[]? names = null)
     {
         var stem = artifactId[..^"-onnx-dynamic".Length];
         var source = new string('a', 64);
         var labels = Json(new
         {
             schema_version = 1, artifact_id = stem, class_count = classes, bound_source_model_sha256 = source,
-            classes = Enumerable.Range(0, classes).Select(index => new { index, name = "物品" + index }),
+            classes = Enumerable.Range(0, classes).Select(index => new { index, name = names?[index] ?? "物品" + index }),
         });
         var files = new Dictionary<string, byte[]> { ["models/" + stem + ".onnx"] = model, ["labels/" + stem + ".json"] = labels };
         foreach (var (path, bytes) in extra ?? new Dictionary<string, byte[]>())
