@@ -28,17 +28,8 @@ public sealed class RecognitionTests
     /// <summary>A 1280 x 720 harvest page: the rendered title and a backpack of 3 x 2 cards.</summary>
     private static (byte[] Pixels, List<YoloDetection> Detections) HarvestPage()
     {
-        const int width = 1280;
-        var pixels = PipelineImages.Blank(width, 720, 20);
+        var (pixels, width, _, detections) = PipelineImages.Inventory(1280, 720, background: 20, left: 600, top: 200);
         PipelineImages.Title(pixels, width, "本局收获", 200, 100);
-        PipelineImages.Fill(pixels, width, 600, 200, 1020, 500, 50);
-        var cards = PipelineImages.Grid(pixels, width, 650, 280, 3, 2, 64, 64);
-        var detections = new List<YoloDetection>
-        {
-            new(0, "player_panel", 0.9f, new DetectionBounds(580, 180, 1040, 520)),
-            new(1, "backpack_section", 0.9f, new DetectionBounds(600, 200, 1020, 500)),
-        };
-        detections.AddRange(cards.Select(bounds => new YoloDetection(2, "item_box", 0.8f, bounds)));
         return (pixels, detections);
     }
 

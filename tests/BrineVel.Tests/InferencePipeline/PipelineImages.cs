@@ -69,19 +69,19 @@ internal static class PipelineImages
             pixels, new WindowRect(0, 0, width, height), 96, "monitor-1");
 
     /// <summary>
-    /// A player-inventory frame: a backpack section inside the player panel holding 3 x 2 adjacent
-    /// cards, with the detections a UI detector reports for it.
+    /// A player-inventory frame: a 420 x 300 backpack section at (left, top) inside the player panel
+    /// holding 3 x 2 adjacent cards, with the detections a UI detector reports for it.
     /// </summary>
-    public static (byte[] Pixels, int Width, int Height, List<YoloDetection> Detections) Inventory()
+    public static (byte[] Pixels, int Width, int Height, List<YoloDetection> Detections) Inventory(
+        int width = 640, int height = 400, byte background = 30, int left = 100, int top = 60)
     {
-        const int width = 640, height = 400;
-        var pixels = Blank(width, height, 30);
-        Fill(pixels, width, 100, 60, 520, 360, 50);
-        var cards = Grid(pixels, width, 150, 140, 3, 2, 64, 64);
+        var pixels = Blank(width, height, background);
+        Fill(pixels, width, left, top, left + 420, top + 300, 50);
+        var cards = Grid(pixels, width, left + 50, top + 80, 3, 2, 64, 64);
         var detections = new List<YoloDetection>
         {
-            new(0, "player_panel", 0.9f, new DetectionBounds(80, 40, 540, 380)),
-            new(1, "backpack_section", 0.9f, new DetectionBounds(100, 60, 520, 360)),
+            new(0, "player_panel", 0.9f, new DetectionBounds(left - 20, top - 20, left + 440, top + 320)),
+            new(1, "backpack_section", 0.9f, new DetectionBounds(left, top, left + 420, top + 300)),
         };
         detections.AddRange(cards.Select(bounds => new YoloDetection(2, "item_box", 0.8f, bounds)));
         return (pixels, width, height, detections);
