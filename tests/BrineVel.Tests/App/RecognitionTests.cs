@@ -1,6 +1,3 @@
-using System.Collections.Immutable;
-using System.Text;
-using System.Text.Json.Nodes;
 using BrineVel.App;
 using BrineVel.Auth;
 using BrineVel.Core;
@@ -9,9 +6,10 @@ using BrineVel.Inference.Pipeline;
 using BrineVel.Inference.Postprocessing;
 using BrineVel.Inference.Runtime;
 using BrineVel.Platform.Windows;
-using BrineVel.PriceSync;
+using BrineVel.Tests.Core;
 using BrineVel.Tests.Inference;
 using BrineVel.Tests.InferencePipeline;
+using BrineVel.Tests.PriceSync;
 using Microsoft.Extensions.Time.Testing;
 
 namespace BrineVel.Tests.App;
@@ -19,55 +17,20 @@ namespace BrineVel.Tests.App;
 public sealed class RecognitionTests
 {
     private const string ClassifierId = "general-cls-test-onnx-dynamic";
-    private const string LabelsPath = "labels/general-cls-test.json";
 
     /// <summary>
     /// The tiny ONNX classifier's package with catalogue names in its class map; the class it
     /// always ranks first (the last) is the bandage.
     /// </summary>
-    private static Dictionary<string, ReadOnlyMemory<byte>> ClassifierPackage(string[] names)
-    {
-        var files = InferenceTestData.Package(ClassifierId, InferenceTestData.Classifier(names.Length), names.Length)
-            .ToDictionary(file => file.Key, file => file.Value.ToArray());
-        var labels = JsonNode.Parse(files[LabelsPath])!;
-        foreach (var item in labels["classes"]!.AsArray()) item!["name"] = names[(int)item["index"]!];
-        files[LabelsPath] = Encoding.UTF8.GetBytes(labels.ToJsonString());
-        var manifest = JsonNode.Parse(files["package-manifest.json"])!;
-        var entry = manifest["files"]!.AsArray().Single(file => (string)file!["path"]! == LabelsPath)!;
-        entry["size_bytes"] = files[LabelsPath].Length;
-        entry["sha256"] = InferenceTestData.Sha256(files[LabelsPath]);
-        files["package-manifest.json"] = Encoding.UTF8.GetBytes(manifest.ToJsonString());
-        var approval = JsonNode.Parse(files["approval.json"])!;
-        approval["equivalence_evidence"]!["payload_manifest_sha256"] = InferenceTestData.Sha256(files["package-manifest.json"]);
-        files["approval.json"] = Encoding.UTF8.GetBytes(approval.ToJsonString());
-        return files.ToDictionary(file => file.Key, file => (ReadOnlyMemory<byte>)file.Value);
-    }
+    private static Dictionary<string, ReadOnlyMemory<byte>> ClassifierPackage(string[] names) =>
+        InferenceTestData.Package(ClassifierId, InferenceTestData.Classifier(names.Length), names.Length, names: names);
 
     /// <summary>A 1280 x 720 harvest page: the rendered title and a backpack of 3 x 2 cards.</summary>
     private static (byte[] Pixels, List<YoloDetection> Detections) HarvestPage()
     {
-        const int width = 1280;
-        var pixels = PipelineImages.Blank(width, 720, 20);
+        var (pixels, width, _, detections) = PipelineImages.Inventory(1280, 720, background: 20, left: 600, top: 200);
         PipelineImages.Title(pixels, width, "本局收获", 200, 100);
-        PipelineImages.Fill(pixels, width, 600, 200, 1020, 500, 50);
-        var cards = PipelineImages.Grid(pixels, width, 650, 280, 3, 2, 64, 64);
-        var detections = new List<YoloDetection>
-        {
-            new(0, "player_panel", 0.9f, new DetectionBounds(580, 180, 1040, 520)),
-            new(1, "backpack_section", 0.9f, new DetectionBounds(600, 200, 1020, 500)),
-        };
-        detections.AddRange(cards.Select(bounds => new YoloDetection(2, "item_box", 0.8f, bounds)));
         return (pixels, detections);
-    }
-
-    private static VerifiedPriceCatalog SignedPrices(DateTimeOffset now)
-    {
-        var item = new PriceItem("df-tid-4001", "弹力绷带", 10_000, now.AddHours(-1), now.AddHours(23), "internal-market-screen-v1", "first_party_collector");
-        var reference = new PackageReference("full", "/full", "application/gzip", "gzip", 1, new string('a', 64));
-        var manifest = new Manifest(3, "price_delivery", Guid.NewGuid().ToString("D"), "stable", 7, now, now.AddHours(-1), now.AddHours(23), 1, reference, null!);
-        var catalog = new VerifiedPriceCatalog();
-        catalog.ActivateV3(new Snapshot(manifest, "\"e\"", ImmutableDictionary<string, PriceItem>.Empty.Add(item.StableItemId, item)), now);
-        return catalog;
     }
 
     [Fact]
@@ -86,9 +49,10 @@ public sealed class RecognitionTests
         using var recognizer = new WindowsFrameRecognizer(new FixedDetector(detections), null,
             new OrtItemClassifier(package, ClassifierId, InferenceProvider.Cpu), null, names, options: options);
         var time = new FakeTimeProvider();
+        var now = DateTimeOffset.UtcNow;
+        var prices = PriceCatalogTests.SignedCatalog(now, SignedFeed.Item(4001, "弹力绷带", 10_000, now.AddHours(-1)));
         // The worker is not disposed here: that closes its overlay window, which is WPF.
-        var worker = new RecognitionWorker(() => new RecognitionGateDecision(false, "login_required", null),
-            SignedPrices(DateTimeOffset.UtcNow), time: time);
+        var worker = new RecognitionWorker(() => new RecognitionGateDecision(false, "login_required", null), prices, time: time);
         worker.Attach(recognizer);
         using var gate = worker.PageGate!;
 
