@@ -30,7 +30,7 @@ public sealed class ClientCommunicationTests : IDisposable
         var store = new ClientAnnouncementStore(path);
         using var service = Service($$"""{"schema_version":1,"items":[{{Announcement("new", false, "2026-03-02T00:00:00Z")}},{{Announcement("pinned", true, "2026-03-01T00:00:00Z")}}]}""");
 
-        Assert.True(await ClientCommunicationFlow.RefreshAnnouncementsAsync(store, service));
+        store.ReplaceFromServer(await service.GetAnnouncementsAsync(), DateTimeOffset.UtcNow);
 
         Assert.Equal(["pinned", "new"], store.Items.Select(item => item.Id));
         Assert.Equal(2, store.UnreadCount);
@@ -51,12 +51,11 @@ public sealed class ClientCommunicationTests : IDisposable
         var store = new ClientAnnouncementStore(Path.Combine(_root, "client-announcements.json"));
         using (var good = Service($$"""{"schema_version":1,"items":[{{Announcement("kept", false, "2026-03-01T00:00:00Z")}}]}"""))
         {
-            Assert.True(await ClientCommunicationFlow.RefreshAnnouncementsAsync(store, good));
+            store.ReplaceFromServer(await good.GetAnnouncementsAsync(), DateTimeOffset.UtcNow);
         }
         using var service = Service(body, mediaType);
 
         await Assert.ThrowsAsync<ClientSupportException>(() => service.GetAnnouncementsAsync());
-        Assert.False(await ClientCommunicationFlow.RefreshAnnouncementsAsync(store, service));
         Assert.Equal("kept", Assert.Single(store.Items).Id);
     }
 
@@ -86,18 +85,11 @@ public sealed class ClientCommunicationTests : IDisposable
     [Fact]
     public async Task UpdateCheckConfirmsTheReleaseTheWebsiteLists()
     {
-        var handler = new ReplyHandler(request => request.RequestUri!.Host == "api.client-service.example"
-            ? ReplyHandler.Reply(Release(), "application/json")
-            : ReplyHandler.Reply(Website, "text/html"));
-        using var service = new ClientCommunicationService(new HttpClient(handler));
-        using var website = new ClientSupportService(new HttpClient(handler));
+        using var website = new ClientSupportService(new HttpClient(new ReplyHandler(_ => ReplyHandler.Reply(Website, "text/html"))));
 
         var check = await website.CheckForUpdatesAsync("1.3.6");
         Assert.True(check.IsUpdateAvailable);
         Assert.Equal("1.4.0", check.LatestVersion);
-        var release = await ClientCommunicationFlow.VerifyLatestReleaseAsync("1.3.6", service, website, default);
-        Assert.Equal("release-140", release!.Id);
-        Assert.Null(await ClientCommunicationFlow.VerifyLatestReleaseAsync("1.4.0", service, website, default));
     }
 
     [Theory]

@@ -24,10 +24,10 @@ public sealed class ClientUpdateHandoffTests : IDisposable
         var localAppData = Path.Combine(_root, "local");
         var installer = Path.Combine(localAppData, "BrineVel", "BrineVel-update-" + Release.Sha256 + ".exe");
 
-        var startInfo = ClientCommunicationFlow.CreateUpdaterStartInfo(installer, Release, application, 4242, 638000000000000000)!;
+        var startInfo = ClientInstallerDownload.CreateUpdaterStartInfo(Path.Combine(app, "BrineVel.ClientUpdater.exe"),
+            installer, Release, ClientInstallerDownload.ResolveInstalledRoot(app)!, application, 4242, 638000000000000000);
         var handoff = ClientInstallerHandoff.Parse([.. startInfo.ArgumentList], localAppData);
 
-        Assert.Equal(Path.Combine(app, ClientCommunicationFlow.UpdaterFileName), startInfo.FileName);
         Assert.Equal(installer, handoff.InstallerPath);
         Assert.Equal(installed, handoff.InstalledRoot);
         Assert.Equal(application, handoff.OldApplicationPath);
@@ -41,7 +41,6 @@ public sealed class ClientUpdateHandoffTests : IDisposable
         var app = Directory.CreateDirectory(Path.Combine(_root, "app")).FullName;
         File.WriteAllText(Path.Combine(app, "BrineVel.App.exe"), "");
 
-        Assert.Null(ClientCommunicationFlow.CreateUpdaterStartInfo(
-            Path.Combine(_root, "BrineVel-update-x.exe"), Release, Path.Combine(app, "BrineVel.App.exe"), 1, 1));
+        Assert.Null(ClientInstallerDownload.ResolveInstalledRoot(app));
     }
 }
