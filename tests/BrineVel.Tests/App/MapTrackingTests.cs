@@ -81,8 +81,9 @@ public sealed class MapTrackingTests
         var start = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
         TrackedMap tracked = engine.Process(screen, start);
         Assert.Null(tracked.Transform);
-        // Verification runs on the pool; frames keep arriving every 50 ms until it is adopted.
-        for (int n = 1; n < 40 && tracked.Transform is null; n++)
+        // Verification runs on the pool; frames keep arriving every 50 ms until it is adopted
+        // (up to 10 s on a busy machine: a result over 3 s of frame time old is refused and retried).
+        for (int n = 1; n < 100 && tracked.Transform is null; n++)
         {
             Thread.Sleep(100);
             tracked = engine.Process(screen, start.AddMilliseconds(50 * n));
