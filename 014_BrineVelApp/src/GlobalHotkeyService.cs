@@ -121,7 +121,7 @@ internal sealed class GlobalHotkeyService : IDisposable
                     false, $"{pair.Value.DisplayText} 与“{ActionName(conflict.Key)}”冲突。",
                     conflict.Key);
         }
-        return new HotkeyRegistrationResult(true, null);
+        return new HotkeyRegistrationResult(true);
     }
 
     public HotkeyRegistrationResult TryApply(
@@ -331,7 +331,7 @@ internal sealed class GlobalHotkeyService : IDisposable
         var candidate = ValidateCandidate(action, binding);
         if (!candidate.Success) return candidate;
         if (_registered.TryGetValue(action, out var registered) && registered == binding)
-            return new HotkeyRegistrationResult(true, null);
+            return new HotkeyRegistrationResult(true);
         _configured.TryGetValue(action, out var previous);
         if (!UnregisterAction(action)) return _registrationErrors[action];
         if (!Register(action, binding, out var error))
@@ -366,7 +366,7 @@ internal sealed class GlobalHotkeyService : IDisposable
         _registrationErrors.Remove(action);
         ResetPresses();
         UpdateSampling();
-        return new HotkeyRegistrationResult(true, null);
+        return new HotkeyRegistrationResult(true);
     }
 
     private HotkeyRegistrationResult ValidateCandidate(
@@ -381,7 +381,7 @@ internal sealed class GlobalHotkeyService : IDisposable
                     false, $"“{ActionName(action)}”的 {binding.DisplayText} 与“{ActionName(current.Key)}”冲突。",
                     action);
         }
-        return new HotkeyRegistrationResult(true, null);
+        return new HotkeyRegistrationResult(true);
     }
 
     private static HotkeyRegistrationResult InvalidBinding(
@@ -643,7 +643,7 @@ internal sealed class GlobalHotkeyService : IDisposable
             if (!UnregisterAction(action) && failure is null)
                 failure = _registrationErrors[action];
         }
-        return failure ?? new HotkeyRegistrationResult(true, null);
+        return failure ?? new HotkeyRegistrationResult(true);
     }
 
     /// <summary>
