@@ -15,20 +15,20 @@ internal sealed class RecognitionOverlayWindow : Window
     private sealed class LabelSurface : FrameworkElement
     {
         private static readonly Brush Backdrop = Freeze(new SolidColorBrush(Color.FromArgb(170, 12, 16, 18)));
+        private static readonly Typeface LabelTypeface = new("Segoe UI");
+        private static readonly Typeface PriceTypeface = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
+        private static readonly Pen Outline = Freeze(new Pen(Brushes.Black, OutlinedPriceText.OutlineThickness * 2) { LineJoin = PenLineJoin.Round });
         internal OverlayLayoutPlan? Plan;
 
         protected override void OnRender(DrawingContext dc)
         {
             if (Plan is not { } plan) return;
-            var name = new Typeface("Segoe UI");
-            var bold = new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
-            var outline = new Pen(Brushes.Black, OutlinedPriceText.OutlineThickness * 2) { LineJoin = PenLineJoin.Round };
             foreach (var label in plan.Labels)
             {
                 if (label.Text.Length > 0)
                 {
                     // Names wider than the cell are cut to the width the layout fitted.
-                    var text = Text(label.Text, name, label.FontSize, Brushes.White, plan.PixelsPerDip);
+                    var text = Text(label.Text, LabelTypeface, label.FontSize, Brushes.White, plan.PixelsPerDip);
                     text.MaxTextWidth = Math.Max(1, label.MaximumTextWidth);
                     text.MaxLineCount = 1;
                     text.Trimming = TextTrimming.CharacterEllipsis;
@@ -39,9 +39,9 @@ internal sealed class RecognitionOverlayWindow : Window
                 {
                     // The outline is stroked first and the fill drawn over it, inside the measured
                     // size that already holds the outline on every side.
-                    var geometry = Text(price.Text, bold, price.FontSize, Brushes.White, plan.PixelsPerDip).BuildGeometry(
+                    var geometry = Text(price.Text, PriceTypeface, price.FontSize, Brushes.White, plan.PixelsPerDip).BuildGeometry(
                         new Point(price.Left + OutlinedPriceText.OutlineThickness, price.Top + OutlinedPriceText.OutlineThickness));
-                    dc.DrawGeometry(null, outline, geometry);
+                    dc.DrawGeometry(null, Outline, geometry);
                     dc.DrawGeometry(ToneBrush(price.Tone), null, geometry);
                 }
             }
@@ -58,10 +58,10 @@ internal sealed class RecognitionOverlayWindow : Window
             _ => Brushes.Gold
         };
 
-        private static Brush Freeze(Brush brush)
+        private static T Freeze<T>(T freezable) where T : Freezable
         {
-            brush.Freeze();
-            return brush;
+            freezable.Freeze();
+            return freezable;
         }
     }
 
