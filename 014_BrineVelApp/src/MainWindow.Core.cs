@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -34,6 +35,7 @@ public partial class MainWindow
     private readonly ClientObservationActivitySampler _observationActivity = new();
     private readonly object _observationIdentityGate = new();
     private bool _closing;
+    private bool _exitConfirmed;
     private UsageStatisticsPreference? _appliedUsagePreference;
     private ObservationStatisticsPolicy? _usagePolicy;
     private ObservationReporter? _observationReporter;
@@ -46,6 +48,9 @@ public partial class MainWindow
     private Popup? _copyFeedback;
     private DispatcherTimer? _copyFeedbackTimer;
     private Window? _settingsWindow;
+    private readonly ClientAnnouncementStore _announcements = new();
+    private bool _announcementsOnline;
+    private AnnouncementWindow? _announcementWindow;
     private EconomyShell? _economyShell;
     private HttpClient? _economyHttp;
     private OptimizationShell? _optimizationShell;
@@ -78,6 +83,8 @@ public partial class MainWindow
         StartClientObservation();
         SelectFeature("Recognition");
         UpdateSidebarAccount();
+        UpdateAnnouncementMark();
+        Loaded += async (_, _) => await RefreshAnnouncementsAsync();
         Loaded += async (_, _) =>
         {
             try
@@ -159,7 +166,15 @@ public partial class MainWindow
             _settings.CloseBehavior = (CloseBehavior)closing.SelectedIndex;
             SaveSettings();
         };
+        var update = new Button { Content = "检查更新", Margin = new Thickness(16, 0, 0, 8) };
+        update.Click += async (_, _) => await CheckForUpdateAsync(window);
+        var diagnostics = new Button { Content = "导出诊断信息", Margin = new Thickness(8, 0, 16, 8) };
+        diagnostics.Click += (_, _) => ExportDiagnostics(window);
+        var actions = new StackPanel { Orientation = Orientation.Horizontal };
+        actions.Children.Add(update);
+        actions.Children.Add(diagnostics);
         var settings = new StackPanel();
+        settings.Children.Add(actions);
         settings.Children.Add(closing);
         settings.Children.Add(statistics);
         var account = (UIElement)window.Content;
@@ -171,6 +186,109 @@ public partial class MainWindow
         window.Content = panel;
         window.Closed += (_, _) => _settingsWindow = null;
         _settingsWindow = window;
+        window.Show();
+    }
+
+    /// <summary>
+    /// Asks the website for a newer client; a verified download is handed to the updater that
+    /// ships beside the app, and the app exits without the close choice.
+    /// </summary>
+    private async Task CheckForUpdateAsync(Window owner)
+    {
+        try
+        {
+            using var website = ClientSupportService.CreateProduction();
+            var check = await website.CheckForUpdatesAsync(_runtimeProfile.ClientVersion);
+            if (!check.IsUpdateAvailable)
+            {
+                MessageBox.Show(owner, $"当前已是最新版本（v{check.CurrentVersion}）。", "检查更新");
+                return;
+            }
+            // The updater accepts installers only under %LOCALAPPDATA%\BrineVel, whatever the profile.
+            var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrineVel");
+            ClientInstallerDownload.CleanOldDownloads(directory);
+            using var service = new ClientCommunicationService();
+            // Run before and after the download: null unless the release is newer and the website lists it.
+            var window = new ClientUpdateWindow(check.LatestVersion, directory, async token =>
+                await service.GetLatestReleaseAsync(token) is { } release && ClientUpdatePolicy.IsNewerMatchingRelease(
+                    check.CurrentVersion, release, await website.ReadWebsiteDownloadsAsync(token)) ? release : null)
+            { Owner = owner };
+            if (window.ShowDialog() != true || window.VerifiedInstallerPath is not { } installer ||
+                window.VerifiedRelease is not { } verified)
+            {
+                return;
+            }
+            var applicationDirectory = Path.GetDirectoryName(Environment.ProcessPath!)!;
+            var installedRoot = ClientInstallerDownload.ResolveInstalledRoot(applicationDirectory)
+                ?? throw new ClientSupportException("client_not_installed", "当前客户端不是安装版，请从官网下载完整安装包。");
+            using var current = Process.GetCurrentProcess();
+            using var updater = Process.Start(ClientInstallerDownload.CreateUpdaterStartInfo(
+                Path.Combine(applicationDirectory, "BrineVel.ClientUpdater.exe"), installer, verified, installedRoot,
+                Environment.ProcessPath!, current.Id, current.StartTime.ToUniversalTime().Ticks))
+                ?? throw new ClientSupportException("updater_unavailable", "更新程序启动失败，请从官网下载完整安装包。");
+            _exitConfirmed = true;
+            Application.Current.Shutdown();
+        }
+        catch (Exception exception) when (exception is ClientSupportException or HttpRequestException
+            or TaskCanceledException or IOException or ArgumentException or Win32Exception)
+        {
+            MessageBox.Show(owner, exception.Message, "检查更新");
+        }
+    }
+
+    /// <summary>Writes the sanitized diagnostics zip and opens the folder that holds it.</summary>
+    private void ExportDiagnostics(Window owner)
+    {
+        try
+        {
+            SavedLogDirectory.Open(Path.GetDirectoryName(SanitizedDiagnosticsExporter.Export(_localRoot))!);
+        }
+        catch (Exception exception)
+        {
+            RuntimeLog.Write(RuntimeLogEvent.DiagnosticsFailed, RuntimeLogLevel.Warning, exception: exception);
+            MessageBox.Show(owner, exception.Message, "导出诊断信息");
+        }
+    }
+
+    /// <summary>
+    /// The announcement window's refresh: true when the server list replaced the stored one, false
+    /// when it could not be had, so the window shows the stored copy as offline.
+    /// </summary>
+    private async Task<bool> RefreshAnnouncementsAsync()
+    {
+        try
+        {
+            using var service = new ClientCommunicationService();
+            _announcements.ReplaceFromServer(await service.GetAnnouncementsAsync(), DateTimeOffset.UtcNow);
+            _announcementsOnline = true;
+        }
+        catch (Exception exception) when (exception is ClientSupportException or HttpRequestException
+            or TaskCanceledException or IOException or UnauthorizedAccessException)
+        {
+            _announcementsOnline = false;
+        }
+        UpdateAnnouncementMark();
+        return _announcementsOnline;
+    }
+
+    private void UpdateAnnouncementMark()
+    {
+        var unread = _announcements.UnreadCount;
+        AnnouncementButton.Content = unread == 0 ? "公告" : $"公告 · {unread} 条未读";
+    }
+
+    /// <summary>The sidebar's announcement entry; while the window is open it is brought forward.</summary>
+    private void Announcements_Click(object sender, RoutedEventArgs e)
+    {
+        if (_announcementWindow is not null)
+        {
+            _announcementWindow.Activate();
+            return;
+        }
+        var window = new AnnouncementWindow(_announcements, RefreshAnnouncementsAsync, UpdateAnnouncementMark,
+            _announcementsOnline) { Owner = this };
+        window.Closed += (_, _) => _announcementWindow = null;
+        _announcementWindow = window;
         window.Show();
     }
 
@@ -226,7 +344,7 @@ public partial class MainWindow
             return;
         }
         // The user's close asks (or follows the remembered choice); an exit the app starts does not.
-        if (!_closing && !App.IsSessionEnding &&
+        if (!_closing && !_exitConfirmed && !App.IsSessionEnding &&
             Application.Current is not App { ToolRestrictionExitRequested: true })
         {
             var behavior = _settings.CloseBehavior;
