@@ -156,6 +156,10 @@ public sealed partial class WgcCaptureSession : IDisposable
         // The requirement is stored before the count is checked. A frame that arrives between the
         // check and the await still sees it and completes the target.
         Interlocked.Exchange(ref _requiredFrames, frameCount);
+        lock (_sync)
+        {
+            if (_frameTarget.Task.IsCompletedSuccessfully) _frameTarget = NewCompletionSource();
+        }
         if (Interlocked.Read(ref _receivedFrames) >= frameCount)
             return Statistics;
 
@@ -186,6 +190,10 @@ public sealed partial class WgcCaptureSession : IDisposable
     {
         if (frameCount <= 0) throw new ArgumentOutOfRangeException(nameof(frameCount));
         Interlocked.Exchange(ref _requiredCopiedFrames, frameCount);
+        lock (_sync)
+        {
+            if (_copyTarget.Task.IsCompletedSuccessfully) _copyTarget = NewCompletionSource();
+        }
         if (Interlocked.Read(ref _copiedFrames) >= frameCount)
             return Statistics;
         var copyTarget = _copyTarget;
