@@ -175,12 +175,22 @@ public sealed class GeneralClassifierActivationStore
         ValidateApprovalManifest(candidate.ApprovalManifestSha256);
         // The snapshot name is derived from both content hashes, so identical model and label
         // bytes always map to the same directory and a second activation reuses it without copying
-        // again.
+        // again as long as its files still verify; otherwise the snapshot is discarded and rebuilt.
         var snapshotName = candidate.Model.Sha256 + "-" + candidate.LabelMapSha256;
         var versionsRoot = Path.Combine(_stateRoot, "versions");
         var snapshotPath = Path.Combine(versionsRoot, snapshotName);
         Directory.CreateDirectory(versionsRoot);
 
+        if (Directory.Exists(snapshotPath) && !SnapshotMatches(snapshotPath, candidate))
+        {
+            var stale = Path.Combine(versionsRoot, ".stale-" + Guid.NewGuid().ToString("N"));
+            Directory.Move(snapshotPath, stale);
+            foreach (var file in Directory.GetFiles(stale, "*", SearchOption.AllDirectories))
+            {
+                File.SetAttributes(file, FileAttributes.Normal);
+            }
+            Directory.Delete(stale, recursive: true);
+        }
         // Files are copied into a unique hidden directory and moved into place in one step, so a
         // partly copied snapshot never appears under its final name; a leftover temp directory is
         // removed in the finally block.
@@ -481,6 +491,20 @@ public sealed class GeneralClassifierActivationStore
             {
                 File.Delete(temp);
             }
+        }
+    }
+
+    private static bool SnapshotMatches(string snapshotPath, VerifiedGeneralClassifierVersion candidate)
+    {
+        try
+        {
+            VerifyFile(Path.Combine(snapshotPath, "model.onnx"), candidate.Model.SizeBytes, candidate.Model.Sha256, "通用分类模型快照");
+            VerifyFile(Path.Combine(snapshotPath, "labels.json"), null, candidate.LabelMapSha256, "通用分类类别表快照");
+            return true;
+        }
+        catch (Exception ex) when (ex is ModelPackageException or IOException or UnauthorizedAccessException)
+        {
+            return false;
         }
     }
 

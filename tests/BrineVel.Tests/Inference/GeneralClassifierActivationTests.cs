@@ -39,6 +39,18 @@ public sealed class GeneralClassifierActivationTests : IDisposable
         Assert.Equal("general-cls-v77-onnx-dynamic", store.LoadActiveOrRollback(v77).Model.ArtifactId);
     }
 
+    [Fact]
+    public void CorruptedSnapshotIsRebuiltOnTheNextRollback()
+    {
+        var (v77, _, trusted) = Versions();
+        var store = new GeneralClassifierActivationStore(Path.Combine(root, "state"), trusted, GeneralClassifierCompatibilityProbe.VerifyCpuAndDirectMl);
+        var model = Path.Combine(store.RollbackToV77(v77).PackageRoot, "model.onnx");
+        File.SetAttributes(model, FileAttributes.Normal);
+        File.WriteAllBytes(model, [0]);
+
+        Assert.Equal("general-cls-v77-onnx-dynamic", store.RollbackToV77(v77).Model.ArtifactId);
+    }
+
     public void Dispose()
     {
         foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
