@@ -376,12 +376,12 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
     }
 
     /// <summary>
-    /// Sorts by X then Y and keeps the first of any points within 3 px of each other on both axes.
+    /// Sorts by Y then X and keeps the first of any points within 3 px of each other on both axes.
     /// </summary>
     private static Point[] Structural(IEnumerable<Point> hotspots)
     {
         var result = new List<Point>();
-        foreach (var hotspot in hotspots.OrderBy(item => item.X).ThenBy(item => item.Y))
+        foreach (var hotspot in hotspots.OrderBy(item => item.Y).ThenBy(item => item.X))
         {
             var duplicate = false;
             for (var index = result.Count - 1; index >= 0 && result[index].Y >= hotspot.Y - 3; index--)
