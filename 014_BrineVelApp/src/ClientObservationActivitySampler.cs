@@ -66,7 +66,7 @@ internal sealed class ClientObservationActivitySampler
         _previousTimestamp = timestamp;
         return new(captureChain ? ObservationRecognitionState.Running
                                 : ObservationRecognitionState.Paused,
-                   captureChain, current.CopiedFrames);
+                   current.TargetValid, current.CopiedFrames);
     }
 
     internal void Reset()
