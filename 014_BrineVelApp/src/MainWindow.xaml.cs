@@ -456,6 +456,9 @@ public partial class MainWindow : Window
                 _gameFilterView = null;
                 _gameFilterRuntime?.Dispose();
                 _gameFilterRuntime = null;
+                _optimizationShell = null;
+                _optimizationRuntime = null;
+                OptimizationContent.Content = null;
                 runtime.Dispose();
                 throw;
             }
