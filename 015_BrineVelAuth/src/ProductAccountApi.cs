@@ -372,6 +372,12 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
         {
             try
             {
+                ModelPackageDownloadReceipt? existing = await TryUseExistingCompletePackageAsync(
+                    descriptor, destination, cancellationToken).ConfigureAwait(false);
+                if (existing is not null)
+                {
+                    return existing;
+                }
                 ModelPackageDownloadTicket ticket = await GetDownloadTicketAsync(
                     accessToken,
                     clientVersion,

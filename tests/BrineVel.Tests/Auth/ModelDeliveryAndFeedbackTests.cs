@@ -84,6 +84,21 @@ public sealed class ModelDeliveryAndFeedbackTests
     }
 
     [Fact]
+    public async Task Download_already_held_whole_is_verified_and_kept_without_a_request()
+    {
+        var (session, _, cdn) = await EntitledSession();
+        var destination = new MemoryStream();
+        destination.Write(PackageBytes);
+        var descriptor = new ModelPackageDescriptor("internal", "pkg-1", "1.0.0", "m1", ["art-1", "art-2"], "1.0.0", PackageBytes.Length, PackageSha);
+
+        var receipt = await session.DownloadModelPackageAsync(descriptor, destination);
+
+        Assert.Equal(PackageBytes, destination.ToArray());
+        Assert.Equal(0, receipt.Attempt);
+        Assert.Empty(cdn.Requests);
+    }
+
+    [Fact]
     public async Task Download_whose_bytes_do_not_match_the_sha256_is_refused_and_wiped()
     {
         var (session, _, cdn) = await EntitledSession();
