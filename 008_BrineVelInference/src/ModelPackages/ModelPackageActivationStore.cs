@@ -311,7 +311,16 @@ public sealed class ModelPackageActivationStore
         if (Directory.Exists(snapshotDirectory))
         {
             ValidateNoReparsePointAncestors(snapshotDirectory, "模型包快照");
-            return new SnapshotReference(snapshotDirectory, sourcePackage.PayloadManifestSha256, Created: false);
+            try
+            {
+                _ = ModelPackageLoader.Load(snapshotDirectory, approvalSnapshotPath);
+                return new SnapshotReference(snapshotDirectory, sourcePackage.PayloadManifestSha256, Created: false);
+            }
+            catch (ModelPackageException)
+            {
+                // 既有快照校验失败时删除，下文按新快照重建。
+                DeletePackageSnapshot(snapshotDirectory);
+            }
         }
 
         var temporaryDirectory = Path.Combine(

@@ -38,6 +38,22 @@ public sealed class ModelPackageActivationTests : IDisposable
         Assert.Contains("尚未激活", Assert.Throws<ModelPackageException>(() => store.LoadActive()).Message);
     }
 
+    [Fact]
+    public void CorruptedSnapshotIsRebuiltOnTheNextActivation()
+    {
+        var (package, approval) = WritePackage();
+        var store = new ModelPackageActivationStore(Path.Combine(root, "state"), approval, _ => { });
+        string model;
+        using (var activated = store.Activate(package))
+            model = Path.Combine(activated.RootPath, "models", "target-cls-full.onnx");
+        File.SetAttributes(model, FileAttributes.Normal);
+        File.AppendAllText(model, " ");
+
+        using var again = store.Activate(package);
+
+        Assert.Equal(4, again.GetModel("target-cls-full-onnx-dynamic").ClassCount);
+    }
+
     public void Dispose()
     {
         foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
