@@ -368,7 +368,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
         // Each attempt fetches a fresh ticket before downloading, so an expired or rejected
         // download URL is replaced on the next pass; only failures accepted by
         // IsRetryableDownloadFailure loop, anything else propagates at once.
-        for (int attempt = 1; attempt <= 3; attempt++)
+        for (int attempt = 1; attempt <= MaximumDownloadAttempts; attempt++)
         {
             try
             {
@@ -532,7 +532,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
             byte[] buffer = new byte[81920];
             long downloaded = resumeOffset;
             progress?.Report(new ModelPackageDownloadProgress(
-                attempt, 3, downloaded, descriptor.SizeBytes));
+                attempt, MaximumDownloadAttempts, downloaded, descriptor.SizeBytes));
             while (true)
             {
                 int read = await remote.ReadAsync(buffer.AsMemory(), cancellationToken)
@@ -555,7 +555,7 @@ public sealed class ProductAccountApi : IProductAccountApi, IProductFeedbackApi,
                 await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken)
                     .ConfigureAwait(false);
                 progress?.Report(new ModelPackageDownloadProgress(
-                    attempt, 3, downloaded, descriptor.SizeBytes));
+                    attempt, MaximumDownloadAttempts, downloaded, descriptor.SizeBytes));
             }
             // A short body keeps the written bytes and throws a retryable size mismatch, so the
             // next attempt resumes from where this one stopped.
