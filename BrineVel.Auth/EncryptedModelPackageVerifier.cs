@@ -151,7 +151,7 @@ public sealed partial class EncryptedModelPackageVerifier
             // content.
             Verify(
                 publicKey, manifestBytes,
-                Base64Exactly(signature.SignatureBase64, MaximumArtifactCount, "签名"));
+                Base64Exactly(signature.SignatureBase64, 64, "签名"));
             var manifest = CanonicalJson.Parse<EncryptedPackageManifest>(
                 manifestBytes, MaximumManifestBytes, "模型包清单");
             Validate(manifest);
@@ -198,7 +198,7 @@ public sealed partial class EncryptedModelPackageVerifier
             throw new CryptographicException("模型包签名算法无效。");
         Validated(signature.KeyId, "签名密钥标识");
         CryptographicOperations.ZeroMemory(
-            Base64Exactly(signature.SignatureBase64, MaximumArtifactCount, "签名"));
+            Base64Exactly(signature.SignatureBase64, 64, "签名"));
     }
 
     private void Validate(EncryptedPackageManifest manifest)
