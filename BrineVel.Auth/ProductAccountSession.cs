@@ -55,8 +55,8 @@ public sealed partial class ProductAccountSession
 			do
 			{
 				newValue = originalValue;
-				EventHandler<ProductSessionSnapshot> value2 = (EventHandler<ProductSessionSnapshot>)Delegate.Combine(newValue, value);
-				originalValue = System.Threading.Interlocked.CompareExchange(ref _changed, value2, newValue);
+				EventHandler<ProductSessionSnapshot> updated = (EventHandler<ProductSessionSnapshot>)Delegate.Combine(newValue, value);
+				originalValue = System.Threading.Interlocked.CompareExchange(ref _changed, updated, newValue);
 			}
 			while (originalValue != newValue);
 		}
@@ -67,8 +67,8 @@ public sealed partial class ProductAccountSession
 			do
 			{
 				newValue = originalValue;
-				EventHandler<ProductSessionSnapshot> value2 = (EventHandler<ProductSessionSnapshot>)Delegate.Remove(newValue, value);
-				originalValue = System.Threading.Interlocked.CompareExchange(ref _changed, value2, newValue);
+				EventHandler<ProductSessionSnapshot> updated = (EventHandler<ProductSessionSnapshot>)Delegate.Remove(newValue, value);
+				originalValue = System.Threading.Interlocked.CompareExchange(ref _changed, updated, newValue);
 			}
 			while (originalValue != newValue);
 		}
@@ -85,8 +85,8 @@ public sealed partial class ProductAccountSession
 			do
 			{
 				newValue = originalValue;
-				EventHandler value2 = (EventHandler)Delegate.Combine(newValue, value);
-				originalValue = System.Threading.Interlocked.CompareExchange(ref _securityContextInvalidated, value2, newValue);
+				EventHandler updated = (EventHandler)Delegate.Combine(newValue, value);
+				originalValue = System.Threading.Interlocked.CompareExchange(ref _securityContextInvalidated, updated, newValue);
 			}
 			while (originalValue != newValue);
 		}
@@ -97,8 +97,8 @@ public sealed partial class ProductAccountSession
 			do
 			{
 				newValue = originalValue;
-				EventHandler value2 = (EventHandler)Delegate.Remove(newValue, value);
-				originalValue = System.Threading.Interlocked.CompareExchange(ref _securityContextInvalidated, value2, newValue);
+				EventHandler updated = (EventHandler)Delegate.Remove(newValue, value);
+				originalValue = System.Threading.Interlocked.CompareExchange(ref _securityContextInvalidated, updated, newValue);
 			}
 			while (originalValue != newValue);
 		}
@@ -235,11 +235,11 @@ public sealed partial class ProductAccountSession
 		try
 		{
 			EnsureSignedIn();
-			ProductDevice[] array = await _api.GetDevicesAsync(_tokens.AccessToken, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			ProductDevice[] devices = await _api.GetDevicesAsync(_tokens.AccessToken, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			// IsCurrent is recomputed from the profile's CurrentDeviceId, using an ordinal
 			// comparison, instead of trusting the flag in the device list.
 			string currentDeviceId = _snapshot.Profile?.CurrentDeviceId;
-			return array.Select((ProductDevice d) => d with
+			return devices.Select((ProductDevice d) => d with
 			{
 				IsCurrent = string.Equals(d.DeviceId, currentDeviceId, StringComparison.Ordinal)
 			}).ToArray();
@@ -335,9 +335,9 @@ public sealed partial class ProductAccountSession
 			_tokenStore.Clear();
 			PublishState(ProductSessionState.SignedOut, null, "logout_pending");
 			_securityContextInvalidated?.Invoke(this, EventArgs.Empty);
-			bool value = await TryCompletePendingLogoutAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			PublishState(ProductSessionState.SignedOut, null, value ? null : "logout_pending");
-			return value;
+			bool logoutCompleted = await TryCompletePendingLogoutAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			PublishState(ProductSessionState.SignedOut, null, logoutCompleted ? null : "logout_pending");
+			return logoutCompleted;
 		}
 		finally
 		{
