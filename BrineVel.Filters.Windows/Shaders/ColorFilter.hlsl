@@ -1,5 +1,5 @@
 // Colour filter for the captured game picture: the six FilterParameters values applied to one
-// full-screen triangle. The constant buffer follows ShaderSettings in ScreenCapturePipeline.cs.
+// full-screen triangle. The constant buffer follows ShaderSettings in GpuFilterRenderer.cs.
 Texture2D Source : register(t0);
 SamplerState Bilinear : register(s0);
 
