@@ -1,7 +1,8 @@
 // Stand-in for the Vortice.DirectComposition package, which is not served: the few
-// DirectComposition calls of 013's GpuFilterRenderer (create a device, a target for a window and
-// a visual, set the visual's content and the target's root, commit), made over dcomp.dll through
-// raw COM vtable slots in the way 007's WgcBorderlessCapture calls WinRT. Compiled into 013.
+// DirectComposition calls of BrineVel.Filters.Windows's GpuFilterRenderer (create a device, a
+// target for a window and a visual, set the visual's content and the target's root, commit), made
+// over dcomp.dll through raw COM vtable slots in the way BrineVel.Platform.Windows's
+// WgcBorderlessCapture calls WinRT. Compiled into BrineVel.Filters.Windows.
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 
