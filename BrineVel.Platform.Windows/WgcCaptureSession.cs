@@ -655,10 +655,10 @@ public sealed partial class WgcCaptureSession : IDisposable
             if (mapped.DataPointer == IntPtr.Zero || mapped.RowPitch == 0)
                 throw new InvalidOperationException("Staging texture map returned no readable data.");
 
-            long mapped_ = Stopwatch.GetTimestamp();
+            long afterMap = Stopwatch.GetTimestamp();
             // Readback spans from before CopyResource to after Map, because Map waits for the GPU
             // copy. Submit time covers only the CopyResource call.
-            var readback = Stopwatch.GetElapsedTime(captureStart, mapped_);
+            var readback = Stopwatch.GetElapsedTime(captureStart, afterMap);
             // RowPitch is passed because mapped rows may be padded past width × 4 bytes. The
             // output is packed: a width of 1000 gives a stride of 4000 bytes, even if RowPitch is
             // larger.
@@ -673,7 +673,7 @@ public sealed partial class WgcCaptureSession : IDisposable
             lock (_copyTimingSync)
             {
                 _lastGpuSubmitMilliseconds = Stopwatch.GetElapsedTime(captureStart, afterSubmit).TotalMilliseconds;
-                _lastGpuMapMilliseconds = Stopwatch.GetElapsedTime(afterSubmit, mapped_).TotalMilliseconds;
+                _lastGpuMapMilliseconds = Stopwatch.GetElapsedTime(afterSubmit, afterMap).TotalMilliseconds;
                 _copyTimings[_copyTimingNext] = copyDuration.TotalMilliseconds;
                 _readbackTimings[_copyTimingNext] = readback.TotalMilliseconds;
                 _copyTimingNext = (_copyTimingNext + 1) % _copyTimings.Length;
