@@ -245,12 +245,10 @@ public static class OverlayLayout
             : catalog.TryGetClassifierName(label.Name, out var byName)
                 ? byName
                 : null;
-        var isExcluded = label.UsesUnitPrice
+        return label.UsesUnitPrice
             || definition?.Kind == ItemKind.Ammunition
             || definition?.Category is "头盔" or "护甲" or "背包" or "胸挂"
             || definition is not null && ItemDefinitionClassification.IsMedicine(definition);
-
-        return isExcluded;
     }
 
     private static OverlayLabelLayout CreateLabel(
@@ -348,10 +346,9 @@ public static class OverlayLayout
             + (priceReservation == 0 ? 0 : PriceGap + priceReservation);
         // A title anchor centres the name on that fraction of the cell width. Without one, the
         // name is centred in the cell.
-        var opticalX = label.TitleAnchor is { } titleX
+        var centeredLeft = label.TitleAnchor is { } titleX
             ? left + width * titleX.NormalizedX - visibleNameWidth / 2
             : left + (width - visibleNameWidth) / 2;
-        var centeredLeft = opticalX;
         // The name is clamped into the cell first and then into the overlay, so the overlay bounds
         // win when the two disagree.
         var anchoredLeft = Clamp(centeredLeft, left + CellInset, left + width - visibleNameWidth - CellInset);

@@ -59,8 +59,7 @@ internal static class WgcBorderlessCapture
         try
         {
             var priorObject = ((IWinRTObject)session).NativeObject;
-            Guid session3Iid = Session3Iid;
-            var queryHr = Marshal.QueryInterface(priorObject.ThisPtr, in session3Iid, out session3);
+            var queryHr = Marshal.QueryInterface(priorObject.ThisPtr, in Session3Iid, out session3);
             if (queryHr < 0 || session3 == nint.Zero)
             {
                 return;

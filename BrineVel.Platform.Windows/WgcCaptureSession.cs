@@ -382,9 +382,8 @@ public sealed partial class WgcCaptureSession : IDisposable
             _stagingCopyVerified = true;
             if (_copiedFrames >= _requiredCopiedFrames && _requiredCopiedFrames > 0)
                 _copyTarget.TrySetResult(true);
-            var publisher = _latestFrames;
-            if (publisher is not null)
-                publisher.Publish(frame.RetainWithGeometryRevision(geometry.Revision));
+            if (_latestFrames is not null)
+                _latestFrames.Publish(frame.RetainWithGeometryRevision(geometry.Revision));
         }
     }
 
