@@ -155,7 +155,7 @@ internal sealed class UsageSessionAccumulator
         var result = new List<ObservationUsageBatch>();
         var current = new List<ObservationInterval>();
         ObservationVersions? currentVersions = null;
-        long currentMilliseconds = 0;
+        long currentTicks = 0;
         // The generated time is never before session start or before the last sent interval's end.
         var generated = MicrosecondUtc(utc < _started ? _started : utc);
         var final = candidates.LastOrDefault();
@@ -167,25 +167,25 @@ internal sealed class UsageSessionAccumulator
             while ((segment.End - cursor).Ticks >= MinimumIntervalTicks)
             {
                 var remaining = (segment.End - cursor).Ticks;
-                var milliseconds = Math.Min(remaining, MaximumIntervalTicks);
+                var ticks = Math.Min(remaining, MaximumIntervalTicks);
                 // Shortens the cut so the remainder is at least one second: 301 s of remaining
                 // time becomes 300 s then... 299.5? no: 300.5 s becomes 299.5 s plus 1 s rather
                 // than 300 s plus 0.5 s.
-                if (remaining > milliseconds && remaining - milliseconds < MinimumIntervalTicks)
-                    milliseconds = remaining - MinimumIntervalTicks;
+                if (remaining > ticks && remaining - ticks < MinimumIntervalTicks)
+                    ticks = remaining - MinimumIntervalTicks;
                 // A batch holds one version set, at most 60 intervals and at most 60 minutes of
                 // time.
                 if (current.Count > 0 && (currentVersions != segment.Versions ||
-                    current.Count >= 60 || currentMilliseconds + milliseconds > MaximumBatchTicks))
+                    current.Count >= 60 || currentTicks + ticks > MaximumBatchTicks))
                 {
                     result.Add(Batch(currentVersions!, current, generated));
                     current = [];
-                    currentMilliseconds = 0;
+                    currentTicks = 0;
                 }
                 currentVersions = segment.Versions;
-                var end = cursor.AddTicks(milliseconds);
+                var end = cursor.AddTicks(ticks);
                 current.Add(new ObservationInterval(Guid.NewGuid(), cursor, end));
-                currentMilliseconds += milliseconds;
+                currentTicks += ticks;
                 cursor = end;
             }
         }
