@@ -10,7 +10,7 @@ public static class EconomyCalculations {
         var output = prices.Latest(r.OutputId); if (output is null) return null;
         // One unpriced material voids the whole result, since a partial material cost would
         // overstate profit.
-        decimal material = 0; foreach (var id in r.Materials) { var p = prices.Latest(id.ItemId); if (p is null || id.Quantity <= 0) return null; material += p.SalePrice * id.Quantity; }
+        decimal material = 0; foreach (var ingredient in r.Materials) { var p = prices.Latest(ingredient.ItemId); if (p is null || ingredient.Quantity <= 0) return null; material += p.SalePrice * ingredient.Quantity; }
         // The difference between gross sale and net proceeds is reported as the trading fee.
         var sale = output.SalePrice * r.OutputQuantity; var net = BrineVel.Core.TradingFee.NetProceeds(output.SalePrice, r.OutputQuantity);
         return new ManufactureResult(r, sale, sale - net, material, fee, net - material - fee, minutes);

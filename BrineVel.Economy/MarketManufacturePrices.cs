@@ -75,11 +75,11 @@ public sealed class MarketManufacturePrices
             lines.Add(resolved);
         }
         var output_gross=price.SalePrice*recipe.OutputQuantity;
-        var output_fee=TradingFee.NetProceeds(price.SalePrice,recipe.OutputQuantity);
+        var output_net=TradingFee.NetProceeds(price.SalePrice,recipe.OutputQuantity);
         var cost=lines.Sum(m=>m.Cost);
         // Profit is the value returned by TradingFee.NetProceeds minus material cost and the
         // optional additional fee, with a null fee counted as 0.
-        return new(recipe,output,price,lines.ToArray(),output_gross,output_gross-output_fee,cost,recipe.AdditionalFee,output_fee-cost-(recipe.AdditionalFee??0),seconds,reference);
+        return new(recipe,output,price,lines.ToArray(),output_gross,output_gross-output_net,cost,recipe.AdditionalFee,output_net-cost-(recipe.AdditionalFee??0),seconds,reference);
     }
     private ManufactureReferenceQuote? Reference(string sourceId){return _sourceItems.TryGetValue(sourceId,out var item)&&_references.TryGetValue(sourceId,out var quote)&&quote.IsCurrent(item,_prices.Now)?quote:null;}
     /// <summary>
