@@ -13,7 +13,7 @@ public sealed record SafeBoxSummary(LabelBounds Caption, LabelBounds Anchor, Lab
     public string TextFor(IEnumerable<Label> labels)
     {
         decimal total = 0;
-        var forgedItems = 0;
+        var pricedItems = 0;
         var partial = false;
         foreach (var label in SelectItems(labels))
         {
@@ -24,10 +24,10 @@ public sealed record SafeBoxSummary(LabelBounds Caption, LabelBounds Anchor, Lab
                 ? null : label.PriceEvidence.GetNetSalePrice(quantity!.Value);
             if (net is not { } value) { partial = true; continue; }
             total += value;
-            ++forgedItems;
+            ++pricedItems;
         }
         // With no priced item the text is a dash instead of a misleading zero.
-        return forgedItems == 0
+        return pricedItems == 0
             ? "总值：—"
             : "总值：" + total.ToString("N0", CultureInfo.InvariantCulture) + (partial ? "（部分）" : "");
     }
