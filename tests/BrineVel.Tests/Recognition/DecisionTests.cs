@@ -55,19 +55,19 @@ public sealed class DecisionTests
             new("bag", InventoryRegionKind.Inventory, new(0, 0, 400, 400)),
             new("menu", InventoryRegionKind.Inventory, new(300, 300, 100, 100), Layer: 1),
             new("hud", InventoryRegionKind.NonItem, new(500, 0, 100, 100))];
-        ItemProposal P(string id, string surface, ItemBounds bounds, double confidence = .9, bool detector = true,
+        ItemProposal Proposal(string id, string surface, ItemBounds bounds, double confidence = .9, bool detector = true,
             ItemOccupancy occupancy = ItemOccupancy.Occupied, string region = "bag") =>
             new(id, region, surface, bounds, occupancy, confidence, detector);
 
         var frame = ItemOwnershipResolver.Resolve(regions, [
-            P("b-low", "s1", new(10, 10, 50, 50), .99, detector: false),
-            P("a-win", "s1", new(10, 10, 50, 50), .6),
-            P("hud", "s2", new(510, 10, 20, 20), region: "hud"),
-            P("covered", "s3", new(320, 320, 30, 30)),
-            P("empty", "s4", new(100, 100, 50, 50), occupancy: ItemOccupancy.Empty),
-            P("x1", "s5", new(200, 10, 50, 50)),
-            P("x2", "s6", new(220, 10, 50, 50)),
-            P("top", "s7", new(10, 200, 50, 50))]);
+            Proposal("b-low", "s1", new(10, 10, 50, 50), .99, detector: false),
+            Proposal("a-win", "s1", new(10, 10, 50, 50), .6),
+            Proposal("hud", "s2", new(510, 10, 20, 20), region: "hud"),
+            Proposal("covered", "s3", new(320, 320, 30, 30)),
+            Proposal("empty", "s4", new(100, 100, 50, 50), occupancy: ItemOccupancy.Empty),
+            Proposal("x1", "s5", new(200, 10, 50, 50)),
+            Proposal("x2", "s6", new(220, 10, 50, 50)),
+            Proposal("top", "s7", new(10, 200, 50, 50))]);
 
         Assert.Equal(["a-win", "top"], frame.Items.Select(item => item.CandidateId));
         var reasons = frame.Rejections.ToDictionary(r => r.CandidateId, r => r.Reason);
