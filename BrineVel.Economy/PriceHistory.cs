@@ -195,7 +195,7 @@ public sealed class PriceHistoryClient : IItemPriceHistorySource
                 var points = all.ToArray();
                 return new(first, points, PriceHistorySeries.Create(
                     id, first.RequestedTo, range, points.Select(p => new PriceHistoryObservation(
-                        p.StableItemId, (decimal)p.SalePrice, p.ObservedAt, p.Revision,
+                        p.StableItemId, p.SalePrice, p.ObservedAt, p.Revision,
                         p.SourceId, p.SourceKind, p.SnapshotId, p.ExpiresAt))
                 ));
             }
