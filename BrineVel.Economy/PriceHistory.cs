@@ -181,7 +181,7 @@ public sealed class PriceHistoryClient : IItemPriceHistorySource
             if (all.Count > 0 && result.Points.Length > 0 && result.Points[0].ObservedAt <= all[^1].ObservedAt)
                 throw new InvalidDataException("price_history_pagination_overlap");
             all.AddRange(result.Points);
-            if (all.Count > 100_000) throw new InvalidDataException("price_history_too_many_observations");
+            if (all.Count > PriceHistorySeries.MaximumObservations) throw new InvalidDataException("price_history_too_many_observations");
             if (!result.HasMore)
             {
                 // When the last page arrives, the collected points must span exactly the first and
