@@ -34,7 +34,7 @@ public sealed record DeltaPackage(
     PriceItem[] Upserts,
     string[] Deletes);
 
-/// <summary>Tokens returned by /api/v1/auth/login and /refresh (015's BackendTokenPair has the same shape).</summary>
+/// <summary>Tokens returned by /api/v1/auth/login and /refresh (BrineVel.Auth's BackendTokenPair has the same shape).</summary>
 public sealed record TokenPair(string TokenType, string AccessToken, string RefreshToken, long ExpiresIn);
 
 /// <summary>
