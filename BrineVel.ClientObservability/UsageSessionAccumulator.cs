@@ -168,9 +168,8 @@ internal sealed class UsageSessionAccumulator
             {
                 var remaining = (segment.End - cursor).Ticks;
                 var ticks = Math.Min(remaining, MaximumIntervalTicks);
-                // Shortens the cut so the remainder is at least one second: 301 s of remaining
-                // time becomes 300 s then... 299.5? no: 300.5 s becomes 299.5 s plus 1 s rather
-                // than 300 s plus 0.5 s.
+                // Shortens the cut so the remainder is at least one second: 300.5 s of remaining
+                // time becomes 299.5 s plus 1 s rather than 300 s plus 0.5 s.
                 if (remaining > ticks && remaining - ticks < MinimumIntervalTicks)
                     ticks = remaining - MinimumIntervalTicks;
                 // A batch holds one version set, at most 60 intervals and at most 60 minutes of
