@@ -3,8 +3,8 @@ using OpenCvSharp;
 namespace BrineVel.Inference.Pipeline;
 
 /// <summary>
-/// Stand-in: the recovery pass (DetectP0CalibratedFixtureDiagnostics in OpenCvCardDetector.5.cs,
-/// with the compact recovery of OpenCvCardDetector.4.cs) is not in the build (see README). Here it
+/// Stand-in: the recovery pass (DetectP0CalibratedFixtureDiagnostics in OpenCvCardDetector.RecoveryPass.cs,
+/// with the compact recovery of OpenCvCardDetector.CompactRecovery.cs) is not in the build (see README). Here it
 /// recovers nothing and says so in its status, so the recovery modes return the main pass's cards.
 /// </summary>
 public sealed partial class OpenCvCardDetector
