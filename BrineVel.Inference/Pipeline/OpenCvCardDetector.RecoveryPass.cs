@@ -7,7 +7,7 @@ namespace BrineVel.Inference.Pipeline;
 
 public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
 {
-    internal static OpenCvRecoveryDiagnostics DetectP0CalibratedFixtureDiagnostics(
+    internal static OpenCvRecoveryDiagnostics DetectRecoveryDiagnostics(
         Mat image,
         Mat edges,
         Mat gx,

@@ -3,13 +3,13 @@ using OpenCvSharp;
 namespace BrineVel.Inference.Pipeline;
 
 /// <summary>
-/// Stand-in: the recovery pass (DetectP0CalibratedFixtureDiagnostics in OpenCvCardDetector.RecoveryPass.cs,
+/// Stand-in: the recovery pass (DetectRecoveryDiagnostics in OpenCvCardDetector.RecoveryPass.cs,
 /// with the compact recovery of OpenCvCardDetector.CompactRecovery.cs) is not in the build (see README). Here it
 /// recovers nothing and says so in its status, so the recovery modes return the main pass's cards.
 /// </summary>
 public sealed partial class OpenCvCardDetector
 {
-    internal static OpenCvRecoveryDiagnostics DetectP0CalibratedFixtureDiagnostics(
+    internal static OpenCvRecoveryDiagnostics DetectRecoveryDiagnostics(
         Mat image,
         Mat edges,
         Mat gx,

@@ -186,7 +186,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         if (mode != OpenCvRecoveryMode.Disabled)
         {
             var observed = cards.Select(static c => OpenCvRect.FromLTRB((int)c.Bounds.Left, (int)c.Bounds.Top, (int)c.Bounds.Right, (int)c.Bounds.Bottom)).ToArray();
-            recovery = DetectP0CalibratedFixtureDiagnostics(frame, edges, gx, gy, cells.Value, observed, mode == OpenCvRecoveryMode.RepairFragments, scaleX, scaleY);
+            recovery = DetectRecoveryDiagnostics(frame, edges, gx, gy, cells.Value, observed, mode == OpenCvRecoveryMode.RepairFragments, scaleX, scaleY);
             var mapped = recovery.Candidates.Select(c => c with { Bounds = new(RoundHalfToEven(c.Bounds.Left / scaleX), RoundHalfToEven(c.Bounds.Top / scaleY), RoundHalfToEven(c.Bounds.Right / scaleX), RoundHalfToEven(c.Bounds.Bottom / scaleY)) }).ToArray();
             recovery = recovery with { Mode = mode, Candidates = mapped };
             // Enabled mode only adds recovered cards. RepairFragments first removes the cards
