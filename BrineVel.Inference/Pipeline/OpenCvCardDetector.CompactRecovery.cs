@@ -119,7 +119,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                         foreach (var second in secondEnds)
                         {
                             // The slot budget counts only in the small-cell pass.
-                            if (smallCellPass && ++slotChecks > Oq)
+                            if (smallCellPass && ++slotChecks > CompactRecoveryMaximumScans)
                                 return new CompactRecoveryWork(pairChecks, highFlowChecks, 0, true);
                             var cardRect = verticalOrientation
                                 ? Rect.FromLTRB(first.Axis, a.Axis, second.Axis + 1, b.Axis + 1)
@@ -133,14 +133,14 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                             var rows = Math.Max(1, RoundToInt(cardRect.Height / cell));
                             var expectedCells = columns * rows;
                             var fit = SquareFit(cardRect, cell);
-                            var complementaryDisabledFallback = smallCellPass && (columns > rows || expectedCells is < 2 or > 4 || Math.Max(columns, rows) > 3 || fit < Om || candidates.Any(c => Covered(cardRect, c.Rect, cell)));
+                            var complementaryDisabledFallback = smallCellPass && (columns > rows || expectedCells is < 2 or > 4 || Math.Max(columns, rows) > 3 || fit < CompactRecoveryMinimumFit || candidates.Any(c => Covered(cardRect, c.Rect, cell)));
                             if (complementaryDisabledFallback) continue;
                             // The budget counts only rectangles that reach the expensive image
                             // checks.
                             if (++highFlowChecks > 1024)
                                 return new CompactRecoveryWork(pairChecks, highFlowChecks, 0, true);
                             if (expectedCells is < 2 or > 4 ||
-                                Math.Max(columns, rows) > 3 || fit < Om || candidates.Any(c => Covered(cardRect, c.Rect, cell))) continue;
+                                Math.Max(columns, rows) > 3 || fit < CompactRecoveryMinimumFit || candidates.Any(c => Covered(cardRect, c.Rect, cell))) continue;
                             var recoveredCells = new List<int>();
                             var containedAmbiguous = false;
                             // Every cell this card covers must be fully contained in it and show a
@@ -235,9 +235,9 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         var strengths = new double[lastIndex - firstIndex + 1];
         for (var index = firstIndex; index <= lastIndex; index++)
         {
-            // Scanned accumulates across every call on this collector. Once it passes Oq, the
+            // Scanned accumulates across every call on this collector. Once it passes CompactRecoveryMaximumScans, the
             // collector stays exhausted.
-            if (++collector.Scanned > Oq)
+            if (++collector.Scanned > CompactRecoveryMaximumScans)
             {
                 collector.Exhausted = true;
                 return;
