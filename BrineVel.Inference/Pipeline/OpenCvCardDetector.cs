@@ -139,13 +139,13 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             var pieces = merged;
             var components = RepairGridCandidates(merged, cells.Value, frame, gx, gy, null, false, null);
             merged = Deduplicate(merged.Concat(components), .83, false);
-            var codeConnected = ConnectGridComponents(merged, cells.Value, frame, edges, gx, gy);
+            var gridConnected = ConnectGridComponents(merged, cells.Value, frame, edges, gx, gy);
             // When this returns true, components are connected a second time against the merged
             // list as it now stands. The final list then drops every candidate flagged as a broken
             // grid merge.
-            if (TrySplitMergedCardPairs(merged, pieces, codeConnected, cells.Value, frame, edges, gx, gy))
-                codeConnected = ConnectGridComponents(merged, cells.Value, frame, edges, gx, gy);
-            merged = Deduplicate(codeConnected.Concat(merged.Where(c => !c.BrokenGridMerge)), .83, false);
+            if (TrySplitMergedCardPairs(merged, pieces, gridConnected, cells.Value, frame, edges, gx, gy))
+                gridConnected = ConnectGridComponents(merged, cells.Value, frame, edges, gx, gy);
+            merged = Deduplicate(gridConnected.Concat(merged.Where(c => !c.BrokenGridMerge)), .83, false);
         }
         var scored = new List<Candidate>();
         foreach (var cand in merged)
@@ -271,8 +271,8 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         // Baselines are 55% of the weaker outer border gradient, so an interior line counts only
         // against the card's own border strength. The 3-pixel insets keep corners out of the
         // sample.
-        var xBe = MinFit * Math.Min(BoundaryStrength(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), BoundaryStrength(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
-        var yBe = MinFit * Math.Min(BoundaryStrength(gy, seed.Y, seed.X + 3, seed.Right - 3, true), BoundaryStrength(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
+        var xBaseline = MinFit * Math.Min(BoundaryStrength(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), BoundaryStrength(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
+        var yBaseline = MinFit * Math.Min(BoundaryStrength(gy, seed.Y, seed.X + 3, seed.Right - 3, true), BoundaryStrength(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
         for (var axis = 0; axis < 2; axis++)
         {
             var count = axis == 0 ? c : r;
@@ -288,7 +288,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                 if (Math.Abs(i - line) <= liveCell * .16) continue;
                 var lineEdges = axis == 0 ? gx : gy; // Lines between columns are vertical; rows are horizontal.
                 var parallel = axis == 0 ? gy : gx;
-                var score = BoundaryLineCoverage(lineEdges, parallel, start + i, axis == 0 ? seed.Y + 3 : seed.X + 3, axis == 0 ? seed.Bottom - 3 : seed.Right - 3, axis != 0, axis == 0 ? xBe : yBe);
+                var score = BoundaryLineCoverage(lineEdges, parallel, start + i, axis == 0 ? seed.Y + 3 : seed.X + 3, axis == 0 ? seed.Bottom - 3 : seed.Right - 3, axis != 0, axis == 0 ? xBaseline : yBaseline);
                 if (score >= .94) return true;
             }
         }
@@ -302,8 +302,8 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         var parent = Enumerable.Range(0, n).ToArray();
         // Without an observed image a fixed baseline of 14 is used. With one, any confirmed
         // separator on an inner grid line fails the check at once.
-        var xBe = observedImage is null ? 14 : MinFit * Math.Min(BoundaryStrength(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), BoundaryStrength(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
-        var yBe = observedImage is null ? 14 : MinFit * Math.Min(BoundaryStrength(gy, seed.Y, seed.X + 3, seed.Right - 3, true), BoundaryStrength(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
+        var xBaseline = observedImage is null ? 14 : MinFit * Math.Min(BoundaryStrength(gx, seed.X, seed.Y + 3, seed.Bottom - 3, false), BoundaryStrength(gx, seed.Right - 1, seed.Y + 3, seed.Bottom - 3, false));
+        var yBaseline = observedImage is null ? 14 : MinFit * Math.Min(BoundaryStrength(gy, seed.Y, seed.X + 3, seed.Right - 3, true), BoundaryStrength(gy, seed.Bottom - 1, seed.X + 3, seed.Right - 3, true));
         if (observedImage is not null)
         {
             for (var i = 1; i < c; i++)
@@ -319,8 +319,8 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                 var top = seed.Y + RoundHalfToEven(seed.Height * row / (double)r);
                 var right = seed.X + RoundHalfToEven(seed.Width * (col + 1) / (double)c);
                 var bottom = seed.Y + RoundHalfToEven(seed.Height * (row + 1) / (double)r);
-                if (col + 1 < c && !HasSeparatorNear(gx, gy, right, top + 3, bottom - 3, false, liveCell, xBe)) Union(id, id + 1);
-                if (row + 1 < r && !HasSeparatorNear(gy, gx, bottom, left + 3, right - 3, true, liveCell, yBe)) Union(id, id + c);
+                if (col + 1 < c && !HasSeparatorNear(gx, gy, right, top + 3, bottom - 3, false, liveCell, xBaseline)) Union(id, id + 1);
+                if (row + 1 < r && !HasSeparatorNear(gy, gx, bottom, left + 3, right - 3, true, liveCell, yBaseline)) Union(id, id + c);
             }
         var root = Find(0);
         return Enumerable.Range(1, n - 1).All(i => Find(i) == root);
