@@ -43,7 +43,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         var accepted = new HashSet<Rect>();
         var pairChecks = 0;
         var slotChecks = 0;
-        var highFlowChecks = 0;
+        var examined = 0;
         foreach (var verticalOrientation in new[] { false, true })
         {
             // Keeps lines whose length rounds to between zero and two cells. For example, with
@@ -58,7 +58,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                 {
                     // Hard pair budget. Hitting it returns with nothing added, even if cards were
                     // already found in this call.
-                    if (++pairChecks > 32768) return new CompactRecoveryWork(pairChecks, highFlowChecks, 0, true);
+                    if (++pairChecks > 32768) return new CompactRecoveryWork(pairChecks, examined, 0, true);
                     var a = lines[i];
                     var b = lines[j];
                     // Pairs closer than 0.8 cells are skipped. Pairs farther than 2.2 cells end
@@ -72,12 +72,12 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                     var alignedParallelEnds = Math.Abs(a.From - b.From) <= tolerance && Math.Abs(a.To - b.To) <= tolerance;
                     // In the small-cell pass, a pair may instead nest one line inside the other,
                     // provided their overlap spans 1.8 to 3.2 cells.
-                    var disabledSlotAlignedEnds = smallCellPass &&
+                    var nestedEnds = smallCellPass &&
                                                   nearEnd - nearStart >= cell * 1.8 &&
                                                   nearEnd - nearStart <= cell * 3.2 &&
                                                   ((a.From >= b.From - tolerance && a.To <= b.To + tolerance) ||
                                                    (b.From >= a.From - tolerance && b.To <= a.To + tolerance));
-                    if (!alignedParallelEnds && !disabledSlotAlignedEnds) continue;
+                    if (!alignedParallelEnds && !nestedEnds) continue;
                     GridLine[] firstEnds;
                     GridLine[] secondEnds;
                     if (smallCellPass)
@@ -120,7 +120,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                         {
                             // The slot budget counts only in the small-cell pass.
                             if (smallCellPass && ++slotChecks > CompactRecoveryMaximumScans)
-                                return new CompactRecoveryWork(pairChecks, highFlowChecks, 0, true);
+                                return new CompactRecoveryWork(pairChecks, examined, 0, true);
                             var cardRect = verticalOrientation
                                 ? Rect.FromLTRB(first.Axis, a.Axis, second.Axis + 1, b.Axis + 1)
                                 : Rect.FromLTRB(a.Axis, first.Axis, b.Axis + 1, second.Axis + 1);
@@ -133,12 +133,12 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                             var rows = Math.Max(1, RoundToInt(cardRect.Height / cell));
                             var expectedCells = columns * rows;
                             var fit = SquareFit(cardRect, cell);
-                            var complementaryDisabledFallback = smallCellPass && (columns > rows || expectedCells is < 2 or > 4 || Math.Max(columns, rows) > 3 || fit < CompactRecoveryMinimumFit || candidates.Any(c => Covered(cardRect, c.Rect, cell)));
-                            if (complementaryDisabledFallback) continue;
+                            var smallCellRejected = smallCellPass && (columns > rows || expectedCells is < 2 or > 4 || Math.Max(columns, rows) > 3 || fit < CompactRecoveryMinimumFit || candidates.Any(c => Covered(cardRect, c.Rect, cell)));
+                            if (smallCellRejected) continue;
                             // The budget counts only rectangles that reach the expensive image
                             // checks.
-                            if (++highFlowChecks > 1024)
-                                return new CompactRecoveryWork(pairChecks, highFlowChecks, 0, true);
+                            if (++examined > 1024)
+                                return new CompactRecoveryWork(pairChecks, examined, 0, true);
                             if (expectedCells is < 2 or > 4 ||
                                 Math.Max(columns, rows) > 3 || fit < CompactRecoveryMinimumFit || candidates.Any(c => Covered(cardRect, c.Rect, cell))) continue;
                             var recoveredCells = new List<int>();
@@ -187,7 +187,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             added++;
         }
         // Added counts only the cards actually placed into candidates.
-        return new CompactRecoveryWork(pairChecks, highFlowChecks, added, false);
+        return new CompactRecoveryWork(pairChecks, examined, added, false);
     }
 
     private static GridLine[] FindMany(Mat orthogonalSignal, Mat parallelSignal,

@@ -39,26 +39,26 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             : null;
         var vertical = Lines(gx, gy, cell, false, exactVertical, extendedVertical);
         var horizontal = Lines(gy, gx, cell, true, exactHorizontal, extendedHorizontal);
-        var denseFrame = vertical.Count + horizontal.Count;
+        var lineCount = vertical.Count + horizontal.Count;
         // The limit flag is set when a frame has too many lines to pair.
-        if (denseFrame > 2048)
-            return Result([], denseFrame, 0, 0, 0, true);
+        if (lineCount > 2048)
+            return Result([], lineCount, 0, 0, 0, true);
 
         var tolerance = Math.Max(3, Step(cell * 0.06));
         var openHotspots = new HashSet<Point>();
         var closedHotspots = new HashSet<Point>();
         var convergingHotspots = new HashSet<Point>();
-        foreach (var left in vertical)
-        foreach (var right in horizontal)
+        foreach (var verticalLine in vertical)
+        foreach (var horizontalLine in horizontal)
         {
             // Horizontal lines must be sorted by Axis ascending. Lines above this vertical's span
             // are skipped, and the first one below it ends the inner loop.
-            if (right.Axis < left.From - tolerance) continue;
-            if (right.Axis > left.To + tolerance) break;
+            if (horizontalLine.Axis < verticalLine.From - tolerance) continue;
+            if (horizontalLine.Axis > verticalLine.To + tolerance) break;
             // The crossing must also lie on the horizontal line's span, give or take the
             // tolerance, so that both lines actually reach the corner.
-            if (left.Axis < right.From - tolerance || left.Axis > right.To + tolerance) continue;
-            var hotspot = new Point(left.Axis, right.Axis);
+            if (verticalLine.Axis < horizontalLine.From - tolerance || verticalLine.Axis > horizontalLine.To + tolerance) continue;
+            var hotspot = new Point(verticalLine.Axis, horizontalLine.Axis);
             // This is recorded before the reserved check, so the converging count also includes
             // crossings inside reserved slots.
             convergingHotspots.Add(hotspot);
@@ -66,31 +66,31 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
             var closedSlotLength = cell * 0.8;
             // Both lines run at least 0.8 cell right and down from this point, so it can be the
             // top-left origin of a rectangle. With a 50 px cell they must extend 40 px.
-            if (right.To - hotspot.X >= closedSlotLength && left.To - hotspot.Y >= closedSlotLength) openHotspots.Add(hotspot);
+            if (horizontalLine.To - hotspot.X >= closedSlotLength && verticalLine.To - hotspot.Y >= closedSlotLength) openHotspots.Add(hotspot);
             // Both lines arrive from at least 0.8 cell left and above, so the point can close a
             // rectangle as its bottom-right corner.
-            if (hotspot.X - right.From >= closedSlotLength && hotspot.Y - left.From >= closedSlotLength) closedHotspots.Add(hotspot);
+            if (hotspot.X - horizontalLine.From >= closedSlotLength && hotspot.Y - verticalLine.From >= closedSlotLength) closedHotspots.Add(hotspot);
             // Caps corner work on noisy frames. The early result has its limit flag set and
             // carries no cards.
             if (openHotspots.Count + closedHotspots.Count > 2048)
-                return Result([], denseFrame, openHotspots.Count + closedHotspots.Count, 0, 0, true);
+                return Result([], lineCount, openHotspots.Count + closedHotspots.Count, 0, 0, true);
         }
         var convergingHotspotCount = convergingHotspots.Count;
 
-        var bottomRightHotspots = Structural(openHotspots);
-        var topLeftHotspots = Structural(closedHotspots);
+        var topLeftHotspots = Structural(openHotspots);
+        var bottomRightHotspots = Structural(closedHotspots);
         var rawFound = new List<Candidate>();
         var replacements = new Dictionary<Rect, int[]>();
         var fits = new List<(Rect Rect, double Fit)>();
         var described = new Dictionary<Rect, Candidate>();
         var rectangles = 0;
         var replacedRejected = 0;
-        foreach (var origin in bottomRightHotspots)
-        foreach (var hotspot in topLeftHotspots)
+        foreach (var origin in topLeftHotspots)
+        foreach (var hotspot in bottomRightHotspots)
         {
             // The compact pairing must also be bounded on fragmented non-rectangular evidence.
             if (++pairAttempts > CompactRecoveryMaximumPairAttempts)
-                return Result([], denseFrame, convergingHotspotCount, rectangles, replacedRejected, true);
+                return Result([], lineCount, convergingHotspotCount, rectangles, replacedRejected, true);
             // Corners are inclusive pixel coordinates, hence the +1. Corners at Y 10 and 59 give a
             // height of 50.
             var height = hotspot.Y - origin.Y + 1;
@@ -132,7 +132,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                 !BorderSupported(horizontal, rect.Bottom - 1, rect.X, rect.Right - 1, tolerance))
                 continue;
             if (++rectangles > CompactRecoveryMaximumCandidates)
-                return Result([], denseFrame, convergingHotspotCount, rectangles, replacedRejected, true);
+                return Result([], lineCount, convergingHotspotCount, rectangles, replacedRejected, true);
             // Single-cell rectangles that pass the border check still enter fits and can surface
             // as independent candidates, even though only multi-cell ones go on to classification.
             fits.Add((rect, fit));
@@ -151,7 +151,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                     // A dividing line inside, or a strong inner frame near the border, marks a
                     // nested or split card rather than one item.
                     if (IsDividedItem(rect, columns, rows, cell, gx, gy) ||
-                        TopSupported(rect, cell, gx, gy))
+                        HasNestedFrame(rect, cell, gx, gy))
                     {
                         connectivityRejected++;
                         continue;
@@ -206,7 +206,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
         var result = selected.OrderBy(item => item.Rect.Y).ThenBy(item => item.Rect.X)
             .Select(item => item.Member)
             .ToArray();
-        return Result(result, denseFrame, convergingHotspotCount, rectangles, replacedRejected, false) with
+        return Result(result, lineCount, convergingHotspotCount, rectangles, replacedRejected, false) with
         {
             ReplacedIndices = selected.SelectMany(item => replacements!.GetValueOrDefault(item.Rect)).Distinct().Order().ToArray(),
         };
@@ -280,7 +280,7 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
                     !ContinuousEdge(image, gy, gx, bounds.Bottom - 1, bounds.X + 3, bounds.Right - 3, true, cell) ||
                     !IsConnectedItem(bounds, columns, rows, cell, gx, gy) ||
                     IsDividedItem(bounds, columns, rows, cell, gx, gy) ||
-                    TopSupported(bounds, cell, gx, gy))
+                    HasNestedFrame(bounds, cell, gx, gy))
                     continue;
                 repaired.Add((new Candidate(bounds, responses.Average(), "grid-gap-fragment-repair", responses)
                 {
@@ -395,18 +395,18 @@ public sealed partial class OpenCvCardDetector : IItemDetector, IDisposable
     /// True when an inner line 10% to 35% of a cell inside any side is nearly as strong as the
     /// weaker outer edge on that axis. This indicates a frame nested within the rectangle.
     /// </summary>
-    private static bool TopSupported(Rect rect, double cell, Mat gx, Mat gy)
+    private static bool HasNestedFrame(Rect rect, double cell, Mat gx, Mat gy)
     {
-        var leftSide = ItemBackgroundFillMinimum * Math.Min(EdgeResponse(gx, rect.X, rect.Y + 3, rect.Bottom - 3, false), EdgeResponse(gx, rect.Right - 1, rect.Y + 3, rect.Bottom - 3, false));
-        var rightSide = ItemBackgroundFillMinimum * Math.Min(EdgeResponse(gy, rect.Y, rect.X + 3, rect.Right - 3, true), EdgeResponse(gy, rect.Bottom - 1, rect.X + 3, rect.Right - 3, true));
+        var xBaseline = ItemBackgroundFillMinimum * Math.Min(EdgeResponse(gx, rect.X, rect.Y + 3, rect.Bottom - 3, false), EdgeResponse(gx, rect.Right - 1, rect.Y + 3, rect.Bottom - 3, false));
+        var yBaseline = ItemBackgroundFillMinimum * Math.Min(EdgeResponse(gy, rect.Y, rect.X + 3, rect.Right - 3, true), EdgeResponse(gy, rect.Bottom - 1, rect.X + 3, rect.Right - 3, true));
         // The loop runs only when 35% of the cell exceeds the inset floor of 5 px. With small
         // cells no inset is tested and the result is false.
         for (var inset = Math.Max(5, Step(cell * 0.1)); inset < Step(cell * 0.35); inset++)
         {
-            if (MaximumLocalCoverage(gy, gx, rect.Y + inset, rect.X + 3, rect.Right - 3, true, rightSide) >= 0.94 ||
-                MaximumLocalCoverage(gy, gx, rect.Bottom - 1 - inset, rect.X + 3, rect.Right - 3, true, rightSide) >= 0.94 ||
-                MaximumLocalCoverage(gx, gy, rect.X + inset, rect.Y + 3, rect.Bottom - 3, false, leftSide) >= 0.94 ||
-                MaximumLocalCoverage(gx, gy, rect.Right - 1 - inset, rect.Y + 3, rect.Bottom - 3, false, leftSide) >= 0.94)
+            if (MaximumLocalCoverage(gy, gx, rect.Y + inset, rect.X + 3, rect.Right - 3, true, yBaseline) >= 0.94 ||
+                MaximumLocalCoverage(gy, gx, rect.Bottom - 1 - inset, rect.X + 3, rect.Right - 3, true, yBaseline) >= 0.94 ||
+                MaximumLocalCoverage(gx, gy, rect.X + inset, rect.Y + 3, rect.Bottom - 3, false, xBaseline) >= 0.94 ||
+                MaximumLocalCoverage(gx, gy, rect.Right - 1 - inset, rect.Y + 3, rect.Bottom - 3, false, xBaseline) >= 0.94)
                 return true;
         }
         return false;
