@@ -37,8 +37,8 @@ internal static class OpenCvCardOwnershipAdapter
         var byId = new Dictionary<string, OwnedInventoryItem>(StringComparer.Ordinal);
         foreach (var cluster in groups)
         {
-            var stats = cluster.Select(j => detections[j].Bounds).ToArray();
-            float left = stats.Min(c => c.Left),top=stats.Min(c=>c.Top),right=stats.Max(c=>c.Right),bottom=stats.Max(c=>c.Bottom);
+            var clusterBounds = cluster.Select(j => detections[j].Bounds).ToArray();
+            float left = clusterBounds.Min(c => c.Left),top=clusterBounds.Min(c=>c.Top),right=clusterBounds.Max(c=>c.Right),bottom=clusterBounds.Max(c=>c.Bottom);
             var region = new InventoryRegion($"opencv-lattice:{regions.Count}", InventoryRegionKind.Unknown,
                 new ItemBounds(left, top, right - left, bottom - top));
             regions.Add(region);
@@ -77,19 +77,19 @@ internal static class OpenCvCardOwnershipAdapter
         if (bounds.Left < 3 || bounds.Right + 3 >= width ||
             bounds.Width < 24 || bounds.Height < 24) return false;
         int darkLeft = 0, darkRight = 0, red = 0, amber = 0;
-        for (int right = 0; right < 16; right++)
+        for (int row = 0; row < 16; row++)
         {
             // Row centres run from 40% to 88% of the card height. With height 100, the first row
             // is at Top+41.
-            int y = Math.Clamp((int)(bounds.Top + bounds.Height * (0.40 + 0.48 * (right + 0.5) / 16.0)),
+            int y = Math.Clamp((int)(bounds.Top + bounds.Height * (0.40 + 0.48 * (row + 0.5) / 16.0)),
                 0, height - 1);
             for (int side = 0; side < 2; side++)
             {
                 int x = Math.Clamp((int)(bounds.Left + bounds.Width * (side == 0 ? 0.10 : 0.90)),
-                    0, width - 1), o = side == 0 ? (int)bounds.Left - 3 : (int)bounds.Right + 3;
+                    0, width - 1), outsideX = side == 0 ? (int)bounds.Left - 3 : (int)bounds.Right + 3;
                 // Pixels are read as 4 bytes each, with stride bytes per row. Only the first three
                 // channels are compared.
-                int i = y * stride + x * 4, j = y * stride + o * 4;
+                int i = y * stride + x * 4, j = y * stride + outsideX * 4;
                 byte source = Math.Max(pixels[i], Math.Max(pixels[i + 1], pixels[i + 2]));
                 byte outside = Math.Max(pixels[j], Math.Max(pixels[j + 1], pixels[j + 2]));
                 // An inner sample counts as dark only when it is at least 6 levels below the
@@ -97,9 +97,9 @@ internal static class OpenCvCardOwnershipAdapter
                 // or less.
                 if (outside - source >= 6 && source <= outside * 0.7) { if (side == 0) darkLeft++; else darkRight++; }
             }
-            for (int bottom = 0; bottom < 16; bottom++)
+            for (int sample = 0; sample < 16; sample++)
             {
-                int x = Math.Clamp((int)(bounds.Left + bounds.Width * (0.12 + 0.76 * (bottom + 0.5) / 16.0)),
+                int x = Math.Clamp((int)(bounds.Left + bounds.Width * (0.12 + 0.76 * (sample + 0.5) / 16.0)),
                     0, width - 1), i = y * stride + x * 4;
                 byte maximum = Math.Max(pixels[i], Math.Max(pixels[i + 1], pixels[i + 2])),
                     minimum = Math.Min(pixels[i], Math.Min(pixels[i + 1], pixels[i + 2]));

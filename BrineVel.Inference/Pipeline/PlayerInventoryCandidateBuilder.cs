@@ -364,13 +364,13 @@ internal static class PlayerInventoryCandidateBuilder
 
     private static bool HasCoherentVerticalLine(Mat source, float x, float top, float bottom, bool grayscale = false)
     {
-        var p5 = (int)Math.Round(x);
+        var lineX = (int)Math.Round(x);
         var yStart = Math.Clamp((int)Math.Round(top), 0, source.Height);
         var yEnd = Math.Clamp((int)Math.Round(bottom), 0, source.Height);
         var verticalInset = Math.Max(4, (int)Math.Round((yEnd - yStart) * 0.08));
         // Examines a strip about 13 px wide centred on the expected line.
-        var xStart = Math.Max(0, p5 - 6);
-        var xEnd = Math.Min(source.Width, p5 + 7);
+        var xStart = Math.Max(0, lineX - 6);
+        var xEnd = Math.Min(source.Width, lineX + 7);
         // A strip too small to judge counts as a line present. This blocks merging and keeps
         // oversized boxes.
         if (xEnd - xStart < 3 || yEnd - yStart <= verticalInset * 2) return true;
@@ -439,12 +439,12 @@ internal static class PlayerInventoryCandidateBuilder
 
     private static bool HasCoherentHorizontalLine(Mat source, float y, float left, float right, bool grayscale = false)
     {
-        var p5 = (int)Math.Round(y);
+        var lineY = (int)Math.Round(y);
         var xStart = Math.Clamp((int)Math.Round(left), 0, source.Width);
         var xEnd = Math.Clamp((int)Math.Round(right), 0, source.Width);
         var xInset = Math.Max(4, (int)Math.Round((xEnd - xStart) * 0.08));
-        var yStart = Math.Max(0, p5 - 6);
-        var yEnd = Math.Min(source.Height, p5 + 7);
+        var yStart = Math.Max(0, lineY - 6);
+        var yEnd = Math.Min(source.Height, lineY + 7);
         // As in the vertical test, a strip too small to judge counts as a line present.
         if (yEnd - yStart < 3 || xEnd - xStart <= xInset * 2) return true;
 
@@ -638,8 +638,8 @@ internal static class PlayerInventoryCandidateBuilder
                 var horizontallyTouching = Math.Min(Math.Abs(first.Right - second.Left), Math.Abs(second.Right - first.Left)) <= 2;
                 if (!sameRow || !horizontallyTouching) continue;
                 // The shared edge, taken from whichever side touches.
-                var mutualMinimum = Math.Abs(first.Right - second.Left) <= 2 ? first.Right : second.Right;
-                if (!HasCoherentVerticalLine(source, mutualMinimum, Math.Max(first.Top, second.Top), Math.Min(first.Bottom, second.Bottom), true)) Union(a, b);
+                var sharedEdge = Math.Abs(first.Right - second.Left) <= 2 ? first.Right : second.Right;
+                if (!HasCoherentVerticalLine(source, sharedEdge, Math.Max(first.Top, second.Top), Math.Min(first.Bottom, second.Bottom), true)) Union(a, b);
             }
         }
 
@@ -670,8 +670,8 @@ internal static class PlayerInventoryCandidateBuilder
                 var sameColumn = Math.Abs(first.Left - second.Left) <= 2 && Math.Abs(first.Right - second.Right) <= 2;
                 var verticallyTouching = Math.Min(Math.Abs(first.Bottom - second.Top), Math.Abs(second.Bottom - first.Top)) <= 2;
                 if (!sameColumn || !verticallyTouching) continue;
-                var mutualMinimum = Math.Abs(first.Bottom - second.Top) <= 2 ? first.Bottom : second.Bottom;
-                if (!HasCoherentHorizontalLine(source, mutualMinimum, Math.Max(first.Left, second.Left), Math.Min(first.Right, second.Right), true)) Union(a, b);
+                var sharedEdge = Math.Abs(first.Bottom - second.Top) <= 2 ? first.Bottom : second.Bottom;
+                if (!HasCoherentHorizontalLine(source, sharedEdge, Math.Max(first.Left, second.Left), Math.Min(first.Right, second.Right), true)) Union(a, b);
             }
         }
 

@@ -156,9 +156,9 @@ internal static class SceneOwnershipAdapter
             // A proposal that overlaps two titled, occupied peers lying on either side of it, with
             // those peers not overlapping each other, is demoted to Uncertain. It is demoted only if
             // its area is at most 1.35 times the larger peer.
-            foreach (var peer in proposals.ToArray().GroupBy(item => item.RegionId))
+            foreach (var regionGroup in proposals.ToArray().GroupBy(item => item.RegionId))
             {
-                var items = peer.ToArray();
+                var items = regionGroup.ToArray();
                 foreach (var bridge in items)
                 {
                     var peers = items.Where(item => item.CandidateId != bridge.CandidateId
@@ -174,38 +174,38 @@ internal static class SceneOwnershipAdapter
             }
             // Snapping to confirmed card lines needs at least three confirmed cards spanning two
             // or more distinct lefts and tops.
-            foreach (var peer in proposals.ToArray().GroupBy(item => item.RegionId))
+            foreach (var regionGroup in proposals.ToArray().GroupBy(item => item.RegionId))
             {
-                var items = peer.Where(item => confirmedCards.Contains(item.CandidateId)).Select(item => item.Bounds).ToArray();
+                var items = regionGroup.Where(item => confirmedCards.Contains(item.CandidateId)).Select(item => item.Bounds).ToArray();
                 if (items.Length < 3) continue;
                 if (items.Select(item => item.Left).Distinct().Count() < 2) continue;
                 if (items.Select(item => item.Top).Distinct().Count() < 2) continue;
-                var strongPeers = peer.Where(item => !confirmedCards.Contains(item.CandidateId));
-                foreach (var left in strongPeers)
+                var unconfirmed = regionGroup.Where(item => !confirmedCards.Contains(item.CandidateId));
+                foreach (var proposal in unconfirmed)
                 {
-                    var cell = CommonLines(items, left.Bounds);
+                    var snapped = CommonLines(items, proposal.Bounds);
                     // Skips proposals whose edges do not all snap, or whose snapped bounds are
                     // unchanged.
-                    if (cell is not { } parentValue || parentValue == left.Bounds) continue;
+                    if (snapped is not { } snappedBounds || snappedBounds == proposal.Bounds) continue;
                     // Without a title the snapped box is left Uncertain.
-                    var parentOccupied = HasTitle(gray, parentValue);
-                    var parentOccupancy = parentOccupied ? Classify(bgra, parentValue, false) : ItemOccupancy.Uncertain;
-                    var parentSurface = $"{left.RegionId}:{parentValue.Left}:{parentValue.Top}:{parentValue.Width}:{parentValue.Height}";
+                    var titled = HasTitle(gray, snappedBounds);
+                    var snappedOccupancy = titled ? Classify(bgra, snappedBounds, false) : ItemOccupancy.Uncertain;
+                    var snappedSurface = $"{proposal.RegionId}:{snappedBounds.Left}:{snappedBounds.Top}:{snappedBounds.Width}:{snappedBounds.Height}";
                     // IndexOf matches by record equality against the snapshot, so it finds the
                     // entry only while it is unchanged since ToArray.
-                    var parentIndex = proposals.IndexOf(left);
-                    proposals[parentIndex] = left with { Bounds = parentValue, SurfaceId = parentSurface, Occupancy = parentOccupancy };
-                    var parentCandidate = byId[left.CandidateId];
-                    byId[left.CandidateId] = parentCandidate with { Detection = parentCandidate.Detection with { Bounds = ToDetectionBounds(parentValue) },
-                        Generation = parentCandidate.Generation with { Bounds = ToDetectionBounds(parentValue), PhysicalItemId = parentSurface } };
+                    var snappedIndex = proposals.IndexOf(proposal);
+                    proposals[snappedIndex] = proposal with { Bounds = snappedBounds, SurfaceId = snappedSurface, Occupancy = snappedOccupancy };
+                    var snappedCandidate = byId[proposal.CandidateId];
+                    byId[proposal.CandidateId] = snappedCandidate with { Detection = snappedCandidate.Detection with { Bounds = ToDetectionBounds(snappedBounds) },
+                        Generation = snappedCandidate.Generation with { Bounds = ToDetectionBounds(snappedBounds), PhysicalItemId = snappedSurface } };
                 }
             }
             // Overlapping titled neighbours are cut at the midpoint of their overlap. Entries are
             // re-read from proposals on each pair because earlier splits have already rewritten
             // them.
-            foreach (var peer in proposals.ToArray().GroupBy(item => item.RegionId))
+            foreach (var regionGroup in proposals.ToArray().GroupBy(item => item.RegionId))
             {
-                var members = peer.ToArray();
+                var members = regionGroup.ToArray();
                 for (int left = 0; left < members.Length; left++)
                     for (int right = left + 1; right < members.Length; right++)
                     {
@@ -338,12 +338,12 @@ internal static class SceneOwnershipAdapter
                 var first = ToBounds(peers[left].Detection.Bounds, width, height); var second = ToBounds(peers[right].Detection.Bounds, width, height);
                 double horizontalOverlap = Math.Max(0, Math.Min(first.Right, second.Right) - Math.Max(first.Left, second.Left));
                 // This is the distance between vertical centres, not an overlap.
-                double verticalOverlap = Math.Abs(first.Top + first.Height / 2 - second.Top - second.Height / 2);
+                double centerDistance = Math.Abs(first.Top + first.Height / 2 - second.Top - second.Height / 2);
                 double overlap = first.Intersection(second) / Math.Max(1, Math.Min(first.Area, second.Area));
                 // Pairs that overlap by half or more are skipped. A pair counts only if its
                 // members share 65% of the narrower width and their centres are at least 55% of
                 // the shorter height apart.
-                if (overlap >= 0.5 || horizontalOverlap < Math.Min(first.Width, second.Width) * 0.65 || verticalOverlap < Math.Min(first.Height, second.Height) * 0.55) continue;
+                if (overlap >= 0.5 || horizontalOverlap < Math.Min(first.Width, second.Width) * 0.65 || centerDistance < Math.Min(first.Height, second.Height) * 0.55) continue;
                 // The seam probe is the midpoint of the two centres.
                 double seam = (first.Top + first.Height / 2 + second.Top + second.Height / 2) / 2;
                 if (HasArtSeam(gray, bounds, seam)) return true;
