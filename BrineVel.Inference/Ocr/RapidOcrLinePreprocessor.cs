@@ -39,11 +39,11 @@ public static class RapidOcrLinePreprocessor
         // provide.
         var bgraCopy = bgra.Slice(0, checked(stride * height)).ToArray();
         using var source = Mat.FromPixelData(height, width, MatType.CV_8UC4, bgraCopy, stride);
-        using var rgb = new Mat();
+        using var bgr = new Mat();
         // The pixels stay in BGR order, so the channel order follows the byte layout.
-        Cv2.CvtColor(source, rgb, ColorConversionCodes.BGRA2BGR);
+        Cv2.CvtColor(source, bgr, ColorConversionCodes.BGRA2BGR);
         using var resized = new Mat();
-        Cv2.Resize(rgb, resized, new Size(resizedWidth, NetworkInputHeight), 0, 0, InterpolationFlags.Linear);
+        Cv2.Resize(bgr, resized, new Size(resizedWidth, NetworkInputHeight), 0, 0, InterpolationFlags.Linear);
         resized.GetArray(out Vec3b[] pixels);
         for (int y = 0; y < NetworkInputHeight; y++)
         {

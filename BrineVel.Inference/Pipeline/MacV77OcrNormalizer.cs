@@ -339,8 +339,8 @@ public sealed class MacV77OcrNormalizer : IItemOcrNormalizer
             {
                 continue;
             }
-            var image2 = BgraCropper.Copy(image.Pixels, image.Width, image.Height, image.Stride, crop, padding: 0);
-            work.Add((owner, image2));
+            var cropped = BgraCropper.Copy(image.Pixels, image.Width, image.Height, image.Stride, crop, padding: 0);
+            work.Add((owner, cropped));
         }
 
         var readings = Enumerable.Range(0, images.Count)
