@@ -32,8 +32,7 @@ public static class RapidOcrLinePreprocessor
         // Example: a 200x20 line has ratio 10, giving a resized width of 480; the columns beyond
         // that stay 0.
         var resizedWidth = Math.Min(maximumWidth, (int)Math.Ceiling(NetworkInputHeight * sourceRatio));
-        int height3 = checked(NetworkInputHeight * 3);
-        var data = new float[checked(maximumWidth * height3)];
+        var data = new float[checked(maximumWidth * NetworkInputHeight * 3)];
         int channelStride = NetworkInputHeight * maximumWidth;
         // Copies the pixels because the Mat needs pinned managed memory, which a span cannot
         // provide.

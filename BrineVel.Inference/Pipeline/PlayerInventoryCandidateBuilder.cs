@@ -382,8 +382,7 @@ internal static class PlayerInventoryCandidateBuilder
         Cv2.Canny(gray, edges, 35, 110);
         var edgeDensity = Cv2.Mean(edges).Val0 / 255.0;
 
-        var data = new byte[gray.Width * gray.Height];
-        gray.GetArray(out data);
+        gray.GetArray(out byte[] data);
         var variation = 0.0;
         var variationCount = 0;
         for (var py = 0; py < gray.Height; py++)
@@ -455,8 +454,7 @@ internal static class PlayerInventoryCandidateBuilder
         Cv2.Canny(gray, edges, 35, 110);
         var edgeDensity = Cv2.Mean(edges).Val0 / 255.0;
 
-        var data = new byte[gray.Width * gray.Height];
-        gray.GetArray(out data);
+        gray.GetArray(out byte[] data);
         var variation = 0.0;
         var variationCount = 0;
         for (var py = 0; py < gray.Height - 1; py++)

@@ -469,7 +469,7 @@ internal static class SceneOwnershipAdapter
     private static bool HasCornerMarkers(Mat gray, Rect bounds)
     {
         // The corner window is width/13 px, clamped to 12..48.
-        int size = Math.Clamp((int)bounds.Width / 13, 12, 48);
+        int size = Math.Clamp(bounds.Width / 13, 12, 48);
         int right = Math.Min(gray.Width - 1, bounds.Right - 6);
         int y = Math.Clamp(bounds.Y + 6, 0, gray.Height - size - 1);
         int x = Math.Max(bounds.X, right - size);
