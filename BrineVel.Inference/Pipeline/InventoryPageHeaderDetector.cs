@@ -148,10 +148,10 @@ public sealed class InventoryPageHeaderDetector : IInventoryPageHeaderDetector, 
                 // the product from overflowing.
                 var x = (int)((long)column * (frame.Width - 1) / (ScanStateSamples - 1));
                 var y = (int)((long)row * (frame.Height - 1) / (ScanStateSamples - 1));
-                pixels.Slice(checked(y * frame.Stride + x * 4), 4).CopyTo(scanStateBuffer.AsSpan((row * 9 + column) * 4, 4));
+                pixels.Slice(checked(y * frame.Stride + x * 4), 4).CopyTo(scanStateBuffer.AsSpan((row * ScanStateSamples + column) * 4, 4));
             }
         }
-        using var sample = Mat.FromPixelData(9, 9, MatType.CV_8UC4, scanStateBuffer, 0);
+        using var sample = Mat.FromPixelData(ScanStateSamples, ScanStateSamples, MatType.CV_8UC4, scanStateBuffer, 0);
         using var gray = new Mat();
         Cv2.CvtColor(sample, gray, ColorConversionCodes.BGRA2GRAY);
 

@@ -205,10 +205,10 @@ public sealed class OrtItemClassifier : IItemClassifier, IDisposable
         // On DirectML, any declared batch axis that cannot accept every size from 1 to 8 keeps the
         // 41 batch; otherwise, or with no batch axis, 8 is used.
         return model.DynamicContract?.Axes.TryGetValue("batch", out var axis) == true
-                && !((axis.Minimum is null or <= 1) && (axis.Maximum is null or >= 8)
+                && !((axis.Minimum is null or <= 1) && (axis.Maximum is null or >= DirectMlEightBatchSize)
                     && (axis.MultipleOf is null or <= 1)
-                    && (axis.AllowedValues.IsEmpty || !Enumerable.Range(1, 8).Any(value => !axis.AllowedValues.Contains(value))))
-            ? OriginalBatchSize : 8;
+                    && (axis.AllowedValues.IsEmpty || !Enumerable.Range(1, DirectMlEightBatchSize).Any(value => !axis.AllowedValues.Contains(value))))
+            ? OriginalBatchSize : DirectMlEightBatchSize;
     }
 
     internal static bool RepairedEightBatchDirectMlModel(
@@ -229,7 +229,7 @@ public sealed class OrtItemClassifier : IItemClassifier, IDisposable
         try
         {
             model.DynamicContract.ValidateInput(
-                RepairedDirectMlBatchSize, 128, 128, model.ArtifactId);
+                RepairedDirectMlBatchSize, InputSize, InputSize, model.ArtifactId);
             return true;
         }
         catch (BrineVel.Inference.ModelPackages.ModelPackageException)

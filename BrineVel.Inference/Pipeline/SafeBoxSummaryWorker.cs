@@ -166,7 +166,7 @@ internal sealed partial class SafeBoxSummaryWorker : IDisposable
     {
         private const int Columns = 32, Rows = 8;
         private readonly Rect owned;
-        private readonly byte[] pixels = new byte[8 * 32 * 3];
+        private readonly byte[] pixels = new byte[Rows * Columns * 3];
         public CaptionSample(Mat crop, Rect cropRegion, LabelBounds area)
         {
             var left = Math.Max(cropRegion.Left, (int)Math.Floor(area.Left));
