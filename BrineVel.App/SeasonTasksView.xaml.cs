@@ -47,14 +47,14 @@ public partial class SeasonTasksView : UserControl, IDisposable
         Render();
     }
 
-    private Brush B(string key) => (Brush)FindResource(key);
+    private Brush FindBrush(string key) => (Brush)FindResource(key);
 
     private TextBlock Text(string text, double size = 14,
         string color = "TextBrush") => new()
         {
             Text = text,
             FontSize = size,
-            Foreground = B(color),
+            Foreground = FindBrush(color),
             TextWrapping = TextWrapping.Wrap
         };
     private Button Button(string text, RoutedEventHandler handler,
@@ -132,7 +132,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
         foreach (var reward in _task.Rewards)
             Rewards.Children.Add(new Border
             {
-                Background = B("SecondaryBrush"),
+                Background = FindBrush("SecondaryBrush"),
                 Padding = new Thickness(9, 5, 9, 5),
                 CornerRadius = new CornerRadius(5),
                 Margin = new Thickness(0, 0, 8, 8),
@@ -185,15 +185,15 @@ public partial class SeasonTasksView : UserControl, IDisposable
             button.Padding = new Thickness(12, 8, 12, 8);
             button.Margin = new Thickness(0, 0, stage == 5 ? 0 : 8, 0);
             button.HorizontalContentAlignment = HorizontalAlignment.Left;
-            button.Background = B(stage == _stage ? "PrimarySoftBrush" : "CardBrush");
-            button.BorderBrush = B(stage == _stage ? "PrimaryBrush" : "BorderBrush");
+            button.Background = FindBrush(stage == _stage ? "PrimarySoftBrush" : "CardBrush");
+            button.BorderBrush = FindBrush(stage == _stage ? "PrimaryBrush" : "BorderBrush");
             var panel = new StackPanel();
             panel.Children.Add(Text(SeasonTaskCatalog.StageNames[stage - 1], 14,
                 stage == _stage ? "PrimaryBrush" : "TextBrush"));
             panel.Children.Add(new TextBlock
             {
                 Text = $"{tasks.Count(IsComplete)} / {tasks.Length} 已完成",
-                FontSize = 11, Foreground = B("MutedTextBrush"),
+                FontSize = 11, Foreground = FindBrush("MutedTextBrush"),
                 Margin = new Thickness(0, 5, 0, 0)
             });
             button.Content = panel;
@@ -220,15 +220,15 @@ public partial class SeasonTasksView : UserControl, IDisposable
             button.MinWidth = 0; button.Height = 34;
             button.Padding = new Thickness(10, 0, 10, 0);
             button.Margin = new Thickness(0, 0, 8, 8);
-            button.Background = B(group.Id == _groupId ? "PrimarySoftBrush" : "CardBrush");
-            button.BorderBrush = B(group.Id == _groupId ? "PrimaryBrush" : "BorderBrush");
+            button.Background = FindBrush(group.Id == _groupId ? "PrimarySoftBrush" : "CardBrush");
+            button.BorderBrush = FindBrush(group.Id == _groupId ? "PrimaryBrush" : "BorderBrush");
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             panel.Children.Add(Text(group.Label, 12,
                 group.Id == _groupId ? "PrimaryBrush" : "TextBrush"));
             panel.Children.Add(new TextBlock
             {
                 Text = $"{group.Tasks.Count(IsComplete)}/{group.Tasks.Count}",
-                FontSize = 11, Foreground = B("MutedTextBrush"),
+                FontSize = 11, Foreground = FindBrush("MutedTextBrush"),
                 Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center
             });
             button.Content = panel;
@@ -307,7 +307,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
             var state = new TextBlock
             {
                 Text = $"第 {task.Sequence} 步 · " + (IsComplete(task) ? "已完成" : "未完成"),
-                FontSize = 11, Foreground = B("MutedTextBrush"),
+                FontSize = 11, Foreground = FindBrush("MutedTextBrush"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(8, 0, 0, 0)
             };
@@ -335,7 +335,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
                 members.Children.Add(new Border
                 {
                     Child = avatar,
-                    BorderBrush = B("CardBrush"),
+                    BorderBrush = FindBrush("CardBrush"),
                     BorderThickness = new Thickness(2),
                     CornerRadius = new CornerRadius(9)
                 });
@@ -353,7 +353,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
             var chat = Button("进入聊天", (_, _) => { SelectTask(task); OpenChat(); });
             chat.Tag = task.Id; chat.Height = 30; chat.MinWidth = 0;
             chat.Padding = new Thickness(10, 0, 10, 0);
-            chat.Foreground = B("PrimaryBrush");
+            chat.Foreground = FindBrush("PrimaryBrush");
             chat.IsEnabled = _session.Available;
             AutomationProperties.SetName(chat, "进入聊天：" + task.DisplayName);
             Grid.SetColumn(chat, 1);
@@ -362,8 +362,8 @@ public partial class SeasonTasksView : UserControl, IDisposable
             TaskRows.Children.Add(new Border
             {
                 Child = row,
-                Background = B(task == _task ? "PrimarySoftBrush" : "CardBrush"),
-                BorderBrush = B(task == _task ? "PrimaryBrush" : "BorderBrush"),
+                Background = FindBrush(task == _task ? "PrimarySoftBrush" : "CardBrush"),
+                BorderBrush = FindBrush(task == _task ? "PrimaryBrush" : "BorderBrush"),
                 BorderThickness = task == _task
                     ? new Thickness(3, 0, 0, 0) : new Thickness(0, 0, 0, 1)
             });
@@ -373,7 +373,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
             {
                 Text = "没有找到符合条件的任务\n试试其他关键词或状态",
                 TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(18, 28, 18, 28), Foreground = B("MutedTextBrush")
+                Margin = new Thickness(18, 28, 18, 28), Foreground = FindBrush("MutedTextBrush")
             });
     }
 
@@ -388,7 +388,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
         SendButton.IsEnabled = _chat && _session.Available && !_sending &&
                                !string.IsNullOrWhiteSpace(MessageInput.Text);
         InboxButton.Content = HasUnread ? "@ 提到我  ●" : "@ 提到我";
-        InboxButton.Foreground = B(HasUnread ? "ErrorBrush" : "TextBrush");
+        InboxButton.Foreground = FindBrush(HasUnread ? "ErrorBrush" : "TextBrush");
         Notification.Visibility = HasUnread ? Visibility.Visible : Visibility.Collapsed;
         // The banner shows the last mention in the session list. First throws if its room is not
         // in the catalog.
@@ -417,7 +417,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
         button.Width = button.Height = 36; button.Padding = new Thickness(0);
         button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         button.VerticalContentAlignment = VerticalAlignment.Stretch;
-        button.Background = B("PrimarySoftBrush");
+        button.Background = FindBrush("PrimarySoftBrush");
         button.ToolTip = "查看 " + member.Profile.Nickname + " 的资料";
         var avatar = new ProfileAvatarView
         {
@@ -468,7 +468,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
         _messageElements.Clear();
         MessageList.Children.Add(new TextBlock
         {
-            Text = "本任务独立聊天室", FontSize = 11, Foreground = B("MutedTextBrush"),
+            Text = "本任务独立聊天室", FontSize = 11, Foreground = FindBrush("MutedTextBrush"),
             HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 16)
         });
         foreach (var message in _session.Messages(_task.Id))
@@ -513,7 +513,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
                     body.Inlines.Add(new System.Windows.Documents.Run(remaining[..match.Index]));
                     body.Inlines.Add(new System.Windows.Documents.Run(match.Item1)
                     {
-                        Foreground = B("PrimaryBrush"),
+                        Foreground = FindBrush("PrimaryBrush"),
                         FontWeight = FontWeights.SemiBold
                     });
                     remaining = remaining[(match.Index + match.Item1.Length)..];
@@ -521,8 +521,8 @@ public partial class SeasonTasksView : UserControl, IDisposable
             }
             bubbleHost.Children.Add(new Border
             {
-                Background = B(own ? "PrimarySoftBrush" : "SecondaryBrush"),
-                BorderBrush = B("WarningBrush"),
+                Background = FindBrush(own ? "PrimarySoftBrush" : "SecondaryBrush"),
+                BorderBrush = FindBrush("WarningBrush"),
                 BorderThickness = new Thickness(message.Id == _highlight ? 2 : 0),
                 CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 9, 12, 9),
                 Margin = new Thickness(0, 5, 0, 0),
@@ -730,8 +730,8 @@ public partial class SeasonTasksView : UserControl, IDisposable
     {
         Title = title, Content = content, Width = width,
         SizeToContent = SizeToContent.Height, MaxHeight = 650,
-        ResizeMode = ResizeMode.NoResize, Background = B("CardBrush"),
-        Foreground = B("TextBrush"),
+        ResizeMode = ResizeMode.NoResize, Background = FindBrush("CardBrush"),
+        Foreground = FindBrush("TextBrush"),
         Owner = Window.GetWindow(this), WindowStartupLocation = WindowStartupLocation.CenterOwner
     };
 
@@ -764,7 +764,7 @@ public partial class SeasonTasksView : UserControl, IDisposable
         var tags = new WrapPanel { Margin = new Thickness(0, 14, 0, 18) };
         foreach (var tag in profile.IdentityTags)
             tags.Children.Add(new Border { Child = Text(tag, 12, "PrimaryBrush"),
-                Background = B("PrimarySoftBrush"), Padding = new Thickness(8, 4, 8, 4),
+                Background = FindBrush("PrimarySoftBrush"), Padding = new Thickness(8, 4, 8, 4),
                 Margin = new Thickness(0, 0, 6, 6), CornerRadius = new CornerRadius(5) });
         panel.Children.Add(tags);
         panel.Children.Add(Text("游戏 ID", 12, "MutedTextBrush"));
