@@ -70,7 +70,7 @@ internal static class SanitizedDiagnosticsExporter
                     const long rawLogAllowance = 16 * 1024 * 1024;
                     // Each file may be at most 2 MiB, and all files together at most 16 MiB;
                     // oversized files are skipped, not truncated.
-                    const long maximumForwensicLogBytes = 2 * 1024 * 1024;
+                    const long maximumForensicLogBytes = 2 * 1024 * 1024;
                     var remainingRawLogBytes = rawLogAllowance;
                     // Only non-link runtime logs written in the last seven days are taken, newest
                     // first, so the budget favors recent logs.
@@ -81,7 +81,7 @@ internal static class SanitizedDiagnosticsExporter
                     foreach (var file in logFiles)
                     {
                         var length = file.Length;
-                        if (length > remainingRawLogBytes || length > maximumForwensicLogBytes)
+                        if (length > remainingRawLogBytes || length > maximumForensicLogBytes)
                         {
                             continue;
                         }
