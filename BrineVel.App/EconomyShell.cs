@@ -180,7 +180,7 @@ public partial class EconomyShell : UserControl, IDisposable
         // denied, so a revoked session cannot write preference files.
         if (_readingPreferences || _disposed || _accessDenied || _historySecurityDenied || PreferencePath is not { } path) return;
         // Favourites are written in ordinal order so the same set always produces the same file.
-        new EconomyViewPreferences((((Selector)MarketSort).SelectedItem as ComboBoxItem)?.Tag as string ?? "default", [.. _favorites.Order(StringComparer.Ordinal)]).Save(path);
+        new EconomyViewPreferences((MarketSort.SelectedItem as ComboBoxItem)?.Tag as string ?? "default", [.. _favorites.Order(StringComparer.Ordinal)]).Save(path);
     }
     private CancellationTokenSource _cancellation = new();
     private readonly Dictionary<int, LoadoutSnapshot> _loadouts = [];
@@ -282,7 +282,7 @@ public partial class EconomyShell : UserControl, IDisposable
         // A row's history is taken from the cache when built, so re-rendering after a filter
         // change keeps histories that were already read.
         var rows = _catalog.Items.Where(i => i.Name.Contains(query, StringComparison.OrdinalIgnoreCase) && (_marketCategory == "全部" || EconomyItemPresentation.Group(i) == _marketCategory) && (category is null or "全部分类" || i.Category == category) && (OnlyFavorites.IsChecked != true || _favorites.Contains(i.Id))).Select(i => { var row = new MarketRow(i, _prices, _favorites.Contains(i.Id)); if (_itemHistories.TryGetValue(i.Id, out var history)) row.ApplyHistory(history, null); return row; });
-        rows = ((((Selector)MarketSort).SelectedItem as ComboBoxItem)?.Tag as string) switch
+        rows = ((MarketSort.SelectedItem as ComboBoxItem)?.Tag as string) switch
         {
             "price-asc" => rows.OrderBy(r => !r.Price.HasValue).ThenBy(r => r.Price),
             "price-desc" => rows.OrderBy(r => !r.Price.HasValue).ThenByDescending(r => r.Price),
@@ -860,7 +860,7 @@ public partial class EconomyShell : UserControl, IDisposable
     private readonly System.Windows.Threading.DispatcherTimer? _currentQuoteTimer;
     private DateTimeOffset? _nextQuoteExpiry;
     public EconomyShell(EconomyClient client, Func<string?> account, string cacheRoot) : this(client, account, cacheRoot, new EconomyCacheFileSystem()) { }
-    internal EconomyShell(EconomyClient client, Func<string?> account, string cacheRoot, EconomyCacheFileSystem cacheFiles) : this((IEconomySource)client, account, cacheRoot, cacheFiles, null) { }
+    internal EconomyShell(EconomyClient client, Func<string?> account, string cacheRoot, EconomyCacheFileSystem cacheFiles) : this(client, account, cacheRoot, cacheFiles, null) { }
     internal static EconomyShell FromSource(IEconomySource source, Func<string?> account, string cacheRoot, IItemPriceHistorySource? itemHistory = null) => new(source, account, cacheRoot, new EconomyCacheFileSystem(), itemHistory);
     private EconomyShell(IEconomySource client, Func<string?> account, string cacheRoot, EconomyCacheFileSystem cacheFiles, IItemPriceHistorySource? itemHistory = null)
     {

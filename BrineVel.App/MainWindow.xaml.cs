@@ -174,7 +174,7 @@ public partial class MainWindow : Window
             {
                 lock (_observationIdentityGate)
                     _observationReporter.Update(new ObservationRuntime(_observationAccountKey,
-                        new ObservationVersions(_runtimeProfile.ClientVersion, (string?)null, (string?)null, (int?)null),
+                        new ObservationVersions(_runtimeProfile.ClientVersion, null, null, null),
                         ObservationRecognitionState.NotRunning,
                         false, 0, _observationSuspended)
                     {

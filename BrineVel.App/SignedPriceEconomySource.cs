@@ -77,7 +77,7 @@ internal sealed class SignedPriceEconomySource : IEconomySource, IDisposable
         // References are awaited only after the catalog is built. If they throw, the whole batch
         // faults and the stored read stays faulted until it is replaced.
         catalog.ManufactureReferences = manufactureReferences is null ? [] : await manufactureReferences(cancellation).ConfigureAwait(false);
-        HistoricalQuote[] quotes = [.. items.Select(item => new HistoricalQuote(item.StableItemId, (decimal)item.SalePrice,
+        HistoricalQuote[] quotes = [.. items.Select(item => new HistoricalQuote(item.StableItemId, item.SalePrice,
             item.ObservedAt, item.SourceId, batchId) { ExpiresAt = item.ExpiresAt })];
         return new MarketBatch(catalog, new HistoricalBatch(1, "signed-current-snapshot", batchId, "服务器签名价格", quotes));
     }
