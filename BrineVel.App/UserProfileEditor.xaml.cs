@@ -202,8 +202,7 @@ public partial class UserProfileEditor
 
     private Button ChoiceButton(string text)
     {
-        var button = new Button { Content = text, Style = (Style)FindResource("ProfileChoice") };
-        return button;
+        return new Button { Content = text, Style = (Style)FindResource("ProfileChoice") };
     }
 
     private void RenderAvatars()
