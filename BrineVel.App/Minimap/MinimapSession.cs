@@ -288,7 +288,7 @@ internal sealed class MinimapSession : IDisposable
                     using var cropped = new Mat(source.Image, crop.Value);
                     using var resized = new Mat();
                     // The tracker and the floor probe both receive a 350×350 crop.
-                    Cv2.Resize(cropped, resized, new OpenCvSharp.Size(350, 350), 0, 0, InterpolationFlags.Linear);
+                    Cv2.Resize(cropped, resized, new OpenCvSharp.Size(MinimapTracker.Edge, MinimapTracker.Edge), 0, 0, InterpolationFlags.Linear);
                     if (reset) engine.Reset();
                     Interlocked.Increment(ref trackerRuns);
                     // Seconds as a double, for example 1700000000123 ms becomes 1700000000.123.
@@ -364,7 +364,7 @@ internal sealed class MinimapSession : IDisposable
             using var source = new CapturedFrameMat(retained);
             using var cropped = new Mat(source.Image, crop);
             using var resized = new Mat();
-            Cv2.Resize(cropped, resized, new OpenCvSharp.Size(350, 350), 0, 0, InterpolationFlags.Linear);
+            Cv2.Resize(cropped, resized, new OpenCvSharp.Size(MinimapTracker.Edge, MinimapTracker.Edge), 0, 0, InterpolationFlags.Linear);
             return probe.Compare(resized, id, cancellation);
         }).ContinueWith(task => dispatcher.InvokeAsync(() =>
         {

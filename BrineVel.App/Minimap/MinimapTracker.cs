@@ -382,9 +382,9 @@ sealed class MinimapTracker : IDisposable
     static bool Spread(Point2f[] points, double area, double span)
     {
         if (points.Length < 3 ||
-            Math.Abs(Cv2.ContourArea(Cv2.ConvexHull(points))) < 350 * 350 * area) return false;
-        return points.Max(p => p.X) - points.Min(p => p.X) >= 350 * span &&
-               points.Max(p => p.Y) - points.Min(p => p.Y) >= 350 * span;
+            Math.Abs(Cv2.ContourArea(Cv2.ConvexHull(points))) < Edge * Edge * area) return false;
+        return points.Max(p => p.X) - points.Min(p => p.X) >= Edge * span &&
+               points.Max(p => p.Y) - points.Min(p => p.Y) >= Edge * span;
     }
 
     internal static bool Inside(Point2f p, double radius = 155) => Distance(p, new(175, 175)) <= radius;
