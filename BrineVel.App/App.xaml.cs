@@ -77,7 +77,7 @@ public partial class App : Application
         // The replay flag is removed before the elevation decision; the elevated relaunch adds it
         // back only when HistoryReplay is set.
         var arguments = e.Args
-            .Where(argument => argument != "--economy-history-replay")
+            .Where(argument => argument != EconomyHistoryReplay.StartupArgument)
             .ToArray();
         var decision = StartupElevationPolicy.Decide(
             OptimizationWindowsIdentity.IsAdministrator(),
@@ -111,12 +111,12 @@ public partial class App : Application
                     };
                     // The starting account's SID travels with the flag, so the elevated instance
                     // receives it as an argument.
-                    startInfo.ArgumentList.Add("--administrator-start");
+                    startInfo.ArgumentList.Add(StartupElevationPolicy.ResumeArgument);
                     startInfo.ArgumentList.Add(
                         OptimizationWindowsIdentity.UserSid());
                     if (HistoryReplay is not null)
                     {
-                        startInfo.ArgumentList.Add("--economy-history-replay");
+                        startInfo.ArgumentList.Add(EconomyHistoryReplay.StartupArgument);
                     }
                     var process = Process.Start(startInfo) ??
                         throw new InvalidOperationException("无法启动管理员实例。");
