@@ -214,8 +214,9 @@ public sealed class ObservationReporter : IAsyncDisposable
                 if (result.StatisticsPolicyAcknowledged || (_statisticsPaused && consent.Enabled)) { _heartbeatFailures = 0; _nextHeartbeat = After(JitteredInterval()); _consentAcknowledged = result.StatisticsPolicyAcknowledged; _statisticsPaused &= !result.StatisticsPolicyAcknowledged; }
                 else
                 {
-                    // An invalid heartbeat payload discards all queued usage and sampling.
-                    if (result.Status == ObservationSendStatus.InvalidPayload) { ResetUsage(); _hasSample = false; }
+                    // An invalid heartbeat payload discards all queued usage and sampling, and the
+                    // next heartbeat waits for the normal interval.
+                    if (result.Status == ObservationSendStatus.InvalidPayload) { ResetUsage(); _hasSample = false; _nextHeartbeat = After(JitteredInterval()); }
                     else if (result.Status == ObservationSendStatus.Accepted) { _heartbeatFailures = 0; _nextHeartbeat = After(JitteredInterval()); }
                     else { _heartbeatFailures++; _nextHeartbeat = After(HeartbeatBackoff(_heartbeatFailures, result)); }
                     Report(new(ObservationDiagnosticKind.HeartbeatResult, result.Status, result.HttpStatus, 0, heartbeat.HeartbeatId, heartbeat.ClientSentAtUtc, consent.Enabled, consent.GrantedAtUtc is not null, result.ReceivedAtUtc, state.Versions, state.RecognitionState, _statisticsPolicy?.Source, _statisticsPolicy?.Enabled, result.StatisticsPolicyAcknowledged));

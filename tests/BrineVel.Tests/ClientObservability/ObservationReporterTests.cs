@@ -66,6 +66,30 @@ public sealed class ObservationReporterTests
         Assert.Equal(TimeSpan.FromSeconds(9), interval.GetProperty("ended_at_utc").GetDateTimeOffset() - interval.GetProperty("started_at_utc").GetDateTimeOffset());
     }
 
+    [Fact]
+    public async Task Heartbeat_with_an_invalid_payload_waits_for_the_next_interval()
+    {
+        var time = new FakeTimeProvider(new DateTimeOffset(2025, 3, 1, 8, 0, 0, TimeSpan.Zero));
+        var handler = new ReplyHandler((_, _) => new HttpResponseMessage(HttpStatusCode.OK));
+        var transport = new AuthenticatedObservationHttpTransport(
+            new HttpClient(handler) { BaseAddress = new Uri("https://api.telemetry-host.example/") },
+            new TokenAuthentication(), enabled: true, time, statisticsV2Enabled: true);
+        var results = new List<ObservationSendStatus?>();
+        await using var reporter = new ObservationReporter(transport, time, null, () => 0,
+            diagnostic => { if (diagnostic.Kind == ObservationDiagnosticKind.HeartbeatResult) results.Add(diagnostic.Status); });
+        // "unknown" is no model version the wire takes, so the heartbeat fails before it is sent.
+        reporter.Update(new("account-1", Versions with { ModelVersion = "unknown" }, ObservationRecognitionState.Running, true, 1)
+            { DeviceKey = "device-1", AuthenticationSessionKey = "session-1" },
+            new ObservationStatisticsPolicy(ObservationStatisticsSource.ProductDefault, time.GetUtcNow().AddHours(-1)));
+
+        await reporter.PumpAsync();
+        time.Advance(TimeSpan.FromSeconds(1));
+        await reporter.PumpAsync();
+
+        Assert.Equal([ObservationSendStatus.InvalidPayload], results);
+        Assert.Empty(handler.Sent);
+    }
+
     [Theory]
     [InlineData(429, "", ObservationSendStatus.Retryable, false)]
     [InlineData(403, """{"error":{"code":"usage_statistics_consent_required"}}""", ObservationSendStatus.Rejected, true)]
