@@ -320,9 +320,10 @@ public partial class MainWindow : Window
 
     internal static Uri ResolveEconomyServiceOrigin(ClientRuntimeProfile profile)
     {
-        // Only the production account origin is allowed for economy calls; test profiles and other
-        // origins throw.
-        if (profile.IsTestProfile || profile.AccountServiceOrigin != ProductAccountApi.ProductionOrigin)
+        // A test profile calls its own staging origin. Otherwise only the production account
+        // origin is allowed for economy calls, and other origins throw.
+        if (profile.IsTestProfile) return profile.AccountServiceOrigin;
+        if (profile.AccountServiceOrigin != ProductAccountApi.ProductionOrigin)
             throw new InvalidOperationException("economy_account_origin_not_approved");
         return ProductAccountApi.ProductionOrigin;
     }
