@@ -30,8 +30,8 @@ public sealed class GeneralClassifierPackageManager
 
     /// <summary>
     /// Re-verifies the base package on every call so a known-good fallback always exists before the
-    /// active classifier is touched. If the stored active model's artifact differs from the bundled
-    /// one, the bundled candidate is activated again.
+    /// active classifier is touched. A stored active model, including one chosen by Replace or
+    /// RollbackToLastKnownGood, stays active.
     /// </summary>
     public GeneralClassifierModelInfo LoadOrActivateBundled(string basePackageRoot, string bundledCandidateRoot)
     {
@@ -51,13 +51,6 @@ public sealed class GeneralClassifierPackageManager
             active = generalStore.LoadActiveOrRollback(lastKnownGood);
         }
         else
-        {
-            active = generalStore.Activate(candidate, lastKnownGood).ActiveVersion;
-        }
-
-        // Ordinal comparison of artifact ids only. A replacement installed through Replace with a
-        // different artifact id is overwritten by the bundled candidate here.
-        if (!string.Equals(active.Model.ArtifactId, candidate.Model.ArtifactId, StringComparison.Ordinal))
         {
             active = generalStore.Activate(candidate, lastKnownGood).ActiveVersion;
         }
@@ -112,20 +105,14 @@ public sealed class GeneralClassifierPackageManager
         var generalStore = new GeneralClassifierActivationStore(_generalStateRoot);
         var activeStatePath = Path.Combine(_generalStateRoot, "active-general-classifier.json");
         var candidate = GeneralClassifierPackageLoader.Load(bundledCandidateRoot, _candidateApprovalPath);
-        // The missing-state case returns at once, so the artifact comparison below runs only
-        // against a loaded active version.
+        // Only a missing state activates the bundled candidate; a stored active model is loaded
+        // or rolled back.
         if (!File.Exists(activeStatePath))
         {
             return generalStore.Activate(candidate, lastKnownGood).ActiveVersion;
         }
 
-        var active = generalStore.LoadActiveOrRollback(lastKnownGood);
-        if (!string.Equals(active.Model.ArtifactId, candidate.Model.ArtifactId, StringComparison.Ordinal))
-        {
-            active = generalStore.Activate(candidate, lastKnownGood).ActiveVersion;
-        }
-
-        return active;
+        return generalStore.LoadActiveOrRollback(lastKnownGood);
     }
 
     private static GeneralClassifierModelInfo ToInfo(VerifiedGeneralClassifierVersion active)
